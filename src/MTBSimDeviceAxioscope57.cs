@@ -1,0 +1,29 @@
+using CZCANSRVLib;
+
+
+
+namespace ZENLELIO.MTB.Simulation
+{
+    using ZENLELIO.MTB.MTBTool.Misc;
+    /// <summary>
+    /// Axioscope 5/7 main unit; it differs from Axiolab 5 only in the application name reported by
+    /// its BIOS.
+    /// </summary>
+    public class MTBSimDeviceAxioscope57 : MTBSimDeviceScopeLab_MainBase
+    {
+        #region Member
+
+        #endregion
+
+        #region Constructor
+
+        /// <summary>
+        /// Every setting except the application name comes from the shared ScopeLab main base.
+        /// </summary>
+        public MTBSimDeviceAxioscope57(CZCom_PortType portType, int portNumber, int baudRate, bool handShake, string IPAddr_USB, int RS232DataBits, int RS232Parity, int RS232StopBits)
+            : base("GEM_MainControlScope Sim",portType, portNumber, baudRate, handShake, IPAddr_USB, RS232DataBits, RS232Parity, RS232StopBits)
+        {
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,17 @@
+using ZENLELIO.MTB.MicControl;
+using CZCANSRVLib;
+using ZENLELIO.MTB.MicControl.DeviceSimulation;
+
+namespace ZENLELIO.MTB.Simulation
+{
+	/// <summary>
+	/// Stage X axis at bus address 38; only the address differs from the focus and Y axis
+	/// simulations.
+	/// </summary>
+	public class MTBSimDeviceStageXCastor : MTBSimDeviceITKStageAxis
+	{
+		public MTBSimDeviceStageXCastor(CZCom_PortType portType, int portNumber, int baudRate, bool handShake, string IPAddr_USB, int RS232DataBits, int RS232Parity, int RS232StopBits)
+			: base((byte)38, portType, portNumber, baudRate, handShake, IPAddr_USB, RS232DataBits, RS232Parity, RS232StopBits, "CAS_XYZ-Scan Sim", "07.006")
+		{ }
+	}
+}
