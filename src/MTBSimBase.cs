@@ -110,7 +110,7 @@ namespace ZENLELIO.MTB.Simulation
 			{
 				m_SimClass.Disconnect();
 	
-				while (Marshal.ReleaseComObject(m_SimClass)  > 0 );
+				while (Marshal.IsComObject(m_SimClass) && Marshal.ReleaseComObject(m_SimClass)  > 0 );
 				m_SimClass = null;
 			}
 			if(SimPort != null)
@@ -120,7 +120,7 @@ namespace ZENLELIO.MTB.Simulation
 					SimPort.Disconnect(m_CanProcID);
 				}
 				SimPort.ReleaseProcID(m_CanProcID);
-				while (Marshal.ReleaseComObject(SimPort)  > 0 );
+				while (Marshal.IsComObject(SimPort) && Marshal.ReleaseComObject(SimPort)  > 0 );
 				SimPort = null;
 			}
 		}

@@ -1,0 +1,7 @@
+namespace ZENLELIO.MTB.Simulation
+{
+	public interface IMTBSimRawComponent : IMTBSimComponent
+	{
+		bool ProcessCommand(byte[] cmd);
+	}
+}
