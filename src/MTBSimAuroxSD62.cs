@@ -4,7 +4,6 @@ using System.Xml;
 using System.Threading;
 using System.Timers;
 
-using MTBTool;
 
 using Timer = System.Timers.Timer;
 

@@ -39,9 +39,9 @@ namespace ZENLELIO.MTB.Simulation
 
         protected override void TreatStringMessage(String msgData, Int16 procID)
         {
-            // Splits on "\n\r" in that order; a message with no non-empty line triggers the menu
-            // list.
-            String[] lines = msgData.Split(new String[] { "\n\r" }, StringSplitOptions.RemoveEmptyEntries);
+            // Splits on "\n\r" in that order and on the terminator '\r'; a message with no
+            // non-empty line triggers the menu list.
+            String[] lines = msgData.Split(new String[] { "\n\r", "\r" }, StringSplitOptions.RemoveEmptyEntries);
             if (lines.Length == 0)
             {
                 m_Controller.ProcessMenuListCommand(procID);                

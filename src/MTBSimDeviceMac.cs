@@ -36,6 +36,7 @@ namespace ZENLELIO.MTB.Simulation
 
       // The interface module reads the same node as the device itself.
       interfaceModule.InitFromXML(node);
+      Init();
     }
 
     /// <summary>

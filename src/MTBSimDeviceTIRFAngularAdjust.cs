@@ -121,8 +121,8 @@ namespace ZENLELIO.MTB.Simulation
             //
 
             cmd = cmd.TrimEnd('\x03');
-            // Strips the framing: trailing ETX first, then leading 0x01 characters.
-            cmd = cmd.TrimStart('\x01');
+            // Strips the framing: trailing ETX first, then leading STX (0x02) characters.
+            cmd = cmd.TrimStart('\x02');
 
             string cmdOrg = cmd;
             if (cmd.Length > 1)

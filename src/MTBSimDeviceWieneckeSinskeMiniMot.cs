@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using CZCANSRVLib;
 using System.Xml;
 
@@ -26,6 +27,8 @@ namespace ZENLELIO.MTB.Simulation
         {
             // Default Channel 00
             channelNumber = "\u001200";
+            // adds the two axes, then itself for the channel 00 commands
+            AddComponent(new MTBSimWieneckeSinskeMiniMot(this, false));
         }
 
         protected override void TreatStringMessage(string msgData, short procID)
@@ -121,7 +124,7 @@ namespace ZENLELIO.MTB.Simulation
             if (command == "[1BR")
             {
                 // stop all axes
-                foreach (MTBSimWieneckeSinskeMiniMotAxis comp in CSBase.Components)
+                foreach (MTBSimWieneckeSinskeMiniMotAxis comp in CSBase.Components.OfType<MTBSimWieneckeSinskeMiniMotAxis>())
                 {
                     comp.StopMovement();
                 }

@@ -28,6 +28,12 @@ namespace ZENLELIO.MTB.Simulation
             stage = new MTBSimYokogawaCSUX1(this);
             AddComponent(stage);
         }
+
+        public override void InitFromXML(XmlNode node)
+        {
+            base.InitFromXML(node);
+            stage.InitFromXML(node);
+        }
     }
 
     /// <summary>

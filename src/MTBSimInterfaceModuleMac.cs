@@ -11,7 +11,7 @@ namespace ZENLELIO.MTB.Simulation
       {
         // Sets the second address accepted for MAC6000 commands.
         altDevAddr = 32;
-        strDevId = "";
+        ModuleId = "";
         ModuleDate = new System.DateTime(2010, 1, 27);
         Version = 0x78;
         Switches = 0;

@@ -220,11 +220,11 @@ namespace ZENLELIO.MTB.Simulation
                 }
                 else if (words[i].StartsWith("X"))
                 {
-                    m_X = "0";
+                    m_X = "0" + words[i].Substring(1);
                 }
                 else if (words[i].StartsWith("Y"))
                 {
-                    m_Y = "0";
+                    m_Y = "0" + words[i].Substring(1);
                 }
             }
 

@@ -544,6 +544,7 @@ namespace ZENLELIO.MTB.Simulation
 
     public override bool IsBusy()
     {
+      UpdateStatus();
       return (StatusBits & MotorStatusBits.Moving) != 0;
     }
 

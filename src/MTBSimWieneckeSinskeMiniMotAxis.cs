@@ -373,7 +373,7 @@ namespace ZENLELIO.MTB.Simulation
             {
                 CSBase.StringAnswer("[" + para + "?0003", procID);
                 // 003 command unknown
-                if (para.Substring(1, 1) == "0")
+                if (para.Substring(0, 1) == "0")
                 {
                     // $0 class
                     m_errorCode0 = 3;

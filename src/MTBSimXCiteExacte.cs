@@ -69,6 +69,7 @@ namespace ZENLELIO.MTB.Simulation
         private int m_Intensity;
 
         private Timer m_StatusTimer;
+        private Timer m_ReadyTimer;
         private UnitStatus m_TimerBitsToSet;
         private UnitStatus m_TimerBitsToClear;
 
@@ -90,10 +91,12 @@ namespace ZENLELIO.MTB.Simulation
             m_StatusTimer.AutoReset = false;
             m_StatusTimer.Elapsed += new ElapsedEventHandler(m_StatusTimer_Elapsed);
 
-            m_TimerBitsToSet = UnitStatus.LampReady;
-            // The ready bit only appears 20 s after construction.
-            m_StatusTimer.Interval = 20000; // 20s pause before lamp is ready
-            m_StatusTimer.Start();
+            // The ready bit only appears 20 s after construction, on a timer of its own so that the
+            // iris timer cannot overwrite it.
+            m_ReadyTimer = new Timer(20000); // 20s pause before lamp is ready
+            m_ReadyTimer.AutoReset = false;
+            m_ReadyTimer.Elapsed += delegate { m_UnitStatus |= UnitStatus.LampReady; };
+            m_ReadyTimer.Start();
         }
 
 
