@@ -7,6 +7,11 @@ using ZENLELIO.MTB.MicControl;
 namespace ZENLELIO.MTB.Simulation
 {
     /// <summary>
+    /// Raised with false when a move or stop begins and with true when it has ended.
+    /// </summary>
+    public delegate void MTBSimCAN29ChangerCompletionEventHandler(bool isCompleted);
+
+    /// <summary>
     /// A simulated changer, either a revolver or a slider, with positions m_MinPos..m_MaxPos. Moves
     /// run on one background thread that steps one slot every m_TypMovementTime seconds and reports
     /// positions to monitoring nodes.

@@ -746,6 +746,11 @@ namespace ZENLELIO.MTB.Simulation
     }
 
     /// <summary>
+    /// Receives the full status after any bit change.
+    /// </summary>
+    public delegate void MTBSimITKStageStatusBitsChangedEventHandler(MTBSimITKStageStatusBits.ITKStageStatus status);
+
+    /// <summary>
     /// Simulates the CAN-29 ITK Stage Axis status bits.
     /// </summary>
     public class MTBSimITKStageStatusBits

@@ -1,6 +1,5 @@
 using ZENLELIO.MTB.MicControl;
 using CZCANSRVLib;
-using ZENLELIO.MTB.MicControl.DeviceSimulation;
 
 namespace ZENLELIO.MTB.Simulation
 {

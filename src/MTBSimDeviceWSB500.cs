@@ -1,5 +1,4 @@
 using System;
-using ZENLELIO.MTB.MTBApi29;
 using ZENLELIO.MTB.MicControl;
 using CZCANSRVLib;
 

@@ -4,6 +4,11 @@ using ZENLELIO.MTB.MicControl;
 namespace ZENLELIO.MTB.Simulation
 {
     /// <summary>
+    /// Raised when the move thread starts a move.
+    /// </summary>
+    public delegate void MTBSimPhxAxisMoveStartedEventHandler();
+
+    /// <summary>
     /// Simulated motorized axis. Positions, limits and velocities are integers in the axis' native
     /// unit. A single background thread carries out moves, and a new move always ends the one
     /// before it.

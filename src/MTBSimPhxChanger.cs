@@ -183,6 +183,16 @@ namespace ZENLELIO.MTB.Simulation
 		}
 	}
 
+	/// <summary>
+	/// Receives the full status after any bit change.
+	/// </summary>
+	public delegate void MTBSimPhxStatusBitsChangedEventHandler(MTBSimPhxStatusBits.PhxStatus status);
+
+	/// <summary>
+	/// Raised with false when a move or stop begins and with true when it has ended.
+	/// </summary>
+	public delegate void MTBSimPhxChangerCompletionEventHandler(bool isCompleted);
+
 #region MTBSimPhxStatusBits
 	public class MTBSimPhxStatusBits
 	{

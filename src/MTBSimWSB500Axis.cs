@@ -1,4 +1,3 @@
-using ZENLELIO.MTB.MTBApi29;
 using ZENLELIO.MTB.MicControl;
 
 namespace ZENLELIO.MTB.Simulation
