@@ -177,9 +177,9 @@ namespace ZENLELIO.MTB.Simulation
                     while (this.m_ActPos != this.m_TgtPos)
                     {
                         System.Threading.Thread.Sleep(50);
-                        // Step size is 0.05 s divided by the typical movement time; with 0.01 that
-                        // gives 5 positions per 50 ms tick.
-                        short increment = (short)(0.05 / this.m_TypMovementTime);
+                        // Step size is 0.05 s divided by the typical movement time, at least 1;
+                        // with 0.01 that gives 5 positions per 50 ms tick.
+                        short increment = (short)System.Math.Max(1, 0.05 / this.m_TypMovementTime);
                         int newPosition = this.m_ActPos;
                         if (this.m_ActPos < this.m_TgtPos)
                         {

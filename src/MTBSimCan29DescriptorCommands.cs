@@ -53,7 +53,7 @@ namespace ZENLELIO.MTB.Simulation
 
         /// <summary>
         /// Returns this descriptor when the id is its own, otherwise a direct child; an unknown id
-        /// throws KeyNotFoundException rather than returning null.
+        /// gives null.
         /// </summary>
         public MTBSimCan29Descriptor this[ushort index]
         {
@@ -64,7 +64,7 @@ namespace ZENLELIO.MTB.Simulation
                     return this;
                 }
 
-                return m_subDescriptors[index];
+                return m_subDescriptors.ContainsKey(index) ? m_subDescriptors[index] : null;
             }
         }
 
@@ -88,8 +88,8 @@ namespace ZENLELIO.MTB.Simulation
             get
             {
                 // Entry 1 is stored by the entry constructor as the result of
-                // MTBTool.StringToByteArray, so this cast only works if that result is a string.
-                return (string)m_entries[1].data;
+                // MTBTool.StringToByteArray, so it is read back from those bytes.
+                return MTBTool.ConvertCan29String((byte[])m_entries[1].data, 0);
             }
         }
         public UInt16 DESCR_ID
@@ -273,7 +273,7 @@ namespace ZENLELIO.MTB.Simulation
                         if (descriptor != null)
                         {
                             // Send out all requested entries
-                            MTBSimCan29DescriptorEntry answerEntry = descriptor.Entries[requestedEntryNumber];
+                            MTBSimCan29DescriptorEntry answerEntry = descriptor.Entries.ContainsKey(requestedEntryNumber) ? descriptor.Entries[requestedEntryNumber] : null;
                             if (answerEntry != null)
                             {
                                 m_CSBase.Can29Answer(MTBCAN29Priorities.DeviceDependentAnswer, CmdNr, cmdSubNr, procID, errorCode, 
@@ -292,7 +292,7 @@ namespace ZENLELIO.MTB.Simulation
                             {
                                 foreach (MTBSimCan29Descriptor subDescriptor in descriptor.SubDescriptors.Values)
                                 {
-                                    answerEntry = subDescriptor.Entries[requestedEntryNumber];
+                                    answerEntry = subDescriptor.Entries.ContainsKey(requestedEntryNumber) ? subDescriptor.Entries[requestedEntryNumber] : null;
                                     if (answerEntry != null)
                                     {
                                         m_CSBase.Can29Answer(MTBCAN29Priorities.DeviceDependentAnswer, CmdNr, cmdSubNr, procID, errorCode,
@@ -344,7 +344,7 @@ namespace ZENLELIO.MTB.Simulation
                         MTBSimCan29Descriptor descriptor = m_descriptor[requestedUniqueID];
                         if (descriptor != null)
                         {
-                            MTBSimCan29DescriptorEntry entry = descriptor.Entries[requestedEntryNumber];
+                            MTBSimCan29DescriptorEntry entry = descriptor.Entries.ContainsKey(requestedEntryNumber) ? descriptor.Entries[requestedEntryNumber] : null;
                             if (entry != null)
                             {
                                 // Sub-commands 4 and 6 answer a single entry read with the entry's
@@ -354,8 +354,8 @@ namespace ZENLELIO.MTB.Simulation
                             }
                         }
 
-                        // Reached only with a null entry value stored under the key; it answers
-                        // format 0 with no data.
+                        // Reached with an unknown id or entry number; it answers format 0 with
+                        // no data.
                         m_CSBase.Can29Answer(MTBCAN29Priorities.Answer, CmdNr, cmdSubNr, procID, errorCode, requestedUniqueID, requestedEntryNumber, (byte)0);
                         return true;
                     }
@@ -391,7 +391,7 @@ namespace ZENLELIO.MTB.Simulation
                                 value = MTBTool.ConvertCan29Short(data, 4);
                                 break;
                             case MTBSimCan29DescriptorEntryDataFormat.Text:
-                                value = MTBTool.ConvertCan29String(data, 4);
+                                value = MTBTool.StringToByteArray(MTBTool.ConvertCan29String(data, 4));
                                 break;
                             case MTBSimCan29DescriptorEntryDataFormat.UByte:
                                 value = data[4];
@@ -407,7 +407,7 @@ namespace ZENLELIO.MTB.Simulation
                         MTBSimCan29Descriptor descriptor = m_descriptor[requestedUniqueID];
                         if (descriptor != null)
                         {
-                            MTBSimCan29DescriptorEntry entry = descriptor.Entries[requestedEntryNumber];
+                            MTBSimCan29DescriptorEntry entry = descriptor.Entries.ContainsKey(requestedEntryNumber) ? descriptor.Entries[requestedEntryNumber] : null;
                             // Compares boxed objects by reference, so a freshly decoded value
                             // never equals the stored one and every write counts as a change.
                             if ((entry != null) && (entry.data != value))

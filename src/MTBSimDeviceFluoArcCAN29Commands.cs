@@ -681,6 +681,12 @@ namespace ZENLELIO.MTB.Simulation
         protected MTBSimCan29BIOS m_Bios;
 
         /// <summary>
+        /// The stage axis, CAN ID 0, that the Castor main and focus components look up on the
+        /// devices at 15, 38 and 39
+        /// </summary>
+        protected MTBSimITKStageAxis m_Axis;
+
+        /// <summary>
         /// Initializes a new instance of the <see cref="MTBSimDeviceITKStageAxis"/> class.
         /// </summary>
         /// <param name="simAddress">simulation CAN address</param>
@@ -702,6 +708,8 @@ namespace ZENLELIO.MTB.Simulation
                                 applName);
 
             AddComponent(m_Bios);
+            m_Axis = new MTBSimITKStageAxis(this, "0", "2", -40000000, 10000000, 0, 0);
+            AddComponent(m_Axis);
         }
     }
 

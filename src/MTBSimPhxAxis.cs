@@ -246,7 +246,7 @@ namespace ZENLELIO.MTB.Simulation
                                     m_CSBase.Can29Answer((int)MTBSimCanMessage.MessageTypes.MSG_COMPLETE, CmdNr, cmdSubNr, procID, retVal, new object[] { m_CanID, moveMode, pos });
                                 return true;
                             }
-                            if (((PhxLockBits)m_CSBase.Locks)[m_CanID])
+                            if (((PhxLockBits)(m_CSBase.Locks ?? new PhxLockBits()))[m_CanID])
                             {
                                 retVal = (short)MTBSimAnswers.AxisLocked;
                                 if (CmdClass == 25)
@@ -278,7 +278,7 @@ namespace ZENLELIO.MTB.Simulation
                                     m_CSBase.Can29Answer((int)MTBSimCanMessage.MessageTypes.MSG_COMPLETE, CmdNr, cmdSubNr, procID, retVal, new object[] { m_CanID, moveMode, pos });
                                 return true;
                             }
-                            if (!((PhxLockBits)m_CSBase.Locks)[m_CanID])
+                            if (!((PhxLockBits)(m_CSBase.Locks ?? new PhxLockBits()))[m_CanID])
                             {
                                 retVal = (short)MTBSimAnswers.AxisNotLocked;
                                 if (CmdClass == 25)
@@ -303,7 +303,7 @@ namespace ZENLELIO.MTB.Simulation
                                     m_CSBase.Can29Answer((int)MTBSimCanMessage.MessageTypes.MSG_COMPLETE, CmdNr, cmdSubNr, procID, retVal, new object[] { m_CanID, moveMode, m_ActPos });
                                 return true;
                             }
-                            if (((PhxLockBits)m_CSBase.Locks)[m_CanID])
+                            if (((PhxLockBits)(m_CSBase.Locks ?? new PhxLockBits()))[m_CanID])
                             {
                                 retVal = (short)MTBSimAnswers.AxisLocked;
                                 if (CmdClass == 25)
@@ -327,7 +327,7 @@ namespace ZENLELIO.MTB.Simulation
                                     m_CSBase.Can29Answer((int)MTBSimCanMessage.MessageTypes.MSG_COMPLETE, CmdNr, cmdSubNr, procID, retVal, new object[] { m_CanID, moveMode, m_ActPos });
                                 return true;
                             }
-                            if (!((PhxLockBits)m_CSBase.Locks)[m_CanID])
+                            if (!((PhxLockBits)(m_CSBase.Locks ?? new PhxLockBits()))[m_CanID])
                             {
                                 retVal = (short)MTBSimAnswers.AxisNotLocked;
                                 if (CmdClass == 25)
@@ -352,7 +352,7 @@ namespace ZENLELIO.MTB.Simulation
                                     m_CSBase.Can29Answer((int)MTBSimCanMessage.MessageTypes.MSG_COMPLETE, CmdNr, cmdSubNr, procID, retVal, new object[] { m_CanID, moveMode, vel });
                                 return true;
                             }
-                            if (((PhxLockBits)m_CSBase.Locks)[m_CanID])
+                            if (((PhxLockBits)(m_CSBase.Locks ?? new PhxLockBits()))[m_CanID])
                             {
                                 retVal = (short)MTBSimAnswers.AxisLocked;
                             }
@@ -394,7 +394,7 @@ namespace ZENLELIO.MTB.Simulation
                                     m_CSBase.Can29Answer((int)MTBSimCanMessage.MessageTypes.MSG_COMPLETE, CmdNr, cmdSubNr, procID, retVal, new object[] { m_CanID, moveMode, vel });
                                 return true;
                             }
-                            if (!((PhxLockBits)m_CSBase.Locks)[m_CanID])
+                            if (!((PhxLockBits)(m_CSBase.Locks ?? new PhxLockBits()))[m_CanID])
                             {
                                 retVal = (short)MTBSimAnswers.AxisNotLocked;
                             }
@@ -570,7 +570,7 @@ namespace ZENLELIO.MTB.Simulation
                             {
                                 m_MeasuringOriginPos = val;
                                 m_CSBase.Can29Answer((int)MTBSimCanMessage.MessageTypes.MSG_EVENT,
-                                    CmdNr, (int)MTBSimPhxCommands.GetMaxRange, 0, 0, new object[] { m_CanID, m_MeasuringOriginPos });
+                                    CmdNr, (int)MTBSimPhxCommands.SetMeasuringOrigin, 0, 0, new object[] { m_CanID, m_MeasuringOriginPos });
                             }
                             if (CmdClass == 25)
                                 m_CSBase.Can29Answer((int)MTBSimCanMessage.MessageTypes.MSG_COMPLETE, CmdNr, cmdSubNr, procID, retVal, new object[] { m_CanID, m_MeasuringOriginPos });
@@ -604,7 +604,7 @@ namespace ZENLELIO.MTB.Simulation
                                     m_CSBase.Can29Answer((int)MTBSimCanMessage.MessageTypes.MSG_COMPLETE, CmdNr, cmdSubNr, procID, retVal, new object[] { m_CanID, workstate });
                                 return true;
                             }
-                            if (((PhxLockBits)m_CSBase.Locks)[m_CanID])
+                            if (((PhxLockBits)(m_CSBase.Locks ?? new PhxLockBits()))[m_CanID])
                             {
                                 retVal = (short)MTBSimAnswers.AxisLocked;
                                 if (CmdClass == 25)
@@ -642,7 +642,7 @@ namespace ZENLELIO.MTB.Simulation
                                     m_CSBase.Can29Answer((int)MTBSimCanMessage.MessageTypes.MSG_COMPLETE, CmdNr, cmdSubNr, procID, retVal, new object[] { m_CanID, workstate });
                                 return true;
                             }
-                            if (!((PhxLockBits)m_CSBase.Locks)[m_CanID])
+                            if (!((PhxLockBits)(m_CSBase.Locks ?? new PhxLockBits()))[m_CanID])
                             {
                                 retVal = (short)MTBSimAnswers.AxisNotLocked;
                                 if (CmdClass == 25)

@@ -99,7 +99,7 @@ namespace ZENLELIO.MTB.Simulation
 								// When the device is locked, this command gives result 20 and does
 								// nothing. Sub-number 0x13 below is the reverse: it only acts
 								// while locked and gives 35 when unlocked.
-								if (((PhxLockBits)m_CSBase.Locks)[m_CanID])
+								if (((PhxLockBits)(m_CSBase.Locks ?? new PhxLockBits()))[m_CanID])
                                 {
                                     res = 20;
                                 }
@@ -138,7 +138,7 @@ namespace ZENLELIO.MTB.Simulation
 
                                     return true;
                                 }
-								if (! ((PhxLockBits)m_CSBase.Locks)[m_CanID])
+								if (! ((PhxLockBits)(m_CSBase.Locks ?? new PhxLockBits()))[m_CanID])
                                 {
                                     res = 35;
                                 }
@@ -251,7 +251,7 @@ namespace ZENLELIO.MTB.Simulation
                         // 10 ms per step (10mm/s = 1k steps /s) is a typical datasheet parameter.
                         // The typical velocity can differ a lot for different objectives.
                         // 20 mm/s is the maximum possible velocity (0.1ms per step).
-                        short disp = (short)(.1 / m_TypMovementTime);
+                        short disp = (short)System.Math.Max(1, .1 / m_TypMovementTime);
                         short newpos = m_ActPos;
                         if (m_ActPos < m_TgtPos)
                         {

@@ -227,9 +227,9 @@ namespace ZENLELIO.MTB.Simulation
 			}
 
             // This runs outside the SyncRoot lock, so it can interleave with the lease timer
-            // between the overlap check and the mask update. Add throws if a key that compares
-            // equal is already present, for example an all-zero mask that is requested twice.
-            m_SyncLocks.Add(key(DevID,lockMaskHi,lockMaskLo),0);
+            // between the overlap check and the mask update. A key that compares equal, for
+            // example an all-zero mask that is requested twice, is only renewed.
+            m_SyncLocks[key(DevID,lockMaskHi,lockMaskLo)] = 0;
             if (DevID == 0)
 			{
 				m_lockBits.hi |= lockMaskHi;

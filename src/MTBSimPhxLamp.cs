@@ -131,7 +131,7 @@ namespace ZENLELIO.MTB.Simulation
 
                                     return true;
                                 }
-								if (((PhxLockBits)m_CSBase.Locks)[m_CanID])
+								if (((PhxLockBits)(m_CSBase.Locks ?? new PhxLockBits()))[m_CanID])
                                 {
                                     res = 20;
                                 }
@@ -165,7 +165,7 @@ namespace ZENLELIO.MTB.Simulation
 
                                     return true;
                                 }
-								if (!((PhxLockBits)m_CSBase.Locks)[m_CanID])
+								if (!((PhxLockBits)(m_CSBase.Locks ?? new PhxLockBits()))[m_CanID])
                                 {
                                     res = 35;
                                 }

@@ -28,6 +28,9 @@ namespace Tests
 		}
 
 		private static int s_NextPort = 1000;
+		// MTBSimBase keeps every device in one static list, which is not safe for tests running
+		// in parallel: devices are created and disposed one at a time.
+		private static readonly object s_DeviceListLock = new object();
 
 		public readonly int Port = Interlocked.Increment(ref s_NextPort);
 		public readonly BlockingCollection<Message> Received = new BlockingCollection<Message>();
@@ -56,9 +59,12 @@ namespace Tests
 		{
 			XmlDocument doc = new XmlDocument();
 			doc.LoadXml("<Device Type=\"" + deviceType + "\">" + xml + "</Device>");
-			IMTBSimDevice device = SimHost.Program.CreateDevice(deviceType, Port, doc.DocumentElement);
-			m_Devices.Add(device);
-			return device;
+			lock (s_DeviceListLock)
+			{
+				IMTBSimDevice device = SimHost.Program.CreateDevice(deviceType, Port, doc.DocumentElement);
+				m_Devices.Add(device);
+				return device;
+			}
 		}
 
 		public void Send(CZCom_MessageType type, int dest, int cmdClass, int cmdNr, int subNr, params byte[] data)
@@ -100,9 +106,12 @@ namespace Tests
 		public void Dispose()
 		{
 			m_Client.Disconnect(0);
-			foreach (IMTBSimDevice device in m_Devices)
+			lock (s_DeviceListLock)
 			{
-				device.Dispose();
+				foreach (IMTBSimDevice device in m_Devices)
+				{
+					device.Dispose();
+				}
 			}
 		}
 	}
