@@ -118,6 +118,23 @@ namespace Tests
 		}
 
 		[Fact]
+		public void LockedStageAxisRefusesMovesAndMovesOnlyUnlockedOnes()
+		{
+			using (SimClient sim = new SimClient("MTBSimDeviceAxioScope"))
+			{
+				Send(sim, 15, 25, 95, 97, B((byte)0, (byte)1));
+				Assert.Equal(B((byte)0, (byte)1, (short)0), sim.Next().Data);
+				Send(sim, 15, 25, 95, 2, B((byte)0, (byte)0, 1000));
+				Assert.Equal(B((byte)0, (byte)0, 0, (short)20), sim.Next().Data);
+				// the unlocked relative move the Castor focus sends: completion with the position
+				Send(sim, 15, 25, 95, 19, B((byte)0, (byte)0, 1000));
+				SimClient.Message done = sim.Next();
+				Assert.Equal(9, done.Class);
+				Assert.Equal(B((byte)0, (byte)0, 1000, (short)0), done.Data);
+			}
+		}
+
+		[Fact]
 		public void StandLocksRefuseHeldBitsRenewEqualMasksAndUnlockOnlyExactMasks()
 		{
 			using (SimClient sim = new SimClient("MTBSimDevicePhoenix"))
