@@ -4,6 +4,11 @@ using ZENLELIO.MTB.MicControl;
 namespace ZENLELIO.MTB.Simulation
 {
     /// <summary>
+    /// Raised when the move thread starts a move.
+    /// </summary>
+    public delegate void MTBSimPhxAxisMoveStartedEventHandler();
+
+    /// <summary>
     /// Simulated motorized axis. Positions, limits and velocities are integers in the axis' native
     /// unit. A single background thread carries out moves, and a new move always ends the one
     /// before it.
@@ -241,7 +246,7 @@ namespace ZENLELIO.MTB.Simulation
                                     m_CSBase.Can29Answer((int)MTBSimCanMessage.MessageTypes.MSG_COMPLETE, CmdNr, cmdSubNr, procID, retVal, new object[] { m_CanID, moveMode, pos });
                                 return true;
                             }
-                            if (((PhxLockBits)m_CSBase.Locks)[m_CanID])
+                            if (((PhxLockBits)(m_CSBase.Locks ?? new PhxLockBits()))[m_CanID])
                             {
                                 retVal = (short)MTBSimAnswers.AxisLocked;
                                 if (CmdClass == 25)
@@ -273,7 +278,7 @@ namespace ZENLELIO.MTB.Simulation
                                     m_CSBase.Can29Answer((int)MTBSimCanMessage.MessageTypes.MSG_COMPLETE, CmdNr, cmdSubNr, procID, retVal, new object[] { m_CanID, moveMode, pos });
                                 return true;
                             }
-                            if (!((PhxLockBits)m_CSBase.Locks)[m_CanID])
+                            if (!((PhxLockBits)(m_CSBase.Locks ?? new PhxLockBits()))[m_CanID])
                             {
                                 retVal = (short)MTBSimAnswers.AxisNotLocked;
                                 if (CmdClass == 25)
@@ -298,7 +303,7 @@ namespace ZENLELIO.MTB.Simulation
                                     m_CSBase.Can29Answer((int)MTBSimCanMessage.MessageTypes.MSG_COMPLETE, CmdNr, cmdSubNr, procID, retVal, new object[] { m_CanID, moveMode, m_ActPos });
                                 return true;
                             }
-                            if (((PhxLockBits)m_CSBase.Locks)[m_CanID])
+                            if (((PhxLockBits)(m_CSBase.Locks ?? new PhxLockBits()))[m_CanID])
                             {
                                 retVal = (short)MTBSimAnswers.AxisLocked;
                                 if (CmdClass == 25)
@@ -322,7 +327,7 @@ namespace ZENLELIO.MTB.Simulation
                                     m_CSBase.Can29Answer((int)MTBSimCanMessage.MessageTypes.MSG_COMPLETE, CmdNr, cmdSubNr, procID, retVal, new object[] { m_CanID, moveMode, m_ActPos });
                                 return true;
                             }
-                            if (!((PhxLockBits)m_CSBase.Locks)[m_CanID])
+                            if (!((PhxLockBits)(m_CSBase.Locks ?? new PhxLockBits()))[m_CanID])
                             {
                                 retVal = (short)MTBSimAnswers.AxisNotLocked;
                                 if (CmdClass == 25)
@@ -347,7 +352,7 @@ namespace ZENLELIO.MTB.Simulation
                                     m_CSBase.Can29Answer((int)MTBSimCanMessage.MessageTypes.MSG_COMPLETE, CmdNr, cmdSubNr, procID, retVal, new object[] { m_CanID, moveMode, vel });
                                 return true;
                             }
-                            if (((PhxLockBits)m_CSBase.Locks)[m_CanID])
+                            if (((PhxLockBits)(m_CSBase.Locks ?? new PhxLockBits()))[m_CanID])
                             {
                                 retVal = (short)MTBSimAnswers.AxisLocked;
                             }
@@ -389,7 +394,7 @@ namespace ZENLELIO.MTB.Simulation
                                     m_CSBase.Can29Answer((int)MTBSimCanMessage.MessageTypes.MSG_COMPLETE, CmdNr, cmdSubNr, procID, retVal, new object[] { m_CanID, moveMode, vel });
                                 return true;
                             }
-                            if (!((PhxLockBits)m_CSBase.Locks)[m_CanID])
+                            if (!((PhxLockBits)(m_CSBase.Locks ?? new PhxLockBits()))[m_CanID])
                             {
                                 retVal = (short)MTBSimAnswers.AxisNotLocked;
                             }
@@ -565,7 +570,7 @@ namespace ZENLELIO.MTB.Simulation
                             {
                                 m_MeasuringOriginPos = val;
                                 m_CSBase.Can29Answer((int)MTBSimCanMessage.MessageTypes.MSG_EVENT,
-                                    CmdNr, (int)MTBSimPhxCommands.GetMaxRange, 0, 0, new object[] { m_CanID, m_MeasuringOriginPos });
+                                    CmdNr, (int)MTBSimPhxCommands.SetMeasuringOrigin, 0, 0, new object[] { m_CanID, m_MeasuringOriginPos });
                             }
                             if (CmdClass == 25)
                                 m_CSBase.Can29Answer((int)MTBSimCanMessage.MessageTypes.MSG_COMPLETE, CmdNr, cmdSubNr, procID, retVal, new object[] { m_CanID, m_MeasuringOriginPos });
@@ -599,7 +604,7 @@ namespace ZENLELIO.MTB.Simulation
                                     m_CSBase.Can29Answer((int)MTBSimCanMessage.MessageTypes.MSG_COMPLETE, CmdNr, cmdSubNr, procID, retVal, new object[] { m_CanID, workstate });
                                 return true;
                             }
-                            if (((PhxLockBits)m_CSBase.Locks)[m_CanID])
+                            if (((PhxLockBits)(m_CSBase.Locks ?? new PhxLockBits()))[m_CanID])
                             {
                                 retVal = (short)MTBSimAnswers.AxisLocked;
                                 if (CmdClass == 25)
@@ -637,7 +642,7 @@ namespace ZENLELIO.MTB.Simulation
                                     m_CSBase.Can29Answer((int)MTBSimCanMessage.MessageTypes.MSG_COMPLETE, CmdNr, cmdSubNr, procID, retVal, new object[] { m_CanID, workstate });
                                 return true;
                             }
-                            if (!((PhxLockBits)m_CSBase.Locks)[m_CanID])
+                            if (!((PhxLockBits)(m_CSBase.Locks ?? new PhxLockBits()))[m_CanID])
                             {
                                 retVal = (short)MTBSimAnswers.AxisNotLocked;
                                 if (CmdClass == 25)
