@@ -28,9 +28,6 @@ namespace Tests
 		}
 
 		private static int s_NextPort = 1000;
-		// MTBSimBase keeps every device in one static list, which is not safe for tests running
-		// in parallel: devices are created and disposed one at a time.
-		private static readonly object s_DeviceListLock = new object();
 
 		public readonly int Port = Interlocked.Increment(ref s_NextPort);
 		public readonly BlockingCollection<Message> Received = new BlockingCollection<Message>();
@@ -59,12 +56,9 @@ namespace Tests
 		{
 			XmlDocument doc = new XmlDocument();
 			doc.LoadXml("<Device Type=\"" + deviceType + "\">" + xml + "</Device>");
-			lock (s_DeviceListLock)
-			{
-				IMTBSimDevice device = SimHost.Program.CreateDevice(deviceType, Port, doc.DocumentElement);
-				m_Devices.Add(device);
-				return device;
-			}
+			IMTBSimDevice device = SimHost.Program.CreateDevice(deviceType, Port, doc.DocumentElement);
+			m_Devices.Add(device);
+			return device;
 		}
 
 		public void Send(CZCom_MessageType type, int dest, int cmdClass, int cmdNr, int subNr, params byte[] data)
@@ -106,12 +100,9 @@ namespace Tests
 		public void Dispose()
 		{
 			m_Client.Disconnect(0);
-			lock (s_DeviceListLock)
+			foreach (IMTBSimDevice device in m_Devices)
 			{
-				foreach (IMTBSimDevice device in m_Devices)
-				{
-					device.Dispose();
-				}
+				device.Dispose();
 			}
 		}
 	}
