@@ -381,12 +381,13 @@ namespace ZENLELIO.MTB.Simulation
                     ditherMove = (4000 + (m_ActPosition % 4000)) % 4000; 
                     StartMove(m_ActPosition - ditherMove, 2);   //2 kurz                    
                 }
-                // Blocks the command caller by polling the status flag the move thread clears. If
-                // the target equals the current position, no move runs and the loop exits at once.
-                while ((((byte)m_status & 0x01) > 0))       //warte läuft
+                // Blocks the command caller by polling the status flag the move thread clears; the
+                // first sleep lets the move thread set it. If the target equals the current
+                // position, no move runs and the loop ends after that sleep.
+                do       //warte läuft
                 {
                     Thread.Sleep(50);
-                }
+                } while ((((byte)m_status & 0x01) > 0));
                 if (m_ActPosition % 4000 != 0)
                     m_CSBase.Can11Answer("i0"+m_Axis, procID);
                 else

@@ -29,7 +29,7 @@ namespace ZENLELIO.MTB.Simulation {
 	/// the array holds.
 	/// </summary>
 	public class Can11FWParameterBlock {
-		public Can11FWParameterBlock(short blockNumber, short numParameters, Can11FWParameter[] parameters) {
+		public Can11FWParameterBlock(short blockNumber, short numParameters, params Can11FWParameter[] parameters) {
 			this.blockNumber = blockNumber;
 			this.numParameters = numParameters;
 			m_parameters = parameters;

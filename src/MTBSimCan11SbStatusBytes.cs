@@ -78,7 +78,7 @@ namespace ZENLELIO.MTB.Simulation
 			else if (cmd == "Sb9") // HolderChangeBits
 			{
 				ulValue = CSBase.SbLampChangeBits;
-				CSBase.SbChangeBits &= 0x0;
+				CSBase.SbLampChangeBits &= 0x0;
 				CSBase.Can11Answer(ulValue.ToString(), procID);
 			}
 			else if (cmd == "Sb11") // WarningBits

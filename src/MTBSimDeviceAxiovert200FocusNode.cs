@@ -4,12 +4,13 @@ using ZENLELIO.MTB.Simulation;
 namespace ZENLELIO.MTB.Simulation
 {
   /// <summary>
-  /// Simulated focus board with a BIOS component and one parameter block.
+  /// Simulated focus board with a BIOS component, one parameter block and its focus drive.
   /// </summary>
   public class MTBSimDeviceAxiovert200FocusNode : MTBSimBaseCan11
   {
     protected MTBSimCan11BIOS m_Bios;
     protected MTBSimCan11Parameter m_Par;
+    protected MTBSimAxiovert200Focus m_Focus;
 
     public MTBSimDeviceAxiovert200FocusNode(CZCom_PortType portType, int portNumber, int baudRate, bool handShake, string IPAddr_USB, int RS232DataBits, int RS232Parity, int RS232StopBits)
       : base(6, portType, portNumber, baudRate, handShake, IPAddr_USB, RS232DataBits, RS232Parity, RS232StopBits)
@@ -21,6 +22,9 @@ namespace ZENLELIO.MTB.Simulation
       Can11FWParameters p = new Can11FWParameters(new Can11FWParameterBlock[] { block });
       m_Par = new MTBSimCan11Parameter(this, p);
       AddComponent(m_Par);
+
+      m_Focus = new MTBSimAxiovert200Focus(this);
+      AddComponent(m_Focus);
     }
   }
 }

@@ -158,7 +158,7 @@ namespace ZENLELIO.MTB.Simulation
 				StartMove(m_ActPos + Pos2Int(c2));
 				return true;
 			}
-			if(c1 == "Zp") {
+			if(c1 == "Zp" && c3 != "Zpt" && c3 != "Zpi" && c3 != "Zpm") {
 				CSBase.Can11Answer(Int2Pos(m_ActPos), procID);
 				return true;
 			}
@@ -187,9 +187,8 @@ namespace ZENLELIO.MTB.Simulation
 				return true;
 			}
 			if(c3 == "Zts") {
-				// Blocks the command thread until the move is settled; both flags are never set
-				// together in SetPosFunction, so this wait ends at once.
-				while((m_StatFlags & ZmStatFlags.ZMSF_MOVING) > 0 && (m_StatFlags & ZmStatFlags.ZMSF_SETTLE) > 0)
+				// Blocks the command thread until the move has ended and settled.
+				while((m_StatFlags & ZmStatFlags.ZMSF_MOVING) > 0 || (m_StatFlags & ZmStatFlags.ZMSF_SETTLE) > 0)
 					Thread.Sleep(40);
 				CSBase.Can11Answer(Int2Pos(m_TgtPos), procID);
 				return true;
@@ -213,7 +212,7 @@ namespace ZENLELIO.MTB.Simulation
 				// before the test.
 				do
 					Thread.Sleep(40);
-				while((m_StatFlags & ZmStatFlags.ZMSF_MOVING) > 0 && (m_StatFlags & ZmStatFlags.ZMSF_SETTLE) > 0);
+				while((m_StatFlags & ZmStatFlags.ZMSF_MOVING) > 0 || (m_StatFlags & ZmStatFlags.ZMSF_SETTLE) > 0);
 				CSBase.Can11Answer(Int2Pos(m_ActPos), procID);
 				return true;
 			}
@@ -222,7 +221,7 @@ namespace ZENLELIO.MTB.Simulation
 				StartMove(m_ActPos + Pos2Int(c2));
 				do
 					Thread.Sleep(40);
-				while((m_StatFlags & ZmStatFlags.ZMSF_MOVING) > 0 && (m_StatFlags & ZmStatFlags.ZMSF_SETTLE) > 0);
+				while((m_StatFlags & ZmStatFlags.ZMSF_MOVING) > 0 || (m_StatFlags & ZmStatFlags.ZMSF_SETTLE) > 0);
 				CSBase.Can11Answer(Int2Pos(m_ActPos), procID);
 				return true;
 			}
@@ -294,7 +293,7 @@ namespace ZENLELIO.MTB.Simulation
 				CSBase.Can11Answer(m_ZGVel.ToString("X"), procID);
 				return true;
 			}
-			if(c1 == "ZS") {
+			if(c1 == "ZS" && c3 != "ZSS") {
 				// A bare ZS stops by making the current position the target; no thread wake is
 				// needed since the loop ends when the two match.
 				if(cmd.Length == 2) {
@@ -348,7 +347,7 @@ namespace ZENLELIO.MTB.Simulation
 				}
 				return true;
 			}
-			if(c1 == "Zw") {
+			if(c1 == "Zw" && c3 != "Zws") {
 				CSBase.Can11Answer(((byte)m_WorkState).ToString("X2"), procID);
 				return true;
 			}
