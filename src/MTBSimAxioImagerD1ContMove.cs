@@ -196,7 +196,7 @@ namespace ZENLELIO.MTB.Simulation
 					{
 						m_CSBase.Can29Answer((short)AxioImagerD1CanCmdClasses.CANCMDCLASS_STATUS,
 												m_CmdNr, (short)AxioImagerD1CanCmdSubNr.CANCMDSUBNR_POS_START, 
-												m_procID, statusRet, m_CanID, m_ActPos);
+												0, statusRet, m_CanID, m_ActPos);
 					}
 					m_status.Modify(MTBSimAxioImagerD1StatusBits.AxioImagerD1Status.IsRunning,
 										MTBSimAxioImagerD1StatusBits.AxioImagerD1Status.IsInValidPosition);

@@ -5,7 +5,6 @@ using CZCANSRVLib;
 
 namespace ZENLELIO.MTB.Simulation
 {
-    using ZENLELIO.MTB.MTBTool.Misc;
     /// <summary>
     /// Simulated main unit answering on bus address 25 with a BIOS block and a system block; it
     /// registers no descriptor table, unlike the ScopeLab main units.

@@ -4,7 +4,6 @@ using CZCANSRVLib;
 
 namespace ZENLELIO.MTB.Simulation
 {
-    using ZENLELIO.MTB.MTBTool.Misc;
     /// <summary>
     /// Axiolab 5 main unit; it differs from Axioscope 5/7 only in the application name reported by
     /// its BIOS.

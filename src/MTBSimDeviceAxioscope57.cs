@@ -4,7 +4,6 @@ using CZCANSRVLib;
 
 namespace ZENLELIO.MTB.Simulation
 {
-    using ZENLELIO.MTB.MTBTool.Misc;
     /// <summary>
     /// Axioscope 5/7 main unit; it differs from Axiolab 5 only in the application name reported by
     /// its BIOS.

@@ -2,7 +2,6 @@ using System;
 
 using CZCANSRVLib; 
 using ZENLELIO.MTB.MicControl;
-using ZENLELIO.MTB.App;
 
 namespace ZENLELIO.MTB.Simulation
 {

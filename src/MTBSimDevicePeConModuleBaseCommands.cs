@@ -3,7 +3,6 @@ using System.Xml;
 
 using CZCANSRVLib;
 using ZENLELIO.MTB.MicControl;
-using ZENLELIO.MTB.App;
 
 namespace ZENLELIO.MTB.Simulation
 {
@@ -317,12 +316,12 @@ namespace ZENLELIO.MTB.Simulation
             if ((this.m_LockMask & 8) > 0)
                 m_status |= 0x20000000;
 
-			// The event goes to monitors of node 10 or 17 and carries address 0. The channels
-			// check nodes 16 and 17 instead.
+			// The event goes to monitors of node 16 or 17, as the channels' events do, and carries
+			// address 0.
 			if (oldStatus != m_status)
 			{
-				if ((m_MonitoringNodes[10] > 0) || (m_MonitoringNodes[17] > 0))
-					m_CSBase.Can29Answer(7, 0xB0, 0x10, 0x00, 0, new object[] {0, m_status});
+				if ((m_MonitoringNodes[16] > 0) || (m_MonitoringNodes[17] > 0))
+					m_CSBase.Can29Answer(7, 0xB0, 0x10, 0x00, 0, new object[] {(byte)0, m_status});
 			}
         }
     }

@@ -177,6 +177,16 @@ namespace ZENLELIO.MTB.Simulation
         //
         ////////////////////////////////////////////////////////////////////////////////
 
+    /// <summary>
+    /// Receives the full status after any bit change.
+    /// </summary>
+    public delegate void MTBSimAxioImagerD1StatusBitsChangedEventHandler(MTBSimAxioImagerD1StatusBits.AxioImagerD1Status status);
+
+    /// <summary>
+    /// Raised with false when a move or stop begins and with true when it has ended.
+    /// </summary>
+    public delegate void MTBSimAxioImagerD1ChangerCompletionEventHandler(bool isCompleted);
+
     public class MTBSimAxioImagerD1StatusBits
     {
         [FlagsAttribute]
