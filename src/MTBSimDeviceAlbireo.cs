@@ -1,5 +1,4 @@
 using System;
-using ZENLELIO.MTB.CanModule;
 using ZENLELIO.MTB.MicControl;
 using System.Threading;
 using System.Xml;
@@ -447,7 +446,7 @@ namespace ZENLELIO.MTB.Simulation
                                 {
                                     // Unlike the other notifications, this one passes a literal 0
                                     // where the others pass the device ID.
-                                    m_CSBase.Can29Answer(7, CmdNr, cmdSubNr, 153, 0, 0, dispBrightness);
+                                    m_CSBase.Can29Answer(7, CmdNr, cmdSubNr, 153, 0, (byte)0, dispBrightness);
                                 }
                             }
                             m_DisplayBrightness = dispBrightness;

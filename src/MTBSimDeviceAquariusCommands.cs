@@ -388,7 +388,7 @@ namespace ZENLELIO.MTB.Simulation
                                 if (m_MonitoringNodes[16] > 0 || m_MonitoringNodes[17] > 0)
                                 {
                                     m_CSBase.Can29Answer(7, 178, 96, 153, 0,
-                                                        0, brightness);
+                                                        (byte)0, brightness);
                                 }
                             }
                             m_DisplayBrightness = brightness;

@@ -59,17 +59,17 @@ namespace ZENLELIO.MTB.Simulation
                 // --- Case: Different Value as before
                 if (data != this.Get())
                 {
-                    // Layout read here: byte 0 sub-pattern, short from byte 1, ULong from byte 2.
+                    // Layout read here: byte 0 sub-pattern, short from byte 1, ULong from byte 3.
                     m_LED.subPatternNumber = data[0];
                     m_LED.brightness = ZENLELIO.MTB.MicControl.MTBTool.ConvertCan29Short(data, 1);
-                    m_LED.duration = ZENLELIO.MTB.MicControl.MTBTool.ConvertCan29ULong(data, 2);
+                    m_LED.duration = ZENLELIO.MTB.MicControl.MTBTool.ConvertCan29ULong(data, 3);
 
                     // Subscriptions are read from the parent, so the parent's array must exist
                     // before any entry is built; the constructor orders it so.
                     if (m_parent.m_MonitoringNodes[16] > 0 || m_parent.m_MonitoringNodes[17] > 0)
                     {
                         m_parent.m_CSBase.Can29Answer(MTBCAN29Priorities.CyclicStatusInformation,
-                                                  178, 87, 153, 0,
+                                                  180, 87, 153, 0,
                                                   (byte)0, m_Number, this.Get());
                     }
                 }
@@ -487,7 +487,7 @@ namespace ZENLELIO.MTB.Simulation
         }
 
         /// <summary>
-        /// Setting to a new value notifies subscribers 16 and 17 with CmdNr 178, sub 64, before
+        /// Setting to a new value notifies subscribers 16 and 17 with CmdNr 180, sub 64, before
         /// storing it.
         /// </summary>
         protected byte OperationMode
@@ -504,7 +504,7 @@ namespace ZENLELIO.MTB.Simulation
                         m_MonitoringNodes[17] > 0)
                     {
                         m_CSBase.Can29Answer(MTBCAN29Priorities.CyclicStatusInformation,
-                            178, 
+                            180, 
                             64, 
                             153, 0,
                             (byte)0, value);

@@ -1,5 +1,4 @@
 using System;
-using MTBApi;
 using CZCANSRVLib;
 
 namespace ZENLELIO.MTB.Simulation {
