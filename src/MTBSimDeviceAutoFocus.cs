@@ -1,6 +1,5 @@
 using System;
 using CZCANSRVLib;
-using MTBApi;
 
 namespace ZENLELIO.MTB.Simulation {
     /// <summary>
