@@ -4,8 +4,8 @@ using System.Threading;
 namespace ZENLELIO.MTB.Simulation
 {
     /// <summary>
-    /// Simulated lamp electronics module on CAN29 address 40. Only the module base component is
-    /// added here; lamp components are separate classes.
+    /// Simulated lamp electronics module on CAN29 address 40. The module base component comes
+    /// before the lamps, which look it up when they are constructed.
     /// </summary>
     public class MTBSimDeviceREOElectronicModule : MTBSimBaseCan29
     {
@@ -18,6 +18,8 @@ namespace ZENLELIO.MTB.Simulation
             AddComponent(m_Bios);
             m_ElectronicModuleBase = new MTBSimREOElectronicModuleBase(this);
             AddComponent(m_ElectronicModuleBase);
+            AddComponent(new MTBSimREORLLamp(this));
+            AddComponent(new MTBSimREOTLLamp(this));
         }
     }
 

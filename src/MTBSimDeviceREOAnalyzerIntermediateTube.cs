@@ -28,5 +28,14 @@ namespace ZENLELIO.MTB.Simulation
             m_IntermediteTubeBase = new MTBSimREOIntermediateTube(this);
             AddComponent(m_IntermediteTubeBase);
         }
+
+        /// <summary>
+        /// The tube reads its TypMovementTime from the device's node.
+        /// </summary>
+        public override void InitFromXML(System.Xml.XmlNode node)
+        {
+            base.InitFromXML(node);
+            m_IntermediteTubeBase.InitFromXML(node);
+        }
     }
 }

@@ -107,7 +107,7 @@ namespace ZENLELIO.MTB.Simulation
                                 // Any non-zero monitoring state sends a change notification, and
                                 // only when the value actually changes.
                                 if(m_MonState>0)
-                                    m_CSBase.Can29Answer(0x07, CmdNr, cmdSubNr, procID, errorCode, m_ActBrightness);
+                                    m_CSBase.Can29Answer(0x07, CmdNr, cmdSubNr, m_MonProcID, errorCode, m_ActBrightness);
                             }
 
 
@@ -143,7 +143,7 @@ namespace ZENLELIO.MTB.Simulation
                                 m_ActLEDState = val;
 
                                 if (m_MonState > 0)
-                                    m_CSBase.Can29Answer(0x07, CmdNr, cmdSubNr, procID, errorCode, val);
+                                    m_CSBase.Can29Answer(0x07, CmdNr, cmdSubNr, m_MonProcID, errorCode, val);
                             }
 
                              if (CmdClass == 0x19)

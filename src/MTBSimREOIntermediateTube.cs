@@ -145,9 +145,9 @@ namespace ZENLELIO.MTB.Simulation
                     case 0x09:                                  // move
                         if (CmdClass == 0x19)
                         {
-                            // A move requested while one is running gets an immediate empty reply
-                            // and is not queued.
-                            if (m_RunningState != 0)
+                            // A move requested while one is running, or to a target outside
+                            // 1..m_MaxPos, gets an immediate empty reply and is not queued.
+                            if (m_RunningState != 0 || dataBytes[0] < 1 || dataBytes[0] > m_MaxPos)
                             {
                                 m_CSBase.Can29Answer(0x09, CmdNr, cmdSubNr, procID, errorCode);
                                 return true;
@@ -240,8 +240,6 @@ namespace ZENLELIO.MTB.Simulation
                     short moveDir = ((m_ActPos - m_TgtPos + m_MaxPos) % m_MaxPos > (m_MaxPos / 2)) ? (short)+1 : (short)(-1);
                     byte actPos = m_ActPos;
 
-                    // A target of 0 or above m_MaxPos is never reached, so this loop would not
-                    // end.
                     while (m_ActPos != m_TgtPos)
                     {
                         // Reports 0 while the changer is between positions. Bit 0x80 enables

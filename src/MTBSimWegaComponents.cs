@@ -421,13 +421,13 @@ namespace ZENLELIO.MTB.Simulation
 							}
 							else {
 								// Out-of-range positions (0 or above 100) leave the aperture
-								// unchanged and store error 0x10, which later answers from this
-								// component carry as well.
+								// unchanged and answer error 0x10, for this answer only.
 								errorCode = (byte) 0x10; 
 							}
 							if (CmdClass == 0x19) {
 								m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, m_AperturePos);
 							}
+							errorCode = 0;
 							return true;
 						}
 						break;
@@ -529,6 +529,7 @@ namespace ZENLELIO.MTB.Simulation
 		{
 			while(true) {
 				m_MoveStart.WaitOne();
+				m_MoveStopped.Reset();
 				MoveThreadIsMoving = true;
 				MoveThreadIsActive = true;
 				short err = (short) 0;

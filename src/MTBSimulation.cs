@@ -313,11 +313,8 @@ namespace ZENLELIO.MTB.Simulation
                                 // convert relative to absolute
                                 localNewPos = m_ActPos + localNewPos;
 
+                                // As for AbsMove, the completion comes from the move thread.
                                 StartMove(moveCompletion, localNewPos, m_MaxSpeed, MoveMode.AbsMove);
-
-                                // RelMove acknowledges right away, and its completion object sends
-                                // again when the move thread finishes.
-                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, (byte)0);
                             }
                             return true;
                         }
@@ -648,6 +645,7 @@ namespace ZENLELIO.MTB.Simulation
                 // mode and the completion before it signals, so those values are read only after
                 // Set.
                 m_MoveStart.WaitOne();
+                m_MoveStopped.Reset();
                 MoveThreadIsMoving	= true;
                 MoveThreadIsActive  = true;
                 
@@ -983,6 +981,8 @@ namespace ZENLELIO.MTB.Simulation
     {
         protected MTBSimCan29BIOS               m_Bios;
         protected MTBSimREOOpticModuleBase      m_OpticModuleBase;
+        protected MTBSimREOFilterTurret         m_FilterTurret;
+        protected MTBSimREOZoom                 m_Zoom;
 
         public MTBSimDeviceREOOpticsUnit(
             CZCom_PortType  portType, 
@@ -1000,6 +1000,19 @@ namespace ZENLELIO.MTB.Simulation
 
             m_OpticModuleBase = new MTBSimREOOpticModuleBase(this);
             AddComponent(m_OpticModuleBase);
+
+            // the filter turret (0xA1) and the zoom (0xA0) share the optics module's state
+            m_FilterTurret = new MTBSimREOFilterTurret(this, "1", "2", 4);
+            AddComponent(m_FilterTurret);
+            m_Zoom = new MTBSimREOZoom(this, 0, 1000);
+            AddComponent(m_Zoom);
+        }
+
+        public override void InitFromXML(XmlNode node)
+        {
+            base.InitFromXML(node);
+            m_FilterTurret.InitFromXML(node);
+            m_Zoom.InitFromXML(node);
         }
 
     } // class
@@ -1259,8 +1272,8 @@ namespace ZENLELIO.MTB.Simulation
                     case 9: // PosSet
                         if(CmdClass == 25)
                         {
-                            // error check
-                            if(m_MTBSimREOOpticModuleBase.m_RunningState != 0x00)
+                            // error check: moving, or a target outside 1..m_MaxPos
+                            if(m_MTBSimREOOpticModuleBase.m_RunningState != 0x00 || dataBytes[0] < 1 || dataBytes[0] > m_MaxPos)
                             {
                                 m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode);
                                 return true;
@@ -1385,8 +1398,7 @@ namespace ZENLELIO.MTB.Simulation
                         
                         // Steps one position per m_TypMovementTime seconds and wraps the ring.
                         // From 1 with moveDir -1 the byte becomes 0 and wraps to m_MaxPos. Going
-                        // past m_MaxPos wraps to 1. A target of 0 or a target above m_MaxPos is
-                        // never reached, so the loop does not end.
+                        // past m_MaxPos wraps to 1. PosSet refuses targets outside 1..m_MaxPos.
                         prePos = (byte)(prePos + moveDir);
                         if (prePos < 1) prePos = m_MaxPos;
                         if (prePos > m_MaxPos) prePos = 1;

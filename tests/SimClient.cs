@@ -18,7 +18,7 @@ namespace Tests
 		public class Message
 		{
 			public CZCom_MessageType Type;
-			public short Dest, Src, Class, Nr, Sub;
+			public short Dest, Src, Class, Nr, Sub, ProcID;
 			public byte[] Data;
 
 			public string Text
@@ -41,7 +41,7 @@ namespace Tests
 		public SimClient(string deviceType, string xml = null)
 		{
 			m_Client.ReceivedMsg += (type, dest, src, cmdClass, cmdNr, subNr, procID, data) =>
-				Received.Add(new Message { Type = type, Dest = dest, Src = src, Class = cmdClass, Nr = cmdNr, Sub = subNr, Data = (byte[])data });
+				Received.Add(new Message { Type = type, Dest = dest, Src = src, Class = cmdClass, Nr = cmdNr, Sub = subNr, ProcID = procID, Data = (byte[])data });
 			m_Client.ConnectSync(m_Client.GetProcID(), CZCom_PortType.SerialRealTimePort, Port, 9600);
 			if (deviceType != null)
 			{
