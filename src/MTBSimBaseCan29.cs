@@ -18,6 +18,30 @@ namespace ZENLELIO.MTB.Simulation
 		private byte m_HibernationState;
 		
 		#endregion
+
+		#region Command Classes
+
+		// request classes: write without answer, write answered on completion, read
+		public const short c_base_Write = 27;
+		public const short c_base_Reply = 25;
+		public const short c_base_Read = 24;
+		// answer classes: unsolicited message, completion of a write, answer to a read
+		public const short c_base_Info = 7;
+		public const short c_base_Answer = 9;
+		public const short c_base_Return = 8;
+
+		// the same classes under the main controller's names; a request for all answers gets
+		// MSGTYPE_REQUEST for each but the last and MSGTYPE_ACK for the last
+		public const short CMD_CLASS_STATUS_REQUEST = c_base_Read;
+		public const short CMD_CLASS_SET_STATUS_OR_SETTINGS = c_base_Reply;
+		public const short CMD_CLASS_SET_STATUS_OR_SETTINGS_AND_SHOW_MESSAGE = c_base_Write;
+		public const short CMD_CLASS_REQUEST_ALL_STATS_OR_SETTINGS = 0x15;
+		public const short MSGTYPE_STATE = c_base_Return;
+		public const short MSGTYPE_ACK = c_base_Answer;
+		public const short MSGTYPE_MESSAGE = c_base_Info;
+		public const short MSGTYPE_REQUEST = 0x05;
+
+		#endregion
 		
 		#region Constructors
 

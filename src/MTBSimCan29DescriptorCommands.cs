@@ -179,6 +179,15 @@ namespace ZENLELIO.MTB.Simulation
             }
         }
 
+        /// <summary>
+        /// The form for 16-bit entry codes, as the main controller's entry-code enums give them; an
+        /// entry number is one byte on the bus, so the code must lie below 256.
+        /// </summary>
+        public MTBSimCan29DescriptorEntry(UInt16 entryNumber, MTBSimCan29DescriptorEntryDataFormat format, object data)
+            : this((byte)entryNumber, format, data)
+        {
+        }
+
         private readonly byte m_entryNumber;
         private readonly MTBSimCan29DescriptorEntryDataFormat m_format;
 

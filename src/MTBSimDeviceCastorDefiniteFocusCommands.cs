@@ -44,7 +44,7 @@ namespace ZENLELIO.MTB.Simulation
         private bool m_Stop = false;                  // Stop-Autofokus
         /// <summary>
         /// Starts signalled so that a stop request issued before any cycle has run does not wait.
-        /// Stabilize resets it on entry and sets it again on its normal exit.
+        /// Stabilize resets it on entry and sets it again on each exit.
         /// </summary>
         private ManualResetEvent m_AutofocusCycleFinished = new ManualResetEvent(true);
         private Random m_rnd = new Random();
@@ -840,9 +840,9 @@ namespace ZENLELIO.MTB.Simulation
             m_AutofocusCycleFinished.Reset();
             byte[] result;
             // If the read fails or result[2] is non-zero, the method returns early with error
-            // 0x62. The cycle-finished event is not set again on this path, so a following stop
-            // request waits for its full timeout.
-            if (!m_CSBase.Can29SendRead(out result, 1000, 15, 25, 95, 97, procID, 0x00, new object[] { (byte)0x00, (byte)0x01 }) || result.Length > 1 && (result[2] != 0))
+            // 0x62, after setting the cycle-finished event so a following stop request does not
+            // wait.
+            if (!m_CSBase.Can29SendRead(out result, 1000, 15, 25, 95, 97, procID, 0x00, new object[] { (byte)0x00, (byte)0x01 }) || result.Length > 2 && (result[2] != 0))
             {
                 m_ErrorStatus = 0x62;   // focus out of range
                 if (m_MonitoringNodes[MTBStand.Can29_ThisIsMic] > 0 || m_MonitoringNodes[MTBStand.Can29_ThisIsUSKS] > 0)
@@ -850,6 +850,7 @@ namespace ZENLELIO.MTB.Simulation
                     m_CSBase.Can29Answer(MTBSimBaseCan29.c_base_Info, m_CmdNr, MTBStand.Castor_Focus_16_GetAutoFocusStatus, procID, 0, new object[] { (byte)0, (ushort)m_status, m_ErrorStatus });
                     m_CSBase.Can29Answer(MTBSimBaseCan29.c_base_Info, m_CmdNr, MTBStand.Castor_Focus_03_FocusStabilizonStep, procID, (short)m_ErrorStatus, new object[] { (byte)0, (byte)0x01, m_SignalQuality, FocusActualPosition });
                 }
+                m_AutofocusCycleFinished.Set();
                 return (short)(m_ErrorStatus);
             }
             m_ErrorStatus = 0;

@@ -318,9 +318,10 @@ namespace ZENLELIO.MTB.Simulation
 					}
 			);
 
-			// The descriptor command handler serves the tree above and is tagged with the system
-			// and module codes of the main controller. It must be created after mainDescriptorRoot
-			// is complete, because it receives the finished tree.
+			// The descriptor command handler serves the tree above; the system and module codes of
+			// the main controller serve as the sub-numbers of its descriptor-changed and
+			// parameter-changed events (0 leaves the request's own). It must be created after
+			// mainDescriptorRoot is complete, because it receives the finished tree.
 			m_MainDescriptor = new MTBSimCan29DescriptorCommands(this, mainDescriptorRoot, (byte)MTBCAS_SYSTEM.SYST_CASTOR_MAIN, (byte)MTBCAS_MODULE.MOD_MASTER);
 			// Registering the handler puts it under the base lifecycle along with the other
 			// components.

@@ -53,7 +53,7 @@ namespace ZENLELIO.MTB.Simulation
 			// All six entries are UShort, so each stored value must fit in 0 to 65535.
 			MTBSimCan29Descriptor descriptor = new MTBSimCan29Descriptor("Application", 0x2000, 0, 0, 0,
 				new MTBSimCan29DescriptorEntry[] {calibrationEntry, codingPositionEntry,calibrationEntry1,
-				codingPositionEntry1,calibrationEntry2,codingPositionEntry2 });
+				codingPositionEntry1,calibrationEntry2,codingPositionEntry2 }, new MTBSimCan29Descriptor[0]);
 			m_MainDescriptor = new
 				MTBSimCan29DescriptorCommands(this, descriptor, 4);
 			AddComponent(m_MainDescriptor);
