@@ -8,11 +8,6 @@ namespace Tests
 	{
 		private const int D1 = 0x1B;
 
-		private static byte[] B(params object[] values)
-		{
-			return Can29DeviceTests.Bytes(values);
-		}
-
 		private static void Send(SimClient sim, int cmdClass, int subNr, byte[] data)
 		{
 			sim.Send(CZCom_MessageType.CAN29, D1, cmdClass, 0xA0, subNr, data);
@@ -40,7 +35,7 @@ namespace Tests
 				Assert.Equal(7, status.Class);
 				Assert.Equal(4, status.Sub);
 				// present, light manager on, initialized, in valid position
-				Assert.Equal(B((byte)0, (ushort)0x0A09), status.Data);
+				Assert.Equal(SimClient.Bytes((byte)0, (ushort)0x0A09), status.Data);
 				SimClient.Message answer = sim.Next();
 				Assert.Equal(9, answer.Class);
 				Assert.Equal(new byte[] { 0, 1 }, answer.Data);
@@ -55,10 +50,10 @@ namespace Tests
 		{
 			using (SimClient sim = new SimClient(type))
 			{
-				sim.Send(CZCom_MessageType.CAN29, 25, 0x18, 21, 4, B((ushort)0x1000, (byte)33));
-				Assert.Equal(B((ushort)0x1000, (byte)33, (byte)9, "BioMed"), sim.Next().Data);
-				sim.Send(CZCom_MessageType.CAN29, 25, 0x18, 21, 4, B((ushort)0x1100, (byte)68));
-				Assert.Equal(B((ushort)0x1100, (byte)68, (byte)5, -1280), sim.Next().Data);
+				sim.Send(CZCom_MessageType.CAN29, 25, 0x18, 21, 4, SimClient.Bytes((ushort)0x1000, (byte)33));
+				Assert.Equal(SimClient.Bytes((ushort)0x1000, (byte)33, (byte)9, "BioMed"), sim.Next().Data);
+				sim.Send(CZCom_MessageType.CAN29, 25, 0x18, 21, 4, SimClient.Bytes((ushort)0x1100, (byte)68));
+				Assert.Equal(SimClient.Bytes((ushort)0x1100, (byte)68, (byte)5, -1280), sim.Next().Data);
 			}
 		}
 
@@ -67,7 +62,7 @@ namespace Tests
 		{
 			using (SimClient sim = new SimClient("MTBSimDeviceAxioImagerD1"))
 			{
-				byte[] bit2 = B((byte)0, 0u, 4u), none = B((byte)0, 0u, 0u);
+				byte[] bit2 = SimClient.Bytes((byte)0, 0u, 4u), none = SimClient.Bytes((byte)0, 0u, 0u);
 				Send(sim, 0x19, 0xE2, bit2);
 				SimClient.Message answer = sim.Next();
 				Assert.Equal(0x60, answer.Dest);
@@ -75,8 +70,8 @@ namespace Tests
 				Assert.Equal(bit2, answer.Data);
 				// already held: 2
 				Send(sim, 0x19, 0xE2, bit2);
-				Assert.Equal(B(bit2, (short)2), sim.Next().Data);
-				Send(sim, 0x18, 0xE2, B((byte)0));
+				Assert.Equal(SimClient.Bytes(bit2, (short)2), sim.Next().Data);
+				Send(sim, 0x18, 0xE2, SimClient.Bytes((byte)0));
 				answer = sim.Next();
 				Assert.Equal(0x60, answer.Dest);
 				Assert.Equal(8, answer.Class);
@@ -84,8 +79,8 @@ namespace Tests
 
 				// class 0x1B unlocks silently; data byte 0 other than the system's ID 0 is not taken
 				Send(sim, 0x1B, 0xE3, bit2);
-				Send(sim, 0x18, 0xE2, B((byte)1));
-				Send(sim, 0x18, 0xE2, B((byte)0));
+				Send(sim, 0x18, 0xE2, SimClient.Bytes((byte)1));
+				Send(sim, 0x18, 0xE2, SimClient.Bytes((byte)0));
 				Assert.Equal(none, sim.Next().Data);
 				Assert.Null(sim.Next(300));
 			}
@@ -96,22 +91,22 @@ namespace Tests
 		{
 			using (SimClient sim = new SimClient("MTBSimDeviceAxioImagerD1"))
 			{
-				Send(sim, 0x19, 0x92, B((byte)0, (byte)1));
-				Assert.Equal(B((byte)0, (ushort)0x0A11), sim.Next().Data);
+				Send(sim, 0x19, 0x92, SimClient.Bytes((byte)0, (byte)1));
+				Assert.Equal(SimClient.Bytes((byte)0, (ushort)0x0A11), sim.Next().Data);
 				Assert.Equal(9, sim.Next().Class);
 				// the same value again: only the answer
-				Send(sim, 0x19, 0x92, B((byte)0, (byte)2));
+				Send(sim, 0x19, 0x92, SimClient.Bytes((byte)0, (byte)2));
 				SimClient.Message answer = sim.Next();
 				Assert.Equal(9, answer.Class);
-				Assert.Equal(B((byte)0, (byte)2), answer.Data);
+				Assert.Equal(SimClient.Bytes((byte)0, (byte)2), answer.Data);
 
-				Send(sim, 0x19, 0x92, B((byte)0, (byte)0));
-				Assert.Equal(B((byte)0, (ushort)0x0A01), sim.Next().Data);
+				Send(sim, 0x19, 0x92, SimClient.Bytes((byte)0, (byte)0));
+				Assert.Equal(SimClient.Bytes((byte)0, (ushort)0x0A01), sim.Next().Data);
 				Assert.Equal(9, sim.Next().Class);
-				Send(sim, 0x18, 7, B((byte)0));
+				Send(sim, 0x18, 7, SimClient.Bytes((byte)0));
 				answer = sim.Next();
 				Assert.Equal(8, answer.Class);
-				Assert.Equal(B((byte)0, (ushort)0x0A01), answer.Data);
+				Assert.Equal(SimClient.Bytes((byte)0, (ushort)0x0A01), answer.Data);
 			}
 		}
 	}

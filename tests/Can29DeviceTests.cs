@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using CZCANSRVLib;
-using ZENLELIO.MTB.MicControl;
 using Xunit;
 
 namespace Tests
@@ -9,11 +8,6 @@ namespace Tests
 	public class Can29DeviceTests
 	{
 		private const CZCom_MessageType CAN29 = CZCom_MessageType.CAN29;
-
-		internal static byte[] Bytes(params object[] values)
-		{
-			return MTBTool.ConvertCan29Data(values);
-		}
 
 		// The stands differ by addresses and strings: main controller and descriptor tree on the
 		// stand's address, a BIOS node on the same bus.
@@ -42,7 +36,7 @@ namespace Tests
 				sim.Send(CAN29, address, 0x18, 21, 4, 0x00, 0x10, 1);
 				answer = sim.Next();
 				Assert.Equal(8, answer.Class);
-				Assert.Equal(Bytes((ushort)0x1000, (byte)1, (byte)9, rootName), answer.Data);
+				Assert.Equal(SimClient.Bytes((ushort)0x1000, (byte)1, (byte)9, rootName), answer.Data);
 			}
 		}
 
@@ -70,7 +64,7 @@ namespace Tests
 				Assert.Equal(8, answer.Class);
 				Assert.Equal(95, answer.Nr);
 				// Initialized, MotorPowerOn, DriverEnabled, TriggerEnabled; error 0
-				Assert.Equal(Bytes((byte)0, 0x00403008u, (short)0), answer.Data);
+				Assert.Equal(SimClient.Bytes((byte)0, 0x00403008u, (short)0), answer.Data);
 
 				sim.Send(CAN29, address, 24, 2, 9);
 				Assert.Equal(applName, sim.Next().Text);
@@ -102,11 +96,11 @@ namespace Tests
 				sim.Send(CAN29, 40, 0x18, 0x51, 2, 0);
 				SimClient.Message answer = sim.Next();
 				Assert.Equal(8, answer.Class);
-				Assert.Equal(Bytes((byte)0, (short)100), answer.Data);
+				Assert.Equal(SimClient.Bytes((byte)0, (short)100), answer.Data);
 
 				sim.Send(CAN29, 40, 0x1B, 0x51, 0x61, 0, 1);
-				sim.Send(CAN29, 40, 0x19, 0x51, 2, Bytes((byte)0, (short)30));
-				Assert.Equal(Bytes((byte)0, (short)30, (short)0x4C14), sim.Next().Data);
+				sim.Send(CAN29, 40, 0x19, 0x51, 2, SimClient.Bytes((byte)0, (short)30));
+				Assert.Equal(SimClient.Bytes((byte)0, (short)30, (short)0x4C14), sim.Next().Data);
 			}
 		}
 
@@ -118,10 +112,10 @@ namespace Tests
 				sim.Send(CAN29, 0x3A, 0x18, 0x51, 0x80, 3);
 				SimClient.Message answer = sim.Next();
 				Assert.Equal(8, answer.Class);
-				Assert.Equal(Bytes((byte)0, (ushort)0, (ushort)1, (ushort)1), answer.Data);
+				Assert.Equal(SimClient.Bytes((byte)0, (ushort)0, (ushort)1, (ushort)1), answer.Data);
 
 				sim.Send(CAN29, 0x3A, 0x18, 21, 4, 0x00, 0x20, 0x11);
-				Assert.Equal(Bytes((ushort)0x2000, (byte)0x11, (byte)8, 17.5), sim.Next().Data);
+				Assert.Equal(SimClient.Bytes((ushort)0x2000, (byte)0x11, (byte)8, 17.5), sim.Next().Data);
 			}
 		}
 

@@ -8,11 +8,6 @@ namespace Tests
 	{
 		private const int TempModule = 73;
 
-		private static byte[] B(params object[] values)
-		{
-			return Can29DeviceTests.Bytes(values);
-		}
-
 		private static void Send(SimClient sim, int cmdClass, int cmdNr, int subNr, byte[] data)
 		{
 			sim.Send(CZCom_MessageType.CAN29, TempModule, cmdClass, cmdNr, subNr, data);
@@ -39,7 +34,7 @@ namespace Tests
 				sim.Send(CZCom_MessageType.CAN29, address, 24, 0xB0, 0x32, 1);
 				SimClient.Message answer = sim.Next();
 				Assert.Equal(8, answer.Class);
-				Assert.Equal(B((byte)1, "001-23-4567"), answer.Data);
+				Assert.Equal(SimClient.Bytes((byte)1, "001-23-4567"), answer.Data);
 
 				sim.Send(CZCom_MessageType.CAN29, address, 24, 0xB0, moduleSub, 0);
 				Assert.Equal(moduleData, sim.Next().Data);
@@ -48,9 +43,9 @@ namespace Tests
 				sim.Send(CZCom_MessageType.CAN29, address, 24, 0xB1, 1, 1);
 				answer = sim.Next();
 				Assert.Equal(address, answer.Src);
-				Assert.Equal(B((byte)1, (short)200), answer.Data);
+				Assert.Equal(SimClient.Bytes((byte)1, (short)200), answer.Data);
 				sim.Send(CZCom_MessageType.CAN29, address, 24, 0xB1, 5, (byte)lastChannel);
-				Assert.Equal(B((byte)lastChannel, channelName), sim.Next().Data);
+				Assert.Equal(SimClient.Bytes((byte)lastChannel, channelName), sim.Next().Data);
 			}
 		}
 
@@ -60,32 +55,32 @@ namespace Tests
 			using (SimClient sim = new SimClient("MTBSimDevicePeConTemperatureModule"))
 			{
 				// lock bit 0 is channel 1; a bit already held refuses the whole request (20)
-				Send(sim, 25, 0xB0, 0x42, B((byte)0, (byte)1));
-				Assert.Equal(B((byte)0, (byte)1), sim.Next().Data);
-				Send(sim, 25, 0xB0, 0x42, B((byte)0, (byte)3));
-				Assert.Equal(B((byte)0, (byte)3, (short)20), sim.Next().Data);
+				Send(sim, 25, 0xB0, 0x42, SimClient.Bytes((byte)0, (byte)1));
+				Assert.Equal(SimClient.Bytes((byte)0, (byte)1), sim.Next().Data);
+				Send(sim, 25, 0xB0, 0x42, SimClient.Bytes((byte)0, (byte)3));
+				Assert.Equal(SimClient.Bytes((byte)0, (byte)3, (short)20), sim.Next().Data);
 
 				// locked channel 1: set value refused with the old value, on/off too
-				Send(sim, 25, 0xB1, 2, B((byte)1, (short)300));
-				Assert.Equal(B((byte)1, (short)200, (short)20), sim.Next().Data);
-				Send(sim, 25, 0xB1, 3, B((byte)1, (byte)1));
-				Assert.Equal(B((byte)1, (byte)0, (short)20), sim.Next().Data);
-				Send(sim, 25, 0xB1, 0x82, B((byte)1, (short)300));
-				Assert.Equal(B((byte)1, (short)300), sim.Next().Data);
+				Send(sim, 25, 0xB1, 2, SimClient.Bytes((byte)1, (short)300));
+				Assert.Equal(SimClient.Bytes((byte)1, (short)200, (short)20), sim.Next().Data);
+				Send(sim, 25, 0xB1, 3, SimClient.Bytes((byte)1, (byte)1));
+				Assert.Equal(SimClient.Bytes((byte)1, (byte)0, (short)20), sim.Next().Data);
+				Send(sim, 25, 0xB1, 0x82, SimClient.Bytes((byte)1, (short)300));
+				Assert.Equal(SimClient.Bytes((byte)1, (short)300), sim.Next().Data);
 
 				// unlocked channel 2: the locked-only twins answer 35, the plain set is taken
-				Send(sim, 25, 0xB1, 0x82, B((byte)2, (short)300));
-				Assert.Equal(B((byte)2, (short)200, (short)35), sim.Next().Data);
-				Send(sim, 25, 0xB1, 0x83, B((byte)2, (byte)1));
-				Assert.Equal(B((byte)2, (byte)0, (short)35), sim.Next().Data);
-				Send(sim, 25, 0xB1, 2, B((byte)2, (short)250));
-				Assert.Equal(B((byte)2, (short)250), sim.Next().Data);
+				Send(sim, 25, 0xB1, 0x82, SimClient.Bytes((byte)2, (short)300));
+				Assert.Equal(SimClient.Bytes((byte)2, (short)200, (short)35), sim.Next().Data);
+				Send(sim, 25, 0xB1, 0x83, SimClient.Bytes((byte)2, (byte)1));
+				Assert.Equal(SimClient.Bytes((byte)2, (byte)0, (short)35), sim.Next().Data);
+				Send(sim, 25, 0xB1, 2, SimClient.Bytes((byte)2, (short)250));
+				Assert.Equal(SimClient.Bytes((byte)2, (short)250), sim.Next().Data);
 
 				// after the release channel 1 takes plain sets again
-				Send(sim, 25, 0xB0, 0x43, B((byte)0, (byte)1));
-				Assert.Equal(B((byte)0, (byte)1), sim.Next().Data);
-				Send(sim, 25, 0xB1, 2, B((byte)1, (short)210));
-				Assert.Equal(B((byte)1, (short)210), sim.Next().Data);
+				Send(sim, 25, 0xB0, 0x43, SimClient.Bytes((byte)0, (byte)1));
+				Assert.Equal(SimClient.Bytes((byte)0, (byte)1), sim.Next().Data);
+				Send(sim, 25, 0xB1, 2, SimClient.Bytes((byte)1, (short)210));
+				Assert.Equal(SimClient.Bytes((byte)1, (short)210), sim.Next().Data);
 			}
 		}
 
@@ -95,36 +90,36 @@ namespace Tests
 			using (SimClient sim = new SimClient("MTBSimDevicePeConTemperatureModule"))
 			{
 				// no monitor: only the answer
-				Send(sim, 25, 0xB1, 2, B((byte)1, (short)201));
+				Send(sim, 25, 0xB1, 2, SimClient.Bytes((byte)1, (short)201));
 				Assert.Equal(9, sim.Next().Class);
 
-				Send(sim, 25, 0xB0, 1, B((byte)0, (byte)16));
-				Assert.Equal(B((byte)0, (byte)16), sim.Next().Data);
+				Send(sim, 25, 0xB0, 1, SimClient.Bytes((byte)0, (byte)16));
+				Assert.Equal(SimClient.Bytes((byte)0, (byte)16), sim.Next().Data);
 
 				// a lock changes the module status: the event has the layout of the status read
-				Send(sim, 25, 0xB0, 0x42, B((byte)0, (byte)4));
+				Send(sim, 25, 0xB0, 0x42, SimClient.Bytes((byte)0, (byte)4));
 				SimClient.Message status = sim.Next();
 				Assert.Equal(7, status.Class);
 				Assert.Equal(0x10, status.Sub);
-				Assert.Equal(B((byte)0, 0x00800001u), status.Data);
+				Assert.Equal(SimClient.Bytes((byte)0, 0x00800001u), status.Data);
 				Assert.Equal(9, sim.Next().Class);
 
 				// control on: an event, then the actual value steps toward the set point
-				Send(sim, 25, 0xB1, 3, B((byte)1, (byte)1));
-				Assert.Equal(B((byte)1, (byte)1), sim.Next().Data);
+				Send(sim, 25, 0xB1, 3, SimClient.Bytes((byte)1, (byte)1));
+				Assert.Equal(SimClient.Bytes((byte)1, (byte)1), sim.Next().Data);
 				Assert.Equal(9, sim.Next().Class);
 				SimClient.Message step = sim.Next();
 				Assert.Equal(7, step.Class);
 				Assert.Equal(1, step.Sub);
-				Assert.Equal(B((byte)1, (short)201), step.Data);
+				Assert.Equal(SimClient.Bytes((byte)1, (short)201), step.Data);
 
 				// the monitor stops: a change answers without event
-				Send(sim, 25, 0xB0, 2, B((byte)0, (byte)16));
-				Assert.Equal(B((byte)0, (byte)16), sim.Next().Data);
-				Send(sim, 25, 0xB1, 6, B((byte)1, (byte)3));
+				Send(sim, 25, 0xB0, 2, SimClient.Bytes((byte)0, (byte)16));
+				Assert.Equal(SimClient.Bytes((byte)0, (byte)16), sim.Next().Data);
+				Send(sim, 25, 0xB1, 6, SimClient.Bytes((byte)1, (byte)3));
 				SimClient.Message answer = sim.Next();
 				Assert.Equal(9, answer.Class);
-				Assert.Equal(B((byte)1, (byte)3), answer.Data);
+				Assert.Equal(SimClient.Bytes((byte)1, (byte)3), answer.Data);
 			}
 		}
 	}

@@ -7,11 +7,6 @@ namespace Tests
 	{
 		private const CZCom_MessageType CAN29 = CZCom_MessageType.CAN29;
 
-		private static byte[] Bytes(params object[] values)
-		{
-			return Can29DeviceTests.Bytes(values);
-		}
-
 		// The Aquarius variants differ by address and BIOS name: status word 1 (operational).
 		[Theory]
 		[InlineData("MTBSimDeviceAquarius", 0x50, "FLLED")]
@@ -29,7 +24,7 @@ namespace Tests
 				SimClient.Message answer = sim.Next();
 				Assert.Equal(address, answer.Src);
 				Assert.Equal(8, answer.Class);
-				Assert.Equal(Bytes((byte)0, 1u), answer.Data);
+				Assert.Equal(SimClient.Bytes((byte)0, 1u), answer.Data);
 			}
 		}
 
@@ -62,10 +57,10 @@ namespace Tests
 				sim.Send(CAN29, 89, 24, 180, 65, 0);
 				SimClient.Message answer = sim.Next();
 				Assert.Equal(180, answer.Nr);
-				Assert.Equal(Bytes((byte)0, 0x2081u), answer.Data);
+				Assert.Equal(SimClient.Bytes((byte)0, 0x2081u), answer.Data);
 
 				sim.Send(CAN29, 89, 24, 180, 65, 1);
-				Assert.Equal(Bytes((byte)1, 0x10081u), sim.Next().Data);
+				Assert.Equal(SimClient.Bytes((byte)1, 0x10081u), sim.Next().Data);
 			}
 		}
 
@@ -81,13 +76,13 @@ namespace Tests
 				for (byte axis = 1; axis <= 4; axis++)
 				{
 					sim.Send(CAN29, 56, 24, 95, 1, axis);
-					Assert.Equal(Bytes(axis, 0x00403008u, (short)0), sim.Next().Data);
+					Assert.Equal(SimClient.Bytes(axis, 0x00403008u, (short)0), sim.Next().Data);
 				}
 				// changers 5 and 6, two positions each
 				for (byte changer = 5; changer <= 6; changer++)
 				{
 					sim.Send(CAN29, 56, 24, 0x50, 8, changer);
-					Assert.Equal(Bytes(changer, (short)2), sim.Next().Data);
+					Assert.Equal(SimClient.Bytes(changer, (short)2), sim.Next().Data);
 				}
 			}
 		}
@@ -99,7 +94,7 @@ namespace Tests
 			using (SimClient sim = new SimClient("MTBSimDeviceAquarius"))
 			{
 				sim.Send(CAN29, 0x50, 25, 178, 112, 0, 0);
-				Assert.Equal(Bytes((byte)0, (byte)1, (short)39), sim.Next().Data);
+				Assert.Equal(SimClient.Bytes((byte)0, (byte)1, (short)39), sim.Next().Data);
 
 				sim.Send(CAN29, 0x50, 25, 178, 64, 0, 4);
 				Assert.Equal(new byte[] { 0, 4 }, sim.Next().Data);
@@ -120,20 +115,20 @@ namespace Tests
 			using (SimClient sim = new SimClient(type))
 			{
 				sim.Send(CAN29, address, 25, cmdNr, 192, 0, 2);
-				Assert.Equal(Bytes((byte)0, (byte)1, (short)35), sim.Next().Data);
+				Assert.Equal(SimClient.Bytes((byte)0, (byte)1, (short)35), sim.Next().Data);
 
 				sim.Send(CAN29, address, 25, cmdNr, 66, 0, 0x00, 0x02);
 				Assert.Equal(new byte[] { 0, 0x00, 0x02 }, sim.Next().Data);
 				sim.Send(CAN29, address, 25, cmdNr, 66, 0, 0x00, 0x02);
-				Assert.Equal(Bytes((byte)0, (ushort)0x200, (short)20), sim.Next().Data);
+				Assert.Equal(SimClient.Bytes((byte)0, (ushort)0x200, (short)20), sim.Next().Data);
 
 				sim.Send(CAN29, address, 25, cmdNr, 64, 0, 2);
-				Assert.Equal(Bytes((byte)0, (byte)1, (short)20), sim.Next().Data);
+				Assert.Equal(SimClient.Bytes((byte)0, (byte)1, (short)20), sim.Next().Data);
 				sim.Send(CAN29, address, 25, cmdNr, 192, 0, 2);
 				Assert.Equal(new byte[] { 0, 2 }, sim.Next().Data);
 
 				sim.Send(CAN29, address, 24, cmdNr, 65, 0);
-				Assert.Equal(Bytes((byte)0, lockedStatus), sim.Next().Data);
+				Assert.Equal(SimClient.Bytes((byte)0, lockedStatus), sim.Next().Data);
 
 				sim.Send(CAN29, address, 25, cmdNr, 67, 0, 0x00, 0x02);
 				sim.Next();
@@ -151,29 +146,29 @@ namespace Tests
 		[InlineData("MTBSimDeviceLEDArray", 89, 180, 0)]
 		public void TriggerBufferEntriesAreWrittenReadAndCleared(string type, int address, int cmdNr, int leds)
 		{
-			byte[] entry = Bytes((byte)2, (short)500, 100000u);
-			byte[] cleared = Bytes((byte)255, (short)0, 0u);
+			byte[] entry = SimClient.Bytes((byte)2, (short)500, 100000u);
+			byte[] cleared = SimClient.Bytes((byte)255, (short)0, 0u);
 			if (leds > 0)
 			{
-				entry = Bytes((short)500, 100000u);
-				cleared = Bytes((short)-1, 0u);
+				entry = SimClient.Bytes((short)500, 100000u);
+				cleared = SimClient.Bytes((short)-1, 0u);
 				for (int i = 1; i < leds; i++)
 				{
-					entry = Bytes(entry, (short)(500 + i), (uint)i);
-					cleared = Bytes(cleared, (short)-1, 0u);
+					entry = SimClient.Bytes(entry, (short)(500 + i), (uint)i);
+					cleared = SimClient.Bytes(cleared, (short)-1, 0u);
 				}
 			}
 			using (SimClient sim = new SimClient(type))
 			{
-				sim.Send(CAN29, address, 25, cmdNr, 87, Bytes((byte)0, (byte)3, entry));
-				Assert.Equal(Bytes((byte)0, (byte)3, entry), sim.Next().Data);
+				sim.Send(CAN29, address, 25, cmdNr, 87, SimClient.Bytes((byte)0, (byte)3, entry));
+				Assert.Equal(SimClient.Bytes((byte)0, (byte)3, entry), sim.Next().Data);
 				sim.Send(CAN29, address, 24, cmdNr, 87, 0, 3);
-				Assert.Equal(Bytes((byte)0, (byte)3, entry), sim.Next().Data);
+				Assert.Equal(SimClient.Bytes((byte)0, (byte)3, entry), sim.Next().Data);
 
 				sim.Send(CAN29, address, 25, cmdNr, 85, 0);
 				Assert.Equal(new byte[] { 0 }, sim.Next().Data);
 				sim.Send(CAN29, address, 24, cmdNr, 87, 0, 3);
-				Assert.Equal(Bytes((byte)0, (byte)3, cleared), sim.Next().Data);
+				Assert.Equal(SimClient.Bytes((byte)0, (byte)3, cleared), sim.Next().Data);
 			}
 		}
 
@@ -183,7 +178,7 @@ namespace Tests
 		{
 			using (SimClient sim = new SimClient("MTBSimDeviceLEDArray"))
 			{
-				sim.Send(CAN29, 89, 25, 180, 87, Bytes((byte)0, (byte)16, (byte)2, (short)500, 100000u));
+				sim.Send(CAN29, 89, 25, 180, 87, SimClient.Bytes((byte)0, (byte)16, (byte)2, (short)500, 100000u));
 				sim.Send(CAN29, 89, 24, 180, 86, 0);
 				SimClient.Message answer = sim.Next();
 				Assert.Equal(86, answer.Sub);

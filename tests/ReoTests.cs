@@ -10,16 +10,11 @@ namespace Tests
 		private const CZCom_MessageType CAN29 = CZCom_MessageType.CAN29;
 		private const string Optics = "<TypMovementTime>0.05</TypMovementTime><IlluminationZoom>true</IlluminationZoom>";
 
-		private static byte[] Bytes(params object[] values)
-		{
-			return Can29DeviceTests.Bytes(values);
-		}
-
 		private static void AssertAnswer(SimClient.Message answer, int cmdClass, int sub, params object[] data)
 		{
 			Assert.Equal(cmdClass, answer.Class);
 			Assert.Equal(sub, answer.Sub);
-			Assert.Equal(Bytes(data), answer.Data);
+			Assert.Equal(SimClient.Bytes(data), answer.Data);
 		}
 
 		// One request of each device's own commands and its answer.
@@ -51,7 +46,7 @@ namespace Tests
 		{
 			using (SimClient sim = new SimClient("MTBSimDeviceWegaMain"))
 			{
-				sim.Send(CAN29, 25, 0x18, 21, 4, Bytes((ushort)0x1000, (byte)80));
+				sim.Send(CAN29, 25, 0x18, 21, 4, SimClient.Bytes((ushort)0x1000, (byte)80));
 				AssertAnswer(sim.Next(), 8, 4, (ushort)0x1000, (byte)80, (byte)9, "10x/23Br foc");
 				sim.Send(CAN29, 21, 24, 2, 9);
 				SimClient.Message bios = sim.Next();
@@ -65,7 +60,7 @@ namespace Tests
 		{
 			using (SimClient sim = new SimClient("MTBSimDeviceREOFocus"))
 			{
-				sim.Send(CAN29, 36, 25, 0xB0, 9, Bytes(10000));
+				sim.Send(CAN29, 36, 25, 0xB0, 9, SimClient.Bytes(10000));
 				AssertAnswer(sim.Next(), 9, 9, (byte)0);
 				sim.Send(CAN29, 36, 24, 0xB0, 6);
 				AssertAnswer(sim.Next(), 8, 6, 10000);
@@ -105,7 +100,7 @@ namespace Tests
 				AssertAnswer(sim.Next(), 9, 9, (byte)0);
 				sim.Send(CAN29, 0x20, 24, 0xA1, 6);
 				AssertAnswer(sim.Next(), 8, 6, (byte)3);
-				sim.Send(CAN29, 0x20, 0x19, 0xA0, 8, Bytes((ushort)20));
+				sim.Send(CAN29, 0x20, 0x19, 0xA0, 8, SimClient.Bytes((ushort)20));
 				AssertAnswer(sim.Next(), 9, 8, (byte)0);
 				sim.Send(CAN29, 0x20, 0x18, 0xA0, 6);
 				AssertAnswer(sim.Next(), 8, 6, (ushort)20, (ushort)20);
@@ -122,13 +117,13 @@ namespace Tests
 				// protection on at 0: a move down stays there
 				sim.Send(CAN29, 36, 25, 0xB0, 20, 1);
 				AssertAnswer(sim.Next(), 9, 20, (byte)0);
-				sim.Send(CAN29, 36, 25, 0xB0, 10, Bytes(-10));
+				sim.Send(CAN29, 36, 25, 0xB0, 10, SimClient.Bytes(-10));
 				SimClient.Message limit = sim.Next();
 				AssertAnswer(limit, 7, 3, (byte)0x04);
 				Assert.Equal(5, limit.ProcID);
 				AssertAnswer(sim.Next(), 9, 10, (byte)0);
 
-				sim.Send(CAN29, 36, 25, 0xB0, 9, Bytes(600000));
+				sim.Send(CAN29, 36, 25, 0xB0, 9, SimClient.Bytes(600000));
 				AssertAnswer(sim.Next(), 7, 3, (byte)0x00);
 				AssertAnswer(sim.Next(), 7, 3, (byte)0x01);
 				AssertAnswer(sim.Next(), 9, 9, (byte)0);
@@ -143,7 +138,7 @@ namespace Tests
 			using (SimClient sim = new SimClient("MTBSimDeviceREOFocus"))
 			{
 				sim.Send(CAN29, 36, 27, 0xB0, 16, 0, 0, 0x10, 0);
-				sim.Send(CAN29, 36, 25, 0xB0, 10, Bytes(-20));
+				sim.Send(CAN29, 36, 25, 0xB0, 10, SimClient.Bytes(-20));
 				AssertAnswer(sim.Next(), 9, 10, (byte)0);
 				sim.Send(CAN29, 36, 24, 0xB0, 6);
 				AssertAnswer(sim.Next(), 8, 6, -20);
@@ -209,7 +204,7 @@ namespace Tests
 			using (SimClient sim = new SimClient("MTBSimDeviceREOFlLEDIntermediateTube"))
 			{
 				sim.Send(CAN29, 107, 0x1B, 0xC3, 0x10, 1, 0, 0x10, 7);
-				sim.Send(CAN29, 107, 0x19, 0xC3, 2, Bytes((short)500));
+				sim.Send(CAN29, 107, 0x19, 0xC3, 2, SimClient.Bytes((short)500));
 				SimClient.Message evt = sim.Next();
 				AssertAnswer(evt, 7, 2, (short)500);
 				Assert.Equal(7, evt.ProcID);

@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading;
 using System.Xml;
 using CZCANSRVLib;
+using ZENLELIO.MTB.MicControl;
 using ZENLELIO.MTB.Simulation;
 
 namespace Tests
@@ -59,6 +60,14 @@ namespace Tests
 			IMTBSimDevice device = SimHost.Program.CreateDevice(deviceType, Port, doc.DocumentElement);
 			m_Devices.Add(device);
 			return device;
+		}
+
+		/// <summary>
+		/// CAN29 data as the devices pack it.
+		/// </summary>
+		public static byte[] Bytes(params object[] values)
+		{
+			return MTBTool.ConvertCan29Data(values);
 		}
 
 		public void Send(CZCom_MessageType type, int dest, int cmdClass, int cmdNr, int subNr, params byte[] data)
