@@ -18,7 +18,7 @@ namespace SimHost
 	public static class Program
 	{
 		private static readonly object s_Output = new object();
-		private static DateTime s_LastReceived = DateTime.Now;
+		private static DateTime s_LastTraffic = DateTime.Now;
 
 		public static int Main(string[] args)
 		{
@@ -62,6 +62,10 @@ namespace SimHost
 					CZCom_MessageType type = (CZCom_MessageType)Enum.Parse(typeof(CZCom_MessageType), words[1]);
 					clients[port].SendMessage(type, (short)ParseNumber(words[2]), 0x10, (short)ParseNumber(words[3]),
 						(short)ParseNumber(words[4]), (short)ParseNumber(words[5]), 0, ParseData(DataPart(line)));
+					lock (s_Output)
+					{
+						s_LastTraffic = DateTime.Now;
+					}
 				}
 				catch (Exception ex)
 				{
@@ -69,9 +73,10 @@ namespace SimHost
 				}
 			}
 
-			// pending answers: wait until the bus has been quiet for a second, ten seconds at most
+			// pending answers: wait until a second has passed since the last line sent or message received,
+			// ten seconds at most
 			DateTime end = DateTime.Now.AddSeconds(10);
-			while (DateTime.Now < end && DateTime.Now - s_LastReceived < TimeSpan.FromSeconds(1))
+			while (DateTime.Now < end && DateTime.Now - s_LastTraffic < TimeSpan.FromSeconds(1))
 			{
 				Thread.Sleep(50);
 			}
@@ -79,10 +84,14 @@ namespace SimHost
 			{
 				client.Disconnect(0);
 			}
+			// a move that still runs ends on the disposed device's port: the host ends all the same
+			AppDomain.CurrentDomain.UnhandledException += (sender, e) => Environment.Exit(0);
 			foreach (IMTBSimDevice device in devices)
 			{
 				device.Dispose();
 			}
+			// without waiting for the threads of moves that still run
+			Environment.Exit(0);
 			return 0;
 		}
 
@@ -96,9 +105,33 @@ namespace SimHost
 			IMTBSimDevice device = (IMTBSimDevice)Activator.CreateInstance(type,
 				BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null,
 				new object[] { CZCom_PortType.SerialRealTimePort, portNumber, 9600, false, "", 8, 0, 1 }, null);
+			foreach (XmlElement element in node.SelectNodes("Component"))
+			{
+				IMTBSimComponent component = CreateComponent(device, element);
+				component.InitFromXML(element);
+				device.AddComponent(component);
+			}
 			((IMTBSimComponent)device).InitFromXML(node);
 			device.StartSimulation();
 			return device;
+		}
+
+		/// <summary>
+		/// A component that a Component element names: the device is the first constructor argument,
+		/// each other one the element's attribute of the parameter's name.
+		/// </summary>
+		private static IMTBSimComponent CreateComponent(IMTBSimDevice device, XmlElement element)
+		{
+			Type type = typeof(MTBSimBase).Assembly.GetType("ZENLELIO.MTB.Simulation." + element.GetAttribute("Type"), true);
+			ConstructorInfo constructor = type.GetConstructors(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)[0];
+			ParameterInfo[] parameters = constructor.GetParameters();
+			object[] arguments = new object[parameters.Length];
+			arguments[0] = device;
+			for (int i = 1; i < parameters.Length; i++)
+			{
+				arguments[i] = Convert.ChangeType(element.GetAttribute(parameters[i].Name), parameters[i].ParameterType, CultureInfo.InvariantCulture);
+			}
+			return (IMTBSimComponent)constructor.Invoke(arguments);
 		}
 
 		private static PortClass OpenClient(int portNumber)
@@ -110,7 +143,7 @@ namespace SimHost
 				byte[] bytes = (byte[])data;
 				lock (s_Output)
 				{
-					s_LastReceived = DateTime.Now;
+					s_LastTraffic = DateTime.Now;
 					Console.WriteLine("{0} {1} src={2} dest={3} class={4} nr={5} sub={6} data={7} \"{8}\"", portNumber, type, src, dest,
 						cmdClass, cmdNr, subNr, BitConverter.ToString(bytes).Replace('-', ' ').ToLowerInvariant(), Escape(bytes));
 				}
