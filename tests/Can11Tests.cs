@@ -10,7 +10,7 @@ namespace Tests
 		private const string ApoTomeXml = "<Focus><TypMovementTime>0.001</TypMovementTime><SbStatusBitMask>0100</SbStatusBitMask></Focus>"
 			+ "<Phase><TypMovementTime>0.001</TypMovementTime><SbStatusBitMask>0002</SbStatusBitMask></Phase>";
 
-		private static string Ask(SimClient sim, int address, string request)
+		internal static string Ask(SimClient sim, int address, string request)
 		{
 			sim.Send(CZCom_MessageType.CAN11, address, request);
 			SimClient.Message answer = sim.Next();
@@ -21,7 +21,7 @@ namespace Tests
 		}
 
 		// asks again until a move has brought the expected answer
-		private static void AskUntil(SimClient sim, int address, string request, string expected)
+		internal static void AskUntil(SimClient sim, int address, string request, string expected)
 		{
 			DateTime end = DateTime.Now.AddSeconds(10);
 			string answer;
@@ -31,7 +31,7 @@ namespace Tests
 			Assert.Equal(expected, answer);
 		}
 
-		private static void Tell(SimClient sim, int address, string request)
+		internal static void Tell(SimClient sim, int address, string request)
 		{
 			sim.Send(CZCom_MessageType.CAN11, address, request);
 		}
