@@ -527,9 +527,9 @@ namespace ZENLELIO.MTB.Simulation
             }
             if (oldState != m_status)
             {
-                // This watches nodes 10 and 17, not 16 and 17 as the other notifications do, and
-                // reports under command 176.
-                if (m_MonitoringNodes[10] > 0 || m_MonitoringNodes[17] > 0)
+                // This watches nodes 16 and 17 as the other notifications do, and reports under
+                // command 176.
+                if (m_MonitoringNodes[16] > 0 || m_MonitoringNodes[17] > 0)
                 {
                     m_CSBase.Can29Answer(7, 176, 65, 153, 0, (byte)0, m_status);
                 }

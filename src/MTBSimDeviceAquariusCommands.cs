@@ -455,8 +455,8 @@ namespace ZENLELIO.MTB.Simulation
                 // again stays silent toward subscribers.
                 if (value != m_OperationMode)
                 {
-                    // Nodes 16 and 17 receive operation mode, shutter, trigger and brightness
-                    // events. Status events in UpdateStatus check nodes 10 and 17 instead.
+                    // Nodes 16 and 17 receive operation mode, shutter, trigger, brightness and
+                    // status events.
                     if (m_MonitoringNodes[16] > 0 || m_MonitoringNodes[17] > 0)
                     {
                         m_CSBase.Can29Answer(7, 178, 64,
@@ -526,7 +526,7 @@ namespace ZENLELIO.MTB.Simulation
             // Locking bits that map to no status bit therefore produce no event.
             if (oldState != m_status)
             {
-                if (m_MonitoringNodes[10] > 0 || m_MonitoringNodes[17] > 0)
+                if (m_MonitoringNodes[16] > 0 || m_MonitoringNodes[17] > 0)
                 {
                     m_CSBase.Can29Answer(7, 176, 
                                          65, 153, 0, (byte)0, m_status);

@@ -13,8 +13,8 @@ namespace ZENLELIO.MTB.Simulation
         protected MTBSimBaseCan29 m_CSBase;
         protected byte m_CanID;
         /// <summary>
-        /// Subscription count per CAN node id, 0 to 254; events are sent only while node 10, 16 or
-        /// 17 is subscribed, depending on the event.
+        /// Subscription count per CAN node id, 0 to 254; events are sent only while node 16 or 17
+        /// is subscribed.
         /// </summary>
         public byte[] m_MonitoringNodes;
         public UInt16 m_LockMask;
@@ -519,7 +519,7 @@ namespace ZENLELIO.MTB.Simulation
         /// <summary>
         /// Mirrors lock bits into bit 6 of the status words: mask bit 0x01 for the LED array,
         /// 0x0200 for the module; only changed words are sent, with index 0 for module and 1 for
-        /// the array, to subscribers 10 or 17.
+        /// the array, to subscribers 16 or 17.
         /// </summary>
         public void UpdateStatus()
         {
@@ -547,7 +547,7 @@ namespace ZENLELIO.MTB.Simulation
 
             if (oldm_ModuleStatus != m_ModuleStatus)
             {
-                if (m_MonitoringNodes[10] > 0 ||
+                if (m_MonitoringNodes[16] > 0 ||
                     m_MonitoringNodes[17] > 0)
                 {
                     m_CSBase.Can29Answer(MTBCAN29Priorities.CyclicStatusInformation,
@@ -560,7 +560,7 @@ namespace ZENLELIO.MTB.Simulation
 
             if (oldm_LEDArrayStatus != m_LEDArrayStatus)
             {
-                if (m_MonitoringNodes[10] > 0 ||
+                if (m_MonitoringNodes[16] > 0 ||
                     m_MonitoringNodes[17] > 0)
                 {
                     m_CSBase.Can29Answer(MTBCAN29Priorities.CyclicStatusInformation,
