@@ -600,11 +600,11 @@ namespace ZENLELIO.MTB.Simulation
                 StopCompleted(false);
 
             // Abort only while the step loop runs; if the thread is already in its finally block,
-            // waiting on m_MoveStopped is enough.
+            // waiting on m_MoveStopped is enough. The event is reset first (an earlier move left it
+            // set), so the wait lasts until the running move has sent its completion.
+            m_MoveStopped.Reset();
             if (MoveThreadIsMoving)
                 m_MoveThread.Abort();
-            // m_MoveStopped starts signalled and is an AutoResetEvent, so each completed move lets
-            // exactly one waiter through.
             if (MoveThreadIsActive)
                 m_MoveStopped.WaitOne();
 
