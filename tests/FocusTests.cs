@@ -14,8 +14,7 @@ namespace Tests
 		// the controller's own answer (the client also sees its requests to the stand)
 		private static byte[] Ask(SimClient sim, int cmdClass, int subNr, params object[] data)
 		{
-			sim.Send(CZCom_MessageType.CAN29, Focus, cmdClass, Nr, subNr, SimClient.Bytes(data));
-			return sim.Expect(m => m.Src == Focus && m.Nr == Nr && m.Sub == subNr && (m.Class == 8 || m.Class == 9)).Data;
+			return PhxComponentTests.Ask(sim, Focus, cmdClass, Nr, subNr, data);
 		}
 
 		private static SimClient WithStand(params string[] types)

@@ -12,7 +12,8 @@ namespace Tests
 		private const string Nosepiece = "<Component Type=\"MTBSimPhxChanger\" CanID=\"2\" Motorization=\"2\" MaxPos=\"6\"><TypMovementTime>0.01</TypMovementTime></Component>";
 		private const string FocusAxis = "<Component Type=\"MTBSimPhxAxis\" CanID=\"15\" Motorization=\"2\" MinPos=\"-40000000\" MaxPos=\"40000000\" TypicalDeviation=\"0\" MaxDeviation=\"0\"><TypMovementTime>0.01</TypMovementTime></Component>";
 
-		private static byte[] Ask(SimClient sim, int dest, int cmdClass, int nr, int subNr, params object[] data)
+		// the answer of dest to the client (the client also sees what the devices send each other)
+		internal static byte[] Ask(SimClient sim, int dest, int cmdClass, int nr, int subNr, params object[] data)
 		{
 			sim.Send(CZCom_MessageType.CAN29, dest, cmdClass, nr, subNr, SimClient.Bytes(data));
 			return sim.Expect(m => m.Src == dest && m.Dest == 0x10 && m.Nr == nr && m.Sub == subNr && (m.Class == 8 || m.Class == 9), 10000).Data;
