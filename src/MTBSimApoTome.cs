@@ -121,8 +121,13 @@ namespace ZENLELIO.MTB.Simulation
 
             if (cmd == "CW1")
             {
+                short oldSpeed = this.m_WobbleSpeed;
                 this.m_WobbleSpeed = System.Int16.Parse(param);
-                if (this.m_WobbleSpeed == 0)
+                if ((oldSpeed == 0) && (this.m_WobbleSpeed != 0))
+                {
+                    this.m_WobbleStartPosition = this.m_Phase.ActualPosition;
+                }
+                if ((this.m_WobbleSpeed == 0) && (oldSpeed != 0))
                 {
                     // Setting speed 0 returns the phase motor to where wobbling began.
                     this.m_Phase.ProcessCommand("CS1", this.m_WobbleStartPosition.ToString(), 0);
