@@ -266,7 +266,7 @@ namespace ZENLELIO.MTB.Simulation
 			// 0.
 			byte[] dataBytes = new byte[0];
 			
-			if (data.GetType() == typeof(byte[]))
+			if (data != null && data.GetType() == typeof(byte[]))
 			{
 				dataBytes = (byte[])data;	
 			}
