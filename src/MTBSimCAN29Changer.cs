@@ -137,10 +137,14 @@ namespace ZENLELIO.MTB.Simulation
             }
             if (node["StartPosition"] != null)
             { //Startwerte setzen
-                // If StartPosition cannot be parsed, TryParse sets m_ActPos to 0. m_TgtPos keeps
-                // its value from the constructor, so the first move starts from an out-of-range
-                // position.
-                Int16.TryParse(node["StartPosition"].InnerText, out m_ActPos);
+                // If StartPosition cannot be parsed, both positions keep their values from the
+                // constructor.
+                Int16 startPos;
+                if (Int16.TryParse(node["StartPosition"].InnerText, out startPos))
+                {
+                    m_ActPos = startPos;
+                    m_TgtPos = startPos;
+                }
             }
         }
 
@@ -357,9 +361,9 @@ namespace ZENLELIO.MTB.Simulation
             }
             if (MoveThreadIsActive)
             {
-                // WaitOne returns at once if the event is still set from the end of an earlier
-                // move. This is an AutoResetEvent, so only one waiter is released per finished
-                // move.
+                // The move thread clears the event when a move starts, so WaitOne waits for the
+                // end of the current move. This is an AutoResetEvent, so only one waiter is
+                // released per finished move.
                 m_MoveStopped.WaitOne();
             }
             stopCompletion.Send(0, new object[] { m_ActPos });
@@ -376,92 +380,107 @@ namespace ZENLELIO.MTB.Simulation
             
             while (true)
             {
-                m_MoveStart.WaitOne();
-                MoveThreadIsMoving = true;
-                MoveThreadIsActive = true;
-                Int32 errCode = 0;
-
                 try
                 {
-                    m_TgtPos = m_NewPos;
-                    FireMoveCompletedEvent(false);
-
-                    m_status.Modify(MTBSimCAN29ComponentStatusBits.CAN29ServoChangerStatus.IsRunning, MTBSimCAN29ComponentStatusBits.CAN29ServoChangerStatus.IsInValidPosition);
-                    // This picks the shorter way round a revolver. For example, with max 6, actual
-                    // 1 and target 5, (1-5+6)%6 = 2, which is not more than 3, so it steps by -1:
-                    // 1 to 6 to 5.
-                    Int16 slotIncr = (Int16)(((m_ActPos - m_TgtPos + m_MaxPos) % (m_MaxPos) > m_MaxPos / 2) ? 1 : -1);
-                    if (m_isSlider)
-                    {
-                        // A slider cannot wrap, so it always moves straight toward the target.
-                        slotIncr = (Int16)((m_ActPos > m_TgtPos) ? -1 : 1);
-                    }
-
+                    m_MoveStart.WaitOne();
+                    m_MoveStopped.Reset();
+                    MoveThreadIsMoving = true;
+                    MoveThreadIsActive = true;
+                    Int32 errCode = 0;
                     Int16 tmpActPos = m_ActPos;
-                    while (m_ActPos != m_TgtPos)
+
+                    try
                     {
-                        // While between slots the position reads as 0, and this is reported unless
-                        // Suppress0Position is set.
-                        m_ActPos = 0;
-                        if (m_PosMonitoring == CAN29ComponentsMonitoring.On)
+                        m_TgtPos = m_NewPos;
+                        FireMoveCompletedEvent(false);
+
+                        m_status.Modify(MTBSimCAN29ComponentStatusBits.CAN29ServoChangerStatus.IsRunning, MTBSimCAN29ComponentStatusBits.CAN29ServoChangerStatus.IsInValidPosition);
+                        // This picks the shorter way round a revolver. For example, with max 6, actual
+                        // 1 and target 5, (1-5+6)%6 = 2, which is not more than 3, so it steps by -1:
+                        // 1 to 6 to 5.
+                        Int16 slotIncr = (Int16)(((m_ActPos - m_TgtPos + m_MaxPos) % (m_MaxPos) > m_MaxPos / 2) ? 1 : -1);
+                        if (m_isSlider)
                         {
-                            if (!m_suppress0Position)
+                            // A slider cannot wrap, so it always moves straight toward the target.
+                            slotIncr = (Int16)((m_ActPos > m_TgtPos) ? -1 : 1);
+                        }
+
+                        tmpActPos = m_ActPos;
+                        while (m_ActPos != m_TgtPos)
+                        {
+                            // While between slots the position reads as 0, and this is reported unless
+                            // Suppress0Position is set.
+                            m_ActPos = 0;
+                            if (m_PosMonitoring == CAN29ComponentsMonitoring.On)
+                            {
+                                if (!m_suppress0Position)
+                                {
+                                    m_CSBase.Can29Answer((Int16)CAN29AnswerCodes.CAN29_GET_POS_ANSWER, m_CmdNr,
+                                                         (Int16)CAN29SubCmdNr.CAN29_SUB_CMD_NR_ABS_POS_CHANGE, m_MonitorDevID, 0,
+                                                         new object[] { m_CanID, m_ActPos });
+
+                                }
+                            }
+                            // The step delay runs before the position changes, so a move of n slots
+                            // takes about n times m_TypMovementTime.
+                            Thread.Sleep((int)(m_TypMovementTime * 1000d));
+                            if (MoveDirectlyToTarget)
+                            {
+                                tmpActPos = m_TgtPos;
+                            }
+                            else
+                            {
+                                tmpActPos += slotIncr;
+                            }
+                            // These checks wrap a step past either end back onto 1..m_MaxPos.
+                            if (tmpActPos < 1)
+                            {
+                                tmpActPos = m_MaxPos;
+                            }
+                            if (tmpActPos > m_MaxPos)
+                            {
+                                tmpActPos = 1;
+                            }
+                            m_ActPos = tmpActPos;
+                            if (m_PosMonitoring == CAN29ComponentsMonitoring.On)
                             {
                                 m_CSBase.Can29Answer((Int16)CAN29AnswerCodes.CAN29_GET_POS_ANSWER, m_CmdNr,
                                                      (Int16)CAN29SubCmdNr.CAN29_SUB_CMD_NR_ABS_POS_CHANGE, m_MonitorDevID, 0,
                                                      new object[] { m_CanID, m_ActPos });
-
                             }
                         }
-                        // The step delay runs before the position changes, so a move of n slots
-                        // takes about n times m_TypMovementTime.
-                        Thread.Sleep((int)(m_TypMovementTime * 1000d));
-                        if (MoveDirectlyToTarget)
-                        {
-                            tmpActPos = m_TgtPos;
-                        }
-                        else
-                        {
-                            tmpActPos += slotIncr;
-                        }
-                        // These checks wrap a step past either end back onto 1..m_MaxPos.
-                        if (tmpActPos < 1)
-                        {
-                            tmpActPos = m_MaxPos;
-                        }
-                        if (tmpActPos > m_MaxPos)
-                        {
-                            tmpActPos = 1;
-                        }
-                        m_ActPos = tmpActPos;
-                        if (m_PosMonitoring == CAN29ComponentsMonitoring.On)
-                        {
-                            m_CSBase.Can29Answer((Int16)CAN29AnswerCodes.CAN29_GET_POS_ANSWER, m_CmdNr,
-                                                 (Int16)CAN29SubCmdNr.CAN29_SUB_CMD_NR_ABS_POS_CHANGE, m_MonitorDevID, 0,
-                                                 new object[] { m_CanID, m_ActPos });
-                        }
+                        MoveThreadIsMoving = false;
                     }
-                    MoveThreadIsMoving = false;
+                    catch (ThreadAbortException)
+                    {
+                        MoveThreadIsMoving = false;
+                        errCode = (Int16)CAN29ErrorCodes.ERR_DEVICE_STOPPED;
+                        if (m_ActPos == 0)
+                        {
+                            m_ActPos = tmpActPos;
+                        }
+                        m_TgtPos = m_ActPos;
+                        // ResetAbort keeps the thread alive so that it can handle later moves. Without
+                        // it the abort would end the while(true) loop.
+                        Thread.ResetAbort();
+                    }
+                    finally
+                    {
+                        // A short pause before clearing IsRunning and reporting completion.
+                        Thread.Sleep(30);
+                        m_status.Modify(MTBSimCAN29ComponentStatusBits.CAN29ServoChangerStatus.IsInValidPosition, MTBSimCAN29ComponentStatusBits.CAN29ServoChangerStatus.IsRunning);
+                        m_MoveThreadCompletion.Send((Int16)errCode, new object[] { m_ActPos });
+                        FireMoveCompletedEvent(true);
+                        MoveThreadIsActive = false;
+                        // Signals StopMove, which may be waiting for this move to finish its cleanup.
+                        m_MoveStopped.Set();
+                    }
                 }
                 catch (ThreadAbortException)
                 {
-                    MoveThreadIsMoving = false;
-                    errCode = (Int16)CAN29ErrorCodes.ERR_DEVICE_STOPPED;
-                    m_TgtPos = m_ActPos;
-                    // ResetAbort keeps the thread alive so that it can handle later moves. Without
-                    // it the abort would end the while(true) loop.
+                    // An abort that arrives during the cleanup is raised after it; the thread
+                    // stays alive for later moves.
                     Thread.ResetAbort();
-                }
-                finally
-                {
-                    // A short pause before clearing IsRunning and reporting completion.
-                    Thread.Sleep(30);
-                    m_status.Modify(MTBSimCAN29ComponentStatusBits.CAN29ServoChangerStatus.IsInValidPosition, MTBSimCAN29ComponentStatusBits.CAN29ServoChangerStatus.IsRunning);
-                    m_MoveThreadCompletion.Send((Int16)errCode, new object[] { m_ActPos });
-                    FireMoveCompletedEvent(true);
-                    MoveThreadIsActive = false;
-                    // Signals StopMove, which may be waiting for this move to finish its cleanup.
-                    m_MoveStopped.Set();
                 }
             }
             
