@@ -151,7 +151,7 @@ namespace ZENLELIO.MTB.Simulation
             if (node["TypMovementTime"] != null)
             {
                 string strPar = node["TypMovementTime"].InnerXml;
-                m_TypMovementTime = Double.Parse(strPar);
+                m_TypMovementTime = Double.Parse(strPar, System.Globalization.CultureInfo.InvariantCulture);
             }
 
             // TriggerModes is read from the parent element, which means it is shared configuration
