@@ -65,7 +65,7 @@ namespace ZENLELIO.MTB.Simulation
 			string str;
 
 			str = node["TypMovementTime"].InnerXml;
-			TypMovementTime = Double.Parse(str);
+			TypMovementTime = Double.Parse(str, CultureInfo.InvariantCulture);
 			if (node["SbStatusBitMask"] != null)
 			{
 				str = node["SbStatusBitMask"].InnerXml;
