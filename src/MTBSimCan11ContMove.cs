@@ -61,7 +61,7 @@ namespace ZENLELIO.MTB.Simulation {
             string strVal = node["TypMovementTime"].InnerXml;
             // TypMovementTime is in seconds per single position step; the worker sleeps 1000 times
             // this in milliseconds, e.g. 0.05 gives 50 ms per step.
-            TypMovementTime = double.Parse(strVal);
+            TypMovementTime = double.Parse(strVal, CultureInfo.InvariantCulture);
             if (node["SbStatusBitMask"] != null) {
                 strVal = node["SbStatusBitMask"].InnerXml;
                 // SbStatusBitMask is read as hex without a prefix, e.g. "0010" sets bit 4.
