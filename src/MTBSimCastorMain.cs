@@ -304,6 +304,7 @@ namespace ZENLELIO.MTB.Simulation
                                     }
                                 }
                             }
+                            return true;
                         }
                         break;
 
