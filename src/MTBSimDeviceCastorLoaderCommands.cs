@@ -135,9 +135,9 @@ namespace ZENLELIO.MTB.Simulation
     /// <returns></returns>
     public virtual bool ProcessCommand(short DestAddr, short SourceAddr, short CmdClass, short CmdNr, short cmdSubNr, short procID, byte[] dataBytes)
     {
-      // The first data byte is taken as the entity only when more than one byte came in; otherwise
+      // The first data byte is taken as the entity whenever at least one byte came in; otherwise
       // zero is echoed back.
-      byte procEntity = ((dataBytes != null) && (dataBytes.Length > sizeof(byte))) ? dataBytes[0] : (byte)0;
+      byte procEntity = ((dataBytes != null) && (dataBytes.Length >= sizeof(byte))) ? dataBytes[0] : (byte)0;
 
       short errorCode = (short)CZCOM_ERROR_ERROR.CZCOM_ERROR_OK;
 
