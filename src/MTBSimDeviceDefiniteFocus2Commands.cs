@@ -1009,7 +1009,7 @@ namespace ZENLELIO.MTB.Simulation
 								{
 									if (m_MonitoringNodes [16] > 0 || m_MonitoringNodes [17] > 0)
 									{
-										m_CSBase.Can29Answer (7, CmdNr, 0x01, procID, resultCode, m_CanID, dataBytes [1], (byte) 0);
+										m_CSBase.Can29Answer (7, CmdNr, 48, procID, resultCode, m_CanID, dataBytes [1], (byte) 0);
 									}
 								}
 								m_SwitchReason		= 0;
