@@ -41,6 +41,7 @@ namespace ZENLELIO.MTB.Simulation
     private System.Timers.Timer m_timer;
     private uint m_FocusMoves;
     private byte m_SwitchReason;
+    private readonly object m_StateLock = new object();
 
     private const short ERR_DEVICE_LOCKED = 19476;
     private const short ERR_DEVICE_NOT_LOCKED = 19491;
@@ -139,6 +140,7 @@ namespace ZENLELIO.MTB.Simulation
         // Commands of class 27 and 25 change state, and class 25 also gets a class 9 reply. Class
         // 24 only reads and gets a class 8 reply. Class 7 messages are unsolicited events, which
         // are sent only while node 0x10 or 0x11 is registered for monitoring.
+        lock (m_StateLock)
         switch(cmdSubNr)
         {
           // Set stabilizer on/off
@@ -863,8 +865,18 @@ namespace ZENLELIO.MTB.Simulation
     private void m_timer_Elapsed(object sender, ElapsedEventArgs e)
     {
       // Runs on a timer thread with the fixed process id 99. Each tick blocks for about 1.2 s
-      // inside Stabilize, so a 2 s interval leaves under a second between cycles.
-      Stabilize(GetDelta(), 99, false);
+      // inside Stabilize, so a 2 s interval leaves under a second between cycles. A tick is
+      // skipped while a command or an earlier tick still holds the state.
+      if (!Monitor.TryEnter(m_StateLock))
+        return;
+      try
+      {
+        Stabilize(GetDelta(), 99, false);
+      }
+      finally
+      {
+        Monitor.Exit(m_StateLock);
+      }
     }
 
     /// <summary>
