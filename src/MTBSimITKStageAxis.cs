@@ -155,9 +155,9 @@ namespace ZENLELIO.MTB.Simulation
 			m_status.DoMonitoring = false;
 
 			m_MoveStart = new AutoResetEvent(false);
-			// Created signalled so that the first WaitOne in StopMove would not block; in practice
+			// Created unsignalled; the worker signals it once a move has been reported, and
 			// StopMove only waits while a move is active.
-			m_MoveStopped = new AutoResetEvent(true);
+			m_MoveStopped = new AutoResetEvent(false);
 			MoveThreadIsMoving = false;
 			MoveThreadIsActive = false;
 
@@ -1407,6 +1407,7 @@ namespace ZENLELIO.MTB.Simulation
 			while (true)
 			{
 				m_MoveStart.WaitOne();
+				m_MoveStopped.Reset();
 				MoveThreadIsMoving = true;
 				MoveThreadIsActive = true;
 				Int16 errCode = MTBConst.CAN29_SUCCESS;
