@@ -352,7 +352,7 @@ namespace ZENLELIO.MTB.Simulation
 			m_TypMovementTime = 1.0;
 			m_PosMonitoring = PhxMonitoring.On;
 			m_MoveStart = new AutoResetEvent(false);
-			m_MoveStopped = new AutoResetEvent(true);
+			m_MoveStopped = new AutoResetEvent(false);
 			MoveThreadIsMoving = false;
 			MoveThreadIsActive = false;
 			m_MoveThread = null;
@@ -377,7 +377,7 @@ namespace ZENLELIO.MTB.Simulation
 		public virtual void InitFromXML(System.Xml.XmlNode node)
 		{
 			string TypMovementTime = node["TypMovementTime"].InnerXml;
-			m_TypMovementTime = double.Parse(TypMovementTime);
+			m_TypMovementTime = double.Parse(TypMovementTime, System.Globalization.CultureInfo.InvariantCulture);
 		}
 
 		public virtual void StartSimulation()
@@ -782,6 +782,7 @@ namespace ZENLELIO.MTB.Simulation
 			// the old run's finally block sends its answer through the old completion and never
 			// through the new one.
 			StopMove(new CompletionAnswer());
+			m_MoveStopped.Reset();
 			// Must be assigned before m_MoveStart is set, because the thread reads this field in
 			// its finally block once the run ends.
 			m_MoveThreadCompletion = moveCompletion;
@@ -802,8 +803,8 @@ namespace ZENLELIO.MTB.Simulation
 			}
 			if (MoveThreadIsActive)
 			{
-				// m_MoveStopped starts signalled and is set again at the end of each run, so this
-				// wait only blocks while a run is still finishing its finally block.
+				// m_MoveStopped is reset when a run is started and set at the end of each run, so
+				// this wait only blocks while a run is still finishing its finally block.
 				m_MoveStopped.WaitOne(); //wait for acknowledge of Stop
 			}
 			stopCompletion.Send(CAN29Classes.CAN29_ERR_OK, m_ActPos);
