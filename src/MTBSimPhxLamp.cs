@@ -190,8 +190,9 @@ namespace ZENLELIO.MTB.Simulation
             short res = 0;
             if (mode == 0x00)
             {
-                // Switching off saves the current brightness and then drives to position 1.
-                m_lastPos = m_ActPos;
+                // Switching off saves the current brightness, unless already off, and then drives
+                // to position 1.
+                if (m_lampMode != 0) m_lastPos = m_ActPos;
                 MoveAbs(1, 27, cmdSubNr, procID, dataBytes);
                 m_lampMode = mode;
                 m_status.Clear(MTBSimPhxStatusBits.PhxStatus.IsLampOn);
@@ -206,7 +207,7 @@ namespace ZENLELIO.MTB.Simulation
             }
             else if (mode == 0x02)
             {
-                m_lastPos = m_ActPos;
+                if (m_lampMode != 0) m_lastPos = m_ActPos;
                 // 10.5 Volt is the Default for Simulation
                 // only works if leftmost position is one
                 short pos = (short)(10.5 * m_MaxPos / 12.3);
