@@ -81,13 +81,13 @@ namespace ZENLELIO.MTB.Simulation
         }
 
         /// <summary>
-        /// Throws if the TypMovementTime element is missing or not a number. Parsing uses the
-        /// current culture, so the decimal separator depends on the machine.
+        /// Throws if the TypMovementTime element is missing or not a number. The decimal
+        /// separator is a point on every machine.
         /// </summary>
         public void InitFromXML(XmlNode node)
         {
             string movementTime = node["TypMovementTime"].InnerXml;
-            m_TypMovementTime = Double.Parse(movementTime);
+            m_TypMovementTime = Double.Parse(movementTime, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         #endregion

@@ -1180,10 +1180,10 @@ namespace ZENLELIO.MTB.Simulation
         {
             String tempStr;
             
-            // TypMovementTime is the seconds per position step. Double.Parse uses the current
-            // culture, and a missing element throws.
+            // TypMovementTime is the seconds per position step, with a decimal point on every
+            // machine; a missing element throws.
             tempStr = node["TypMovementTime"].InnerXml;
-            m_TypMovementTime = Double.Parse(tempStr);
+            m_TypMovementTime = Double.Parse(tempStr, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         public void StartSimulation()

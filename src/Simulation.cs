@@ -349,7 +349,7 @@ namespace ZENLELIO.MTB.Simulation
             // The node must contain a TypMovementTime element, otherwise this throws; the value is
             // in seconds per step.
             string s = node["TypMovementTime"].InnerXml;
-            m_TypMovementTime = Double.Parse(s);
+            m_TypMovementTime = Double.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         public virtual void StartSimulation()
