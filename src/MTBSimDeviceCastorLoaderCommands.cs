@@ -231,9 +231,7 @@ namespace ZENLELIO.MTB.Simulation
                   }
                 }
               }
-              // This path has already answered, but it breaks instead of returning, so the method
-              // still returns false.
-              break;
+              return true;
             }
             break;
           }

@@ -233,6 +233,7 @@ namespace ZENLELIO.MTB.Simulation
                                         }
                                     }
                                 }
+                                return true;
                             }
                         }
                         break;

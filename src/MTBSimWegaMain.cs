@@ -268,9 +268,8 @@ namespace ZENLELIO.MTB.Simulation
                                     }
                                 }
                             }
+                            return true;
                         }
-                        // This case always returns false, even after answers have been sent for
-                        // get-all.
                         break;
                     case MTBTool.COM_PMC_GET_SNAPINFO:
                         if (CmdClass == MTBTool.CMDCLASS_GET)
