@@ -210,9 +210,8 @@ namespace ZENLELIO.MTB.Simulation
         /// </summary>
         public virtual bool ProcessCommand(short DestAddr, short SourceAddr, short CmdClass, short CmdNr, short cmdSubNr, short procID, byte[] dataBytes)
         {
-            // The source node is read only when there are at least two data bytes. With one byte
-            // or none it falls back to 0.
-            byte srcNode = ((dataBytes != null && dataBytes.Length > 1) ? dataBytes[0] : (byte)0);
+            // The source node is the first data byte; with none it falls back to 0.
+            byte srcNode = ((dataBytes != null && dataBytes.Length > 0) ? dataBytes[0] : (byte)0);
 
             short ret = 0;
             // check CmdClass: could be SetValue, GetValue or GetSetValue

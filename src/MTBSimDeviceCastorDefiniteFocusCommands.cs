@@ -148,8 +148,8 @@ namespace ZENLELIO.MTB.Simulation
         public virtual bool ProcessCommand(short DestAddr, short SourceAddr, short CmdClass, short CmdNr, short cmdSubNr, short procID, byte[] dataBytes)
         {
             // The first data byte is echoed as the sender address in several answers. It falls
-            // back to 0 only when there are fewer than two data bytes.
-            byte sourceAddr = (dataBytes != null && dataBytes.Length > 1) ? dataBytes[0] : (byte)0;
+            // back to 0 when there is none.
+            byte sourceAddr = (dataBytes != null && dataBytes.Length > 0) ? dataBytes[0] : (byte)0;
             short status = 0;
 
             if (CmdNr == m_CmdNr)

@@ -185,7 +185,7 @@ namespace ZENLELIO.MTB.Simulation
 		public virtual bool ProcessCommand (short DestAddr, short SourceAddr, short CmdClass, short CmdNr, short cmdSubNr, short procID, byte [] dataBytes)
 		{
 			// Set this when the message has been recognized (to avoid mutliple messages for overlapping CanIDs, e.g. Focus module/Definite Focus)
-			byte CanID = (dataBytes != null && dataBytes.Length > 1) ? dataBytes [0] : (byte) 0;
+			byte CanID = (dataBytes != null && dataBytes.Length > 0) ? dataBytes [0] : (byte) 0;
 			short resultCode = 0;
 
 			// Definite Focus 2
