@@ -256,9 +256,11 @@ namespace ZENLELIO.MTB.Simulation
 			// mode off
 			if (mode == (short) AxioImagerD1LampMode.LAMPOMODE_OFF)
 			{
-				// The current level is saved so that switching the lamp on again returns to it;
-				// off moves to position 1 and 3200K moves to the fixed preset.
-				m_lastPos = m_ActPos;
+				// The current level is saved, unless the lamp is already off, so that switching the
+				// lamp on again returns to it; off moves to position 1 and 3200K moves to the fixed
+				// preset.
+				if (m_lampMode != (short)AxioImagerD1LampMode.LAMPOMODE_OFF)
+					m_lastPos = m_ActPos;
 				MoveAbs(1, (short)AxioImagerD1CanCmdClasses.CANCMDCLASS_MOVE_W_ANSWER, cmdSubNr, procID, dataBytes);
 				m_lampMode = mode;
 				m_status.Clear(MTBSimAxioImagerD1StatusBits.AxioImagerD1Status.IsLampOn);
@@ -278,7 +280,8 @@ namespace ZENLELIO.MTB.Simulation
 				else
 					if (mode == (short) AxioImagerD1LampMode.LAMPOMODE_3200K)
 					{
-						m_lastPos = m_ActPos;
+						if (m_lampMode != (short)AxioImagerD1LampMode.LAMPOMODE_OFF)
+							m_lastPos = m_ActPos;
 						MoveAbs(m_val3200K, (short)AxioImagerD1CanCmdClasses.CANCMDCLASS_MOVE_W_ANSWER, cmdSubNr, procID, dataBytes);
 						m_lampMode = mode;
 						m_status.Set(MTBSimAxioImagerD1StatusBits.AxioImagerD1Status.IsLampOn
