@@ -166,6 +166,7 @@ namespace ZENLELIO.MTB.Simulation
             while (true)
             {
                 this.m_MoveStart.WaitOne();
+                this.m_MoveStopped.Reset();
                 this.MoveThreadIsMoving = true;
                 this.MoveThreadIsActive = true;
                 short completion = 0;

@@ -993,6 +993,7 @@ namespace ZENLELIO.MTB.Simulation
             // overwritten. Otherwise its completion would report the new move's mode or completion
             // object.
             StopMove(new CompletionAnswer());
+            m_MoveStopped.Reset();
             m_MoveThreadCompletion = moveCompletion;
             m_MoveThreadMode = mode;
             m_NewPos = pos;

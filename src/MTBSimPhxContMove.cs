@@ -218,6 +218,7 @@ namespace ZENLELIO.MTB.Simulation
             // Any running move is stopped before the new completion is stored. This way the old
             // move's finally block reports to the old completion.
             StopMove(new CompletionAnswer());
+            m_MoveStopped.Reset();
             // completion and thread loop must be active ...
             m_MoveThreadCompletion = moveCompletion;
 

@@ -219,6 +219,7 @@ namespace ZENLELIO.MTB.Simulation
             while (true)
             {
                 m_MoveStart.WaitOne();
+                m_MoveStopped.Reset();
                 MoveThreadIsActive = true;
 
                 Int16 errorCode = 0;

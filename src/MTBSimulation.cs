@@ -1354,6 +1354,7 @@ namespace ZENLELIO.MTB.Simulation
             while (true)
             {
                 m_MoveStart.WaitOne();
+                m_MoveStopped.Reset();
                 MoveThreadIsMoving	= true;
                 MoveThreadIsActive  = true;
                 
