@@ -159,7 +159,9 @@ namespace ZENLELIO.MTB.Simulation
 			if (m_MoveThread == null)
 			{
 				// create thread for axis movement
-				m_MoveThread = new Thread(new ThreadStart(MoveContMove));
+				// A stop's abort that reaches the thread in its finally block is raised after it;
+				// catching it here keeps the thread for later moves.
+				m_MoveThread = new Thread(() => { while (true) { try { MoveContMove(); } catch (ThreadAbortException) { Thread.ResetAbort(); } } });
 				m_MoveThread.IsBackground = true;
 				m_MoveThread.Name = "MTBSimAxioImagerD1ContMove: DevID(" + m_CanID + ")-Move Thread"; 
 				m_MoveThread.Start();

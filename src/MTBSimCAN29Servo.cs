@@ -145,7 +145,9 @@ namespace ZENLELIO.MTB.Simulation
             // only signal it.
             if (this.m_MoveThread == null)
             {
-                this.m_MoveThread = new System.Threading.Thread(MoveContMove);
+                // A stop's abort that reaches the thread in its finally block is raised after it;
+                // catching it here keeps the thread for later moves.
+                this.m_MoveThread = new System.Threading.Thread(() => { while (true) { try { MoveContMove(); } catch (System.Threading.ThreadAbortException) { System.Threading.Thread.ResetAbort(); } } });
                 this.m_MoveThread.IsBackground = true;
                 this.m_MoveThread.Name = "MTBSimCAN29Servo: DevID(" + this.m_CanID + ")-Move Thread";
                 this.m_MoveThread.Start();

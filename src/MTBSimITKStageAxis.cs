@@ -1358,7 +1358,9 @@ namespace ZENLELIO.MTB.Simulation
 			// later move; it is a background thread so it does not keep the process alive.
 			if (m_MoveThread == null)
 			{
-				m_MoveThread = new Thread(MoveAxis);
+				// A stop's abort that reaches the thread in its finally block is raised after it;
+				// catching it here keeps the thread for later moves.
+				m_MoveThread = new Thread(() => { while (true) { try { MoveAxis(); } catch (ThreadAbortException) { Thread.ResetAbort(); } } });
 				m_MoveThread.IsBackground = true;
 				m_MoveThread.Name = "MTBSimITKStageAxis: DevID(" + m_CanID + ")-Move Thread";
 				m_MoveThread.Start();

@@ -983,7 +983,9 @@ namespace ZENLELIO.MTB.Simulation
             // m_MoveStart between moves.
             if (m_MoveThread == null)
             {
-                m_MoveThread = new Thread(new ThreadStart(MoveAxis));
+                // A stop's abort that reaches the thread in its finally block is raised after it;
+                // catching it here keeps the thread for later moves.
+                m_MoveThread = new Thread(() => { while (true) { try { MoveAxis(); } catch (ThreadAbortException) { Thread.ResetAbort(); } } });
                 m_MoveThread.IsBackground = true;
                 m_MoveThread.Name = "MTBSimPhxAxis: DevID(" + m_CanID + ")-Move Thread";
                 m_MoveThread.Start();

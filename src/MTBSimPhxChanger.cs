@@ -773,7 +773,9 @@ namespace ZENLELIO.MTB.Simulation
 			{
 				// The move thread is created on first use only and then loops forever, one run per
 				// m_MoveStart signal; as a background thread it does not keep the process alive.
-				m_MoveThread = new Thread(MoveChanger);
+				// A stop's abort that reaches the thread in its finally block is raised after it;
+				// catching it here keeps the thread for later moves.
+				m_MoveThread = new Thread(() => { while (true) { try { MoveChanger(); } catch (ThreadAbortException) { Thread.ResetAbort(); } } });
 				m_MoveThread.IsBackground = true;
 				m_MoveThread.Name = "MTBSimPhxChanger: DevID(" + m_CanID + ")-Move Thread";
 				m_MoveThread.Start();

@@ -210,7 +210,9 @@ namespace ZENLELIO.MTB.Simulation
             {
                 // The move thread is created lazily, once. It is a background thread, so it does
                 // not keep the process alive.
-                m_MoveThread = new Thread(MoveContMove);
+                // A stop's abort that reaches the thread in its finally block is raised after it;
+                // catching it here keeps the thread for later moves.
+                m_MoveThread = new Thread(() => { while (true) { try { MoveContMove(); } catch (ThreadAbortException) { Thread.ResetAbort(); } } });
                 m_MoveThread.IsBackground = true;
                 m_MoveThread.Name = "MTBSimPhxContMove: DevID(" + m_CanID + ")-Move Thread";
                 m_MoveThread.Start();

@@ -589,7 +589,9 @@ namespace ZENLELIO.MTB.Simulation
         {
             if (m_MoveThread == null)
             {
-                m_MoveThread = new Thread(new ThreadStart(MoveAxis));
+                // A stop's abort that reaches the thread in its finally block is raised after it;
+                // catching it here keeps the thread for later moves.
+                m_MoveThread = new Thread(() => { while (true) { try { MoveAxis(); } catch (ThreadAbortException) { Thread.ResetAbort(); } } });
                 m_MoveThread.IsBackground = true;
                 m_MoveThread.Name = "MTBSimREOFocus: Move Thread";
                 m_MoveThread.Start();

@@ -581,7 +581,9 @@ namespace ZENLELIO.MTB.Simulation
         {
             if (m_MoveThread == null)
             {
-                m_MoveThread = new System.Threading.Thread(MoveChanger);
+                // A stop's abort that reaches the thread in its finally block is raised after it;
+                // catching it here keeps the thread for later moves.
+                m_MoveThread = new System.Threading.Thread(() => { while (true) { try { MoveChanger(); } catch (ThreadAbortException) { Thread.ResetAbort(); } } });
                 m_MoveThread.IsBackground = true;
                 m_MoveThread.Name = "MTBSimAxioImagerD1Changer: DevID(" + m_CanID + ")-Move Thread";
                 m_MoveThread.Start();
