@@ -824,6 +824,7 @@ namespace ZENLELIO.MTB.Simulation
 				MoveThreadIsMoving = true;
 				MoveThreadIsActive = true;
 				short errorCode = CAN29Classes.CAN29_ERR_OK;
+				short newpos = m_ActPos;
 				try
 				{
 					// The target is taken from m_NewPos only when the run starts, so a MoveAbs
@@ -843,7 +844,7 @@ namespace ZENLELIO.MTB.Simulation
 					// (three steps either way, the tie goes downward). Act 5, target 2: (5-2+6)%6
 					// = 3, also -1, giving 5,4,3,2.
 					short dir = ((m_ActPos - m_TgtPos + m_MaxPos) % m_MaxPos) > (m_MaxPos >> 1) ? (short)(+1) : (short)(-1);
-					short newpos = m_ActPos;
+					newpos = m_ActPos;
 					while (m_ActPos != m_TgtPos)
 					{
 						// While between positions the reported position is 0, so each step sends a
@@ -873,6 +874,10 @@ namespace ZENLELIO.MTB.Simulation
 				{
 					MoveThreadIsMoving = false;
 					errorCode = CAN29Classes.CAN29_ERR_CANCELLED;
+					if (m_ActPos == 0)
+					{
+						m_ActPos = newpos;
+					}
 					m_TgtPos = m_ActPos;
 					// Without ResetAbort the abort would rethrow at the end of the catch block and
 					// end the loop, so later moves would never start.

@@ -610,8 +610,8 @@ namespace ZENLELIO.MTB.Simulation
             if (MoveThreadIsActive)
                 m_MoveStopped.WaitOne();
 
-            // The stop answer always carries the actual position, which after an abort may be 0 if
-            // the stop hit between slots.
+            // The stop answer always carries the actual position, the last slot reached after an
+            // abort.
             stopCompletion.Send(0, new object[] { m_ActPos, });
             
             if (StopCompleted != null)
@@ -627,6 +627,7 @@ namespace ZENLELIO.MTB.Simulation
                 MoveThreadIsMoving = true;
                 MoveThreadIsActive = true;
                 short result = 0;
+                short intermediatePos = m_ActPos;
 
                 try
                 {
@@ -648,7 +649,7 @@ namespace ZENLELIO.MTB.Simulation
                     // not > 3, so step -1 goes 2,1,6,5. The +max keeps the left operand
                     // non-negative so % never yields a negative value.
                     short step = (short)(((m_ActPos - m_TgtPos + m_MaxPos) % m_MaxPos) > (m_MaxPos / 2) ? 1 : -1);
-                    short intermediatePos = m_ActPos;
+                    intermediatePos = m_ActPos;
                     while (m_ActPos != m_TgtPos) //Bewegung
                     {
                         // Position reads 0 while between slots, so each step reports 0 first and
@@ -681,6 +682,10 @@ namespace ZENLELIO.MTB.Simulation
                 {
                     MoveThreadIsMoving = false;
                     result = 17;   //Stop
+                    if (m_ActPos == 0)
+                    {
+                        m_ActPos = intermediatePos;
+                    }
                     m_TgtPos = m_ActPos;
                     System.Threading.Thread.ResetAbort();
                 }
