@@ -208,6 +208,15 @@ namespace Tests
 				Assert.Equal("PD2", Ask(sim, 4, "Cw1"));
 				Tell(sim, 4, "CS1,10");
 				Assert.Equal("PD0", Ask(sim, 4, "Cw1"));
+				AskUntil(sim, 4, "Cs1,1", "PD10");
+				// a wobble from 10 ended by a move to 20: speed 0 then leaves the phase at 20
+				Tell(sim, 4, "CW1,2");
+				System.Threading.Thread.Sleep(100);
+				Tell(sim, 4, "CS1,20");
+				AskUntil(sim, 4, "Cs1,1", "PD20");
+				Tell(sim, 4, "CW1,0");
+				System.Threading.Thread.Sleep(300);
+				Assert.Equal("PD20", Ask(sim, 4, "Cs1,1"));
 			}
 		}
 

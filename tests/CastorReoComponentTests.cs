@@ -1,3 +1,4 @@
+using System.Linq;
 using CZCANSRVLib;
 using Xunit;
 
@@ -26,6 +27,28 @@ namespace Tests
 				Assert.Equal(SimClient.Bytes((byte)1, (short)4), sim.Expect(m => m.Class == 8).Data);
 				sim.Send(CAN29, Nosepiece, 0x18, 0x50, 2, 2);
 				Assert.Equal(SimClient.Bytes((byte)2, (short)5), sim.Expect(m => m.Class == 8).Data);
+			}
+		}
+
+		// A relative move counts from the configured start position. A move that replaces a running
+		// one leaves that one its own answer, with the last slot it reached rather than the 0 shown
+		// between slots, also after an earlier move had ended with no one waiting.
+		[Fact]
+		public void CastorChangerAnswersEachMoveFromTheSlotItReached()
+		{
+			using (SimClient sim = new SimClient("MTBSimDeviceNosepieceCastor",
+				"<Component Type=\"MTBSimCastorObjectiveChanger\" CanID=\"1\" Motorization=\"2\" MaxPos=\"5\"><TypMovementTime>0.2</TypMovementTime><StartPosition>3</StartPosition></Component>"))
+			{
+				sim.Send(CAN29, Nosepiece, 0x19, 0x50, 3, SimClient.Bytes((byte)1, (short)1));
+				Assert.Equal(SimClient.Bytes((byte)1, (short)4), sim.Expect(m => m.Class == 9 && m.Sub == 3, 10000).Data);
+
+				sim.Send(CAN29, Nosepiece, 0x19, 0x50, 2, SimClient.Bytes((byte)1, (short)2));
+				System.Threading.Thread.Sleep(100);
+				sim.Send(CAN29, Nosepiece, 0x19, 0x50, 3, SimClient.Bytes((byte)1, (short)1));
+				byte[] replaced = sim.Expect(m => m.Class == 9 && m.Sub == 2, 10000).Data;
+				Assert.Equal(SimClient.Bytes((byte)1, (short)4), replaced.Take(3).ToArray());
+				// relative to the replaced move's target 2
+				Assert.Equal(SimClient.Bytes((byte)1, (short)3), sim.Expect(m => m.Class == 9 && m.Sub == 3, 10000).Data);
 			}
 		}
 

@@ -1,3 +1,4 @@
+using System.Linq;
 using CZCANSRVLib;
 using Xunit;
 
@@ -28,7 +29,8 @@ namespace Tests
 				sim.Expect(m => m.Class == 7 && m.Sub == 2);
 				sim.Send(CZCom_MessageType.CAN29, D1, 0x19, 0xA1, 4, SimClient.Bytes((byte)1, (short)-2));
 				byte[] stopped = Answer(sim, 3).Data;
-				Assert.Equal(1, stopped[0]);
+				// stopped between slots 1 and 6: the last slot reached, not 0
+				Assert.Equal(SimClient.Bytes((byte)1, (short)1), stopped.Take(3).ToArray());
 				Assert.Equal(SimClient.Bytes((short)17), new byte[] { stopped[3], stopped[4] });
 				Assert.Equal(SimClient.Bytes((byte)1, (short)2), Answer(sim, 4).Data);
 			}

@@ -106,6 +106,13 @@ namespace Tests
 				byte[] at = SimClient.Bytes((byte)7, (short)217);
 				sim.Expect(m => m.Class == 7 && m.Nr == 0xA2 && m.Sub == 3 && m.Data.SequenceEqual(at));
 				Assert.Equal(at, Ask(sim, Stand, 0x18, 0xA2, 1, (byte)7));
+				// switching off twice keeps the brightness that switching on restores
+				Ask(sim, Stand, 0x19, 0xA0, 0x95, (byte)7, (byte)0);
+				byte[] dark = SimClient.Bytes((byte)7, (short)1);
+				sim.Expect(m => m.Class == 7 && m.Nr == 0xA2 && m.Sub == 3 && m.Data.SequenceEqual(dark));
+				Ask(sim, Stand, 0x19, 0xA0, 0x95, (byte)7, (byte)0);
+				Ask(sim, Stand, 0x19, 0xA0, 0x95, (byte)7, (byte)1);
+				sim.Expect(m => m.Class == 7 && m.Nr == 0xA2 && m.Sub == 3 && m.Data.SequenceEqual(at));
 			}
 		}
 
