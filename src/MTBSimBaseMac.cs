@@ -59,10 +59,10 @@ namespace ZENLELIO.MTB.Simulation
         /// </summary>
         public void AnswerRaw(byte[] answer, byte[] answer2, Int16 procID)
         {
-            byte[] answer3 = new byte[answer.Length + answer2.Length];
-            Array.Copy(answer, answer3, answer.Length);
-            Array.Copy(answer2, 0, answer3, answer.Length, answer2.Length);
-            SimPort.SendRaw(answer3);
+            byte[] joined = new byte[answer.Length + answer2.Length];
+            Array.Copy(answer, joined, answer.Length);
+            Array.Copy(answer2, 0, joined, answer.Length, answer2.Length);
+            SimPort.SendRaw(joined);
         }
         #endregion
 

@@ -43,11 +43,11 @@ namespace ZENLELIO.MTB.Simulation
         public void Answer(byte[] answer, byte[] answer2)
         {
             // Joins both parts into one buffer so they are sent as a single raw transmission.
-            byte[] answer3 = new byte[answer.Length + answer2.Length];
-            Array.Copy(answer, answer3, answer.Length);
-            Array.Copy(answer2, 0, answer3, answer.Length, answer2.Length);
+            byte[] joined = new byte[answer.Length + answer2.Length];
+            Array.Copy(answer, joined, answer.Length);
+            Array.Copy(answer2, 0, joined, answer.Length, answer2.Length);
 
-            SimPort.SendRaw(answer3);
+            SimPort.SendRaw(joined);
         }
 
         protected virtual void TreatMessage(byte[] msgData)

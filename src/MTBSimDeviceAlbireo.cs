@@ -172,7 +172,7 @@ namespace ZENLELIO.MTB.Simulation
                 return false; // broken telegram
             }
             byte DevID = dataBytes[0];
-            short F = 0;
+            short errorCode = 0;
             if (CmdNr == 178) //Albireo device
             {
                 switch (cmdSubNr)
@@ -184,7 +184,7 @@ namespace ZENLELIO.MTB.Simulation
                             // returns error 20 and leaves the mode unchanged.
                             if ((m_LockMask & (1 << 9)) != 0)
                             {
-                                F = 20;
+                                errorCode = 20;
                             }
                             else
                             {
@@ -196,13 +196,13 @@ namespace ZENLELIO.MTB.Simulation
                                 // The reply always reports the mode that is now in effect, so a
                                 // rejected request echoes the old mode together with the error
                                 // code.
-                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, OperationMode);
+                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, OperationMode);
                             }
                             return true;
                         }
                         else if (CmdClass == 24)
                         {
-                            m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, F, DevID, OperationMode);
+                            m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, errorCode, DevID, OperationMode);
                             return true;
                         }
                         break;
@@ -213,7 +213,7 @@ namespace ZENLELIO.MTB.Simulation
                             // bit 9 is held, and returns error 35 when that bit is clear.
                             if ((m_LockMask & (1 << 9)) == 0)
                             {
-                                F = 35;
+                                errorCode = 35;
                             }
                             else
                             {
@@ -222,7 +222,7 @@ namespace ZENLELIO.MTB.Simulation
 
                             if (CmdClass == 25)
                             {
-                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, OperationMode);
+                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, OperationMode);
                             }
                             return true;
                         }
@@ -230,7 +230,7 @@ namespace ZENLELIO.MTB.Simulation
                     case 65: //Get Device State DeviceCommands
                         if (CmdClass == 24)
                         {
-                            m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, F, DevID, m_status);
+                            m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, errorCode, DevID, m_status);
                             return true;
                         }
                         break;
@@ -242,7 +242,7 @@ namespace ZENLELIO.MTB.Simulation
                             // error 20 and no bit is added.
                             if ((toLock & m_LockMask) > 0)
                             {
-                                F = 20;
+                                errorCode = 20;
                             }
                             else
                             {
@@ -254,13 +254,13 @@ namespace ZENLELIO.MTB.Simulation
 
                             if (CmdClass == 25)
                             {
-                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, toLock);
+                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, toLock);
                             }
                             return true;
                         }
                         else if (CmdClass == 24)
                         {
-                            m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, F, DevID, m_LockMask);
+                            m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, errorCode, DevID, m_LockMask);
                         }
                         break;
                     case 67: //Unlock Device DeviceCommands
@@ -274,7 +274,7 @@ namespace ZENLELIO.MTB.Simulation
 
                             if (CmdClass == 25)
                             {
-                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, toUnlock);
+                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, toUnlock);
                             }
                             return true;
                         }
@@ -292,7 +292,7 @@ namespace ZENLELIO.MTB.Simulation
 
                             if (CmdClass == 25)
                             {
-                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, monitorID);
+                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, monitorID);
                             }
                             return true;
                         }
@@ -312,7 +312,7 @@ namespace ZENLELIO.MTB.Simulation
                             if (count == 0)
                             {
                                 // With no monitors there is still one final reply carrying node 0.
-                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, (byte)0);
+                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, (byte)0);
                             }
                             else
                             {
@@ -327,7 +327,7 @@ namespace ZENLELIO.MTB.Simulation
                                         // one uses class 9, so the receiver knows where the list
                                         // ends. For example, with nodes 3 and 7 monitored, node 3
                                         // goes out with class 5 and node 7 with class 9.
-                                        m_CSBase.Can29Answer((short)(count>1?5:9), CmdNr, cmdSubNr, procID, F, DevID, i);
+                                        m_CSBase.Can29Answer((short)(count>1?5:9), CmdNr, cmdSubNr, procID, errorCode, DevID, i);
                                         count--;
                                     }
                                 }
@@ -346,7 +346,7 @@ namespace ZENLELIO.MTB.Simulation
 
                             if (CmdClass == 25)
                             {
-                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, monitorID);
+                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, monitorID);
                             }
                             return true;
                         }
@@ -354,28 +354,28 @@ namespace ZENLELIO.MTB.Simulation
                     case 80: // Set Trigger Signal Sign-in
                         if (CmdClass == 27 || CmdClass == 25)
                         {
-                            byte tss_in = dataBytes[1];
+                            byte signIn = dataBytes[1];
 
-                            if (tss_in != m_TriggerSignalSignIn)
+                            if (signIn != m_TriggerSignalSignIn)
                             {
                                 if (m_MonitoringNodes[16] > 0 || m_MonitoringNodes[17] > 0)
                                 {
                                     // The change notice goes out before the new value is stored,
                                     // and only when the value actually differs.
-                                    m_CSBase.Can29Answer(7, CmdNr, cmdSubNr, 153, 0, DevID, tss_in);
+                                    m_CSBase.Can29Answer(7, CmdNr, cmdSubNr, 153, 0, DevID, signIn);
                                 }
-                                m_TriggerSignalSignIn = tss_in;
+                                m_TriggerSignalSignIn = signIn;
                             }
 
                             if (CmdClass == 25)
                             {
-                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, m_TriggerSignalSignIn);
+                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, m_TriggerSignalSignIn);
                             }
                             return true;
                         }
                         else if (CmdClass == 24) //Status Request
                         {
-                            m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, F, DevID, m_TriggerSignalSignIn);
+                            m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, errorCode, DevID, m_TriggerSignalSignIn);
                             return true;
                         }
                         break;
@@ -392,7 +392,7 @@ namespace ZENLELIO.MTB.Simulation
                             m_TriggerBufferPointer = 0;
                             if (CmdClass == 25)
                             {
-                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID);
+                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID);
                             }
                             return true;
                         }
@@ -403,13 +403,13 @@ namespace ZENLELIO.MTB.Simulation
                             m_TriggerBufferPointer = dataBytes[1];
                             if (CmdClass == 25)
                             {
-                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, m_TriggerBufferPointer);
+                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, m_TriggerBufferPointer);
                             }
                             return true;
                         }
                         else if (CmdClass == 24) //Status Request
                         {
-                            m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, F, DevID, m_TriggerBufferPointer);
+                            m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, errorCode, DevID, m_TriggerBufferPointer);
                             return true;
                         }
                         break;
@@ -424,14 +424,14 @@ namespace ZENLELIO.MTB.Simulation
                             m_TriggerBuffer[i].Set(triggerdata);
                             if (CmdClass == 25)
                             {
-                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, i, m_TriggerBuffer[i].Get());
+                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, i, m_TriggerBuffer[i].Get());
                             }
                             return true;
                         }
                         else if (CmdClass == 24) //Status Request
                         {
                             byte i = dataBytes[1];
-                            m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, F, DevID, i, m_TriggerBuffer[i].Get());
+                            m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, errorCode, DevID, i, m_TriggerBuffer[i].Get());
                             return true;
                         }
                         break;
@@ -453,13 +453,13 @@ namespace ZENLELIO.MTB.Simulation
 
                             if (CmdClass == 25)
                             {
-                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, m_DisplayBrightness);
+                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, m_DisplayBrightness);
                             }
                             return true;
                         }
                         else if (CmdClass == 24) //Status Request
                         {
-                            m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, F, DevID, m_DisplayBrightness);
+                            m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, errorCode, DevID, m_DisplayBrightness);
                             return true;
                         }
                         break;
@@ -645,7 +645,7 @@ namespace ZENLELIO.MTB.Simulation
             {
                 return false; // not my device ID
             }
-            short F = 0;
+            short errorCode = 0;
             if (CmdNr == 178) //Albireo device
             {
                 switch (cmdSubNr)
@@ -668,20 +668,20 @@ namespace ZENLELIO.MTB.Simulation
                             }
                             if (CmdClass == 25)
                             {
-                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, m_CalibrationMeasurement);
+                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, m_CalibrationMeasurement);
                             }
                             return true;
                         }
                         else if (CmdClass == 24) //Status Request
                         {
-                            m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, F, DevID, m_CalibrationMeasurement);
+                            m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, errorCode, DevID, m_CalibrationMeasurement);
                             return true;
                         }
                         break;
                     case 17: //Calibration: get reference (only read, not set)
                         if (CmdClass == 24) //Status Request
                         {
-                            m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, F, DevID, m_CalibrationReference);
+                            m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, errorCode, DevID, m_CalibrationReference);
                             return true;
                         }
                         break;
@@ -693,7 +693,7 @@ namespace ZENLELIO.MTB.Simulation
                             // need it set.
                             if ((m_DeviceCommands.m_LockMask & (1 << DevID)) != 0)
                             {
-                                F = 20;
+                                errorCode = 20;
                             }
                             else
                             {
@@ -710,13 +710,13 @@ namespace ZENLELIO.MTB.Simulation
 
                             if (CmdClass == 25)
                             {
-                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, m_Brightness);
+                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, m_Brightness);
                             }
                             return true;
                         }
                         else if (CmdClass == 24) //Status Request
                         {
-                            m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, F, DevID, m_Brightness);
+                            m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, errorCode, DevID, m_Brightness);
                             return true;
                         }
                         break;
@@ -725,7 +725,7 @@ namespace ZENLELIO.MTB.Simulation
                         {
                             if ((m_DeviceCommands.m_LockMask & (1 << DevID)) == 0)
                             {
-                                F = 35;
+                                errorCode = 35;
                             }
                             else
                             {
@@ -745,7 +745,7 @@ namespace ZENLELIO.MTB.Simulation
 
                             if (CmdClass == 25)
                             {
-                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, m_Brightness);
+                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, m_Brightness);
                             }
                             return true;
                         }
@@ -755,7 +755,7 @@ namespace ZENLELIO.MTB.Simulation
                         {
                             if ((m_DeviceCommands.m_LockMask & (1 << DevID)) != 0)
                             {
-                                F = 20;
+                                errorCode = 20;
                             }
                             else
                             {
@@ -772,13 +772,13 @@ namespace ZENLELIO.MTB.Simulation
 
                             if (CmdClass == 25)
                             {
-                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, m_Duration);
+                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, m_Duration);
                             }
                             return true;
                         }
                         else if (CmdClass == 24) //Status Request
                         {
-                            m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, F, DevID, m_Duration);
+                            m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, errorCode, DevID, m_Duration);
                             return true;
                         }
                         break;
@@ -787,7 +787,7 @@ namespace ZENLELIO.MTB.Simulation
                         {
                             if ((m_DeviceCommands.m_LockMask & (1 << DevID)) == 0)
                             {
-                                F = 35;
+                                errorCode = 35;
                             }
                             else
                             {
@@ -804,7 +804,7 @@ namespace ZENLELIO.MTB.Simulation
 
                             if (CmdClass == 25)
                             {
-                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, m_Duration);
+                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, m_Duration);
                             }
                             return true;
                         }
@@ -814,7 +814,7 @@ namespace ZENLELIO.MTB.Simulation
                         {
                             if ((m_DeviceCommands.m_LockMask & (1 << DevID)) != 0)
                             {
-                                F = 20;
+                                errorCode = 20;
                             }
                             else
                             {
@@ -831,13 +831,13 @@ namespace ZENLELIO.MTB.Simulation
 
                             if (CmdClass == 25)
                             {
-                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, m_IsOn);
+                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, m_IsOn);
                             }
                             return true;
                         }
                         else if (CmdClass == 24) //Status Request
                         {
-                            m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, F, DevID, m_IsOn);
+                            m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, errorCode, DevID, m_IsOn);
                             return true;
                         }
                         break;
@@ -846,7 +846,7 @@ namespace ZENLELIO.MTB.Simulation
                         {
                             if ((m_DeviceCommands.m_LockMask & (1 << DevID)) == 0)
                             {
-                                F = 35;
+                                errorCode = 35;
                             }
                             else
                             {
@@ -863,7 +863,7 @@ namespace ZENLELIO.MTB.Simulation
 
                             if (CmdClass == 25)
                             {
-                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, m_IsOn);
+                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, m_IsOn);
                             }
                             return true;
                         }
@@ -885,13 +885,13 @@ namespace ZENLELIO.MTB.Simulation
 
                             if (CmdClass == 25)
                             {
-                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, m_TriggerChannel);
+                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, m_TriggerChannel);
                             }
                             return true;
                         }
                         else if (CmdClass == 24)
                         {
-                            m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, F, DevID, m_TriggerChannel);
+                            m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, errorCode, DevID, m_TriggerChannel);
                             return true;
                         }
                         break;
@@ -911,13 +911,13 @@ namespace ZENLELIO.MTB.Simulation
 
                             if (CmdClass == 25)
                             {
-                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, m_Name);
+                                m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, m_Name);
                             }
                             return true;
                         }
                         else if (CmdClass == 24) //Status Request
                         {
-                            m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, F, DevID, m_Name);
+                            m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, errorCode, DevID, m_Name);
                             return true;
                         }
                         break;
@@ -929,11 +929,11 @@ namespace ZENLELIO.MTB.Simulation
                             {
                                 case 1:
                                     m_OrderID = MTBTool.ConvertCan29String(dataBytes, 2);
-                                    m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, dataType, m_OrderID);
+                                    m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, dataType, m_OrderID);
                                     break;
                                 case 2:
                                     m_Wavelength = MTBTool.ConvertCan29String(dataBytes, 2);
-                                    m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, dataType, m_Wavelength);
+                                    m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, dataType, m_Wavelength);
                                     break;
                                 case 3:
                                     // The calibration reference arrives as text; Int16.Parse
@@ -941,39 +941,39 @@ namespace ZENLELIO.MTB.Simulation
                                     m_CalibrationReference = Int16.Parse(MTBTool.ConvertCan29String(dataBytes, 2));
                                     // The reference is returned right-aligned in 4 characters;
                                     // 1023 gives "1023" and 50 gives "  50".
-                                    m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, dataType, String.Format("{0,4}", m_CalibrationReference));
+                                    m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, dataType, String.Format("{0,4}", m_CalibrationReference));
                                     break;
                                 case 4:
                                     m_Name = MTBTool.ConvertCan29String(dataBytes, 2);
-                                    m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, dataType, m_Name);
+                                    m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, dataType, m_Name);
                                     break;
                                 case 5:
                                     m_Bandwidth = MTBTool.ConvertCan29String(dataBytes, 2);
-                                    m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, dataType, m_Bandwidth);
+                                    m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, dataType, m_Bandwidth);
                                     break;
                                 case 6:
                                     m_MaxCurrent = MTBTool.ConvertCan29String(dataBytes, 2);
-                                    m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, dataType, m_MaxCurrent);
+                                    m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, dataType, m_MaxCurrent);
                                     break;
                                 case 7:
                                     m_LinearizationCoeff2 = MTBTool.ConvertCan29Float(dataBytes, 2);
-                                    m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, dataType, m_LinearizationCoeff2);
+                                    m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, dataType, m_LinearizationCoeff2);
                                     break;
                                 case 8:
                                     m_LinearizationCoeff1 = MTBTool.ConvertCan29Float(dataBytes, 2);
-                                    m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, dataType, m_LinearizationCoeff1);
+                                    m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, dataType, m_LinearizationCoeff1);
                                     break;
                                 case 9:
                                     m_LinearizationCoeff0 = MTBTool.ConvertCan29Float(dataBytes, 2);
-                                    m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, dataType, m_LinearizationCoeff0);
+                                    m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, dataType, m_LinearizationCoeff0);
                                     break;
                                 case 10: // ACR version
                                     m_ACRVersion = MTBTool.ConvertCan29UShort(dataBytes, 2);
-                                    m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, dataType, m_ACRVersion);
+                                    m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, dataType, m_ACRVersion);
                                     break;
                                 case 11: //CRC
                                     m_CRC = MTBTool.ConvertCan29UShort(dataBytes, 2);
-                                    m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, F, DevID, dataType, m_CRC);
+                                    m_CSBase.Can29Answer(9, CmdNr, cmdSubNr, procID, errorCode, DevID, dataType, m_CRC);
                                     break;
                             }
                             return true;
@@ -984,45 +984,45 @@ namespace ZENLELIO.MTB.Simulation
                             switch (dataType)
                             {
                                 case 0: // serial number of device (16 digits, hexadecimal)
-                                    m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, F, DevID, dataType, m_SerialNumber);
+                                    m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, errorCode, DevID, dataType, m_SerialNumber);
                                     break;
                                 case 1:
-                                    m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, F, DevID, dataType, m_OrderID);
+                                    m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, errorCode, DevID, dataType, m_OrderID);
                                     break;
                                 case 2:
-                                    m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, F, DevID, dataType, m_Wavelength);
+                                    m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, errorCode, DevID, dataType, m_Wavelength);
                                     break;
                                 case 3:
-                                    m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, F, DevID, dataType, String.Format("{0,4}", m_CalibrationReference));
+                                    m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, errorCode, DevID, dataType, String.Format("{0,4}", m_CalibrationReference));
                                     break;
                                 case 4:
-                                    m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, F, DevID, dataType, m_Name);
+                                    m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, errorCode, DevID, dataType, m_Name);
                                     break;
                                 case 5:
-                                    m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, F, DevID, dataType, m_Bandwidth);
+                                    m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, errorCode, DevID, dataType, m_Bandwidth);
                                     break;
                                 case 6:
-                                    m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, F, DevID, dataType, m_MaxCurrent);
+                                    m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, errorCode, DevID, dataType, m_MaxCurrent);
                                     break;
                                 case 7:
-                                    m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, F, DevID, dataType, m_LinearizationCoeff2);
+                                    m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, errorCode, DevID, dataType, m_LinearizationCoeff2);
                                     break;
                                 case 8:
-                                    m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, F, DevID, dataType, m_LinearizationCoeff1);
+                                    m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, errorCode, DevID, dataType, m_LinearizationCoeff1);
                                     break;
                                 case 9:
-                                    m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, F, DevID, dataType, m_LinearizationCoeff0);
+                                    m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, errorCode, DevID, dataType, m_LinearizationCoeff0);
                                     break;
                                 case 10:
-                                    m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, F, DevID, dataType, m_ACRVersion);
+                                    m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, errorCode, DevID, dataType, m_ACRVersion);
                                     break;
                                 case 11:
-                                    m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, F, DevID, dataType, m_CRC);
+                                    m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, errorCode, DevID, dataType, m_CRC);
                                     break;
                                 default:
                                     // An unknown data type is answered with the type alone and no
                                     // value.
-                                    m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, F, DevID, dataType);
+                                    m_CSBase.Can29Answer(8, CmdNr, cmdSubNr, procID, errorCode, DevID, dataType);
                                     break;
                             }
                             return true;

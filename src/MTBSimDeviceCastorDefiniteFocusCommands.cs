@@ -769,10 +769,10 @@ namespace ZENLELIO.MTB.Simulation
                             bool stop = (dataBytes[4] != 0);
                             int step = ZENLELIO.MTB.MicControl.MTBTool.ConvertCan29Long(dataBytes, 5);
                             // Throws DivideByZeroException when avg or distance is 0. Example: avg
-                            // 4 and distance 5 give half = 10000, so the reply range is -5000 to
+                            // 4 and distance 5 give span = 10000, so the reply range is -5000 to
                             // 5000.
-                            int half = 200000 / (avg * distance);
-                            m_CSBase.Can29Answer(MTBSimBaseCan29.c_base_Return, CmdNr, cmdSubNr, procID, status, new object[] { (byte)sourceAddr, (int)(-half / 2), (int)(half / 2) });
+                            int span = 200000 / (avg * distance);
+                            m_CSBase.Can29Answer(MTBSimBaseCan29.c_base_Return, CmdNr, cmdSubNr, procID, status, new object[] { (byte)sourceAddr, (int)(-span / 2), (int)(span / 2) });
                             return true;
                         }
                         break;

@@ -782,11 +782,11 @@ namespace ZENLELIO.MTB.Simulation
 						// Ticket #25
 						if (CmdClass == 0x1B || CmdClass == 0x19)	// SetOperationMode
 						{
-							byte op = dataBytes [1];
+							byte operationMode = dataBytes [1];
 
-							if (op != m_OperationMode)
+							if (operationMode != m_OperationMode)
 							{
-								m_OperationMode	= op;
+								m_OperationMode	= operationMode;
 								if (m_MonitoringNodes [16] > 0 || m_MonitoringNodes [17] > 0)
 								{
 									m_CSBase.Can29Answer (7, CmdNr, cmdSubNr, procID, resultCode, m_CanID, m_OperationMode);
@@ -819,11 +819,11 @@ namespace ZENLELIO.MTB.Simulation
 						// Ticket #25
 						if (CmdClass == 0x1B || CmdClass== 0x19)	// SetTubeLensMode
 						{
-							byte tb = dataBytes [1];
+							byte tubelensMode = dataBytes [1];
 
-							if (tb != m_TubelensMode)
+							if (tubelensMode != m_TubelensMode)
 							{
-								m_TubelensMode	= tb;
+								m_TubelensMode	= tubelensMode;
 
 								if (m_MonitoringNodes [16] > 0 || m_MonitoringNodes [17] > 0)
 								{
@@ -849,11 +849,11 @@ namespace ZENLELIO.MTB.Simulation
 						// Ticket #25
 						if (CmdClass == 0x1B || CmdClass== 0x19)	// SetStabilizerTubeLensSwitchOn
 						{
-							byte rm = dataBytes [1];
+							byte referenceMode = dataBytes [1];
 
-							if (rm != m_ReferenceMode)
+							if (referenceMode != m_ReferenceMode)
 							{
-								m_ReferenceMode	= rm;
+								m_ReferenceMode	= referenceMode;
 
 								if (m_MonitoringNodes [16] > 0 || m_MonitoringNodes [17] > 0)
 								{

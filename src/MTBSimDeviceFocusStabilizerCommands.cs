@@ -591,9 +591,9 @@ namespace ZENLELIO.MTB.Simulation
               // Class 21 lists the registered nodes. It replies but returns false, so control
               // falls through.
               int size = 0;
-              foreach (byte node in m_MonitoringNodes)
+              foreach (byte subscriptionCount in m_MonitoringNodes)
               {
-                if (node > 0)
+                if (subscriptionCount > 0)
                   size++;
               }
               if (size == 0)

@@ -308,9 +308,9 @@ namespace ZENLELIO.MTB.Simulation
                         else if (CmdClass == 21)
                         {
                             int numberOfSubscribers = 0;
-                            foreach (byte monitoringNodes in m_MonitoringNodes)
+                            foreach (byte subscriptionCount in m_MonitoringNodes)
                             {
-                                if (monitoringNodes > 0)
+                                if (subscriptionCount > 0)
                                 {
                                     numberOfSubscribers++;
                                 }

@@ -19,10 +19,10 @@ namespace ZENLELIO.MTB.Simulation
         /// The application name is passed unchanged as the BIOS application string, so two models
         /// with the same name report the same firmware identity.
         /// </summary>
-        public MTBSimDeviceScopeLab_MainBase(string applicatioName, CZCom_PortType portType, int portNumber, int baudRate, bool handShake, string IPAddr_USB, int RS232DataBits, int RS232Parity, int RS232StopBits)
+        public MTBSimDeviceScopeLab_MainBase(string applicationName, CZCom_PortType portType, int portNumber, int baudRate, bool handShake, string IPAddr_USB, int RS232DataBits, int RS232Parity, int RS232StopBits)
             : base(25, portType, portNumber, baudRate, handShake, IPAddr_USB, RS232DataBits, RS232Parity, RS232StopBits)
         {
-            m_Bios = new MTBSimCan29BIOS(this,"ARM7_LPC2368", "00.910", "07/16/2010", "LPC2368_Bios", "01.000", "01/05/2017",applicatioName);
+            m_Bios = new MTBSimCan29BIOS(this,"ARM7_LPC2368", "00.910", "07/16/2010", "LPC2368_Bios", "01.000", "01/05/2017",applicationName);
             AddComponent(m_Bios);
 
             //Hier muss das System angelegt werden

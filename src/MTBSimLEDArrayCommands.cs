@@ -549,11 +549,11 @@ namespace ZENLELIO.MTB.Simulation
             {
               // Unlike the brightness, on and fan setters, the contrast commands ignore the lock
               // mask.
-              byte stc = (byte)dataBytes[1];
+              byte styleOfContrast = (byte)dataBytes[1];
               byte numberOfSubPattern = 1;
               // Sub-pattern counts by style: 5 and 6 give 2, 7 gives 4, 8 gives 3, and anything
               // else, including 0, gives 1.
-              switch (stc)
+              switch (styleOfContrast)
               {
                 case 1: //Brightfield
                 case 2: //PhaseContrast BF
@@ -585,7 +585,7 @@ namespace ZENLELIO.MTB.Simulation
 
               // Floats are compared exactly, so any bit difference in the NA values counts as a
               // change and is notified.
-              if (m_StyleOfContrast != stc ||
+              if (m_StyleOfContrast != styleOfContrast ||
                   m_NA != na ||
                   m_NADark != naDark ||
                   m_R != r ||
@@ -593,7 +593,7 @@ namespace ZENLELIO.MTB.Simulation
                   m_B != b ||
                   m_Angle != angle)
               {
-                m_StyleOfContrast = stc;
+                m_StyleOfContrast = styleOfContrast;
                 m_NA = na;
                 m_NADark = naDark;
                 m_Angle = angle;

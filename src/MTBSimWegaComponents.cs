@@ -104,8 +104,8 @@ namespace ZENLELIO.MTB.Simulation
 		/// </summary>
 		public void InitFromXML(XmlNode node)
 		{
-			string luki = node["IlluminationZoom"].InnerXml;
-			m_hasLightZoom = (luki == "true") ? true : false;
+			string illuminationZoom = node["IlluminationZoom"].InnerXml;
+			m_hasLightZoom = (illuminationZoom == "true") ? true : false;
 		}
 		/// <summary>
 		/// Needs a MTBSimREOOpticModuleBase among the base components; without one the lookup

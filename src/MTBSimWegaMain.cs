@@ -231,9 +231,9 @@ namespace ZENLELIO.MTB.Simulation
                         {
                             // Counts how many nodes have at least one active subscription.
                             int cnt = 0;
-                            foreach (byte bytie in m_MonitoringNodes)
+                            foreach (byte subscriptionCount in m_MonitoringNodes)
                             {
-                                if (bytie > 0)
+                                if (subscriptionCount > 0)
                                 {
                                     cnt++;
                                 }

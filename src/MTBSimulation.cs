@@ -1235,13 +1235,13 @@ namespace ZENLELIO.MTB.Simulation
                                 return true;
                             }
 
-                            byte tempShutterSet = m_ShutterPos;
+                            byte oldShutterPos = m_ShutterPos;
 
                             // Any non-zero data byte means shutter 1. Only 0 and 1 are stored.
                             m_ShutterPos = dataBytes[0] > 0 ? (byte)1 : (byte)0;
 
                             // monitor
-                            if (tempShutterSet != m_ShutterPos)
+                            if (oldShutterPos != m_ShutterPos)
                             {
                                 if ((m_MonState & 0x40) == 0x40)
                                 {
