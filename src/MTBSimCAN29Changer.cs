@@ -273,8 +273,8 @@ namespace ZENLELIO.MTB.Simulation
         public virtual void MoveRel(Int16 delta, Int16 CmdClass, Int16 cmdSubNr, Int16 procID, byte[] dataBytes)
         {
             if (delta < -m_MaxPos || delta > m_MaxPos || delta == 0)
-            { //ERR_INVALID_DATA_RANGE
-                Int16 errCode = 10;
+            {
+                Int16 errCode = (Int16)CAN29ErrorCodes.ERR_INVALID_DATA_RANGE;
                 if (CmdClass == (Int16)MTBCmdClass.MTB_CMD_CLASS_SET_VALUE)
                     m_CSBase.Can29Answer((Int16)MTBStatus.MTB_STATUS_SET_ACK, m_CmdNr, cmdSubNr, procID, errCode, new object[] { dataBytes });
                 return;

@@ -184,7 +184,7 @@ namespace ZENLELIO.MTB.Simulation
                             // returns error 20 and leaves the mode unchanged.
                             if ((m_LockMask & (1 << 9)) != 0)
                             {
-                                errorCode = 20;
+                                errorCode = ERR_DEVICE_LOCKED;
                             }
                             else
                             {
@@ -213,7 +213,7 @@ namespace ZENLELIO.MTB.Simulation
                             // bit 9 is held, and returns error 35 when that bit is clear.
                             if ((m_LockMask & (1 << 9)) == 0)
                             {
-                                errorCode = 35;
+                                errorCode = ERR_DEVICE_NOT_LOCKED;
                             }
                             else
                             {
@@ -242,7 +242,7 @@ namespace ZENLELIO.MTB.Simulation
                             // error 20 and no bit is added.
                             if ((toLock & m_LockMask) > 0)
                             {
-                                errorCode = 20;
+                                errorCode = ERR_DEVICE_LOCKED;
                             }
                             else
                             {
@@ -693,7 +693,7 @@ namespace ZENLELIO.MTB.Simulation
                             // need it set.
                             if ((m_DeviceCommands.m_LockMask & (1 << DevID)) != 0)
                             {
-                                errorCode = 20;
+                                errorCode = ERR_DEVICE_LOCKED;
                             }
                             else
                             {
@@ -725,7 +725,7 @@ namespace ZENLELIO.MTB.Simulation
                         {
                             if ((m_DeviceCommands.m_LockMask & (1 << DevID)) == 0)
                             {
-                                errorCode = 35;
+                                errorCode = ERR_DEVICE_NOT_LOCKED;
                             }
                             else
                             {
@@ -755,7 +755,7 @@ namespace ZENLELIO.MTB.Simulation
                         {
                             if ((m_DeviceCommands.m_LockMask & (1 << DevID)) != 0)
                             {
-                                errorCode = 20;
+                                errorCode = ERR_DEVICE_LOCKED;
                             }
                             else
                             {
@@ -787,7 +787,7 @@ namespace ZENLELIO.MTB.Simulation
                         {
                             if ((m_DeviceCommands.m_LockMask & (1 << DevID)) == 0)
                             {
-                                errorCode = 35;
+                                errorCode = ERR_DEVICE_NOT_LOCKED;
                             }
                             else
                             {
@@ -814,7 +814,7 @@ namespace ZENLELIO.MTB.Simulation
                         {
                             if ((m_DeviceCommands.m_LockMask & (1 << DevID)) != 0)
                             {
-                                errorCode = 20;
+                                errorCode = ERR_DEVICE_LOCKED;
                             }
                             else
                             {
@@ -846,7 +846,7 @@ namespace ZENLELIO.MTB.Simulation
                         {
                             if ((m_DeviceCommands.m_LockMask & (1 << DevID)) == 0)
                             {
-                                errorCode = 35;
+                                errorCode = ERR_DEVICE_NOT_LOCKED;
                             }
                             else
                             {

@@ -443,7 +443,7 @@ namespace ZENLELIO.MTB.Simulation
 						{
 							if (m_LockState > 0)
 							{
-								resultCode = 19476;
+								resultCode = ERR_DEVICE_LOCKED;
 							}
 							else
 							{
@@ -623,7 +623,7 @@ namespace ZENLELIO.MTB.Simulation
 
 							if (m_LockState > 0)
 							{
-								resultCode = 19476;
+								resultCode = ERR_DEVICE_LOCKED;
 							}
 							else
 							{
@@ -691,7 +691,7 @@ namespace ZENLELIO.MTB.Simulation
 						{
 							if (m_LockState > 0)
 							{
-								resultCode = 19476;
+								resultCode = ERR_DEVICE_LOCKED;
 							}
 							else
 							{
@@ -1143,7 +1143,7 @@ namespace ZENLELIO.MTB.Simulation
 			if (!err && m_FocusToUse == 1)
 			{
 				// send the moving command to piezo
-				err = !m_CSBase.Can29SendRead (out resultParms, 1000, 0x5F, 0x19, 0x5F, 0x61, procID, 0, (byte) 0, (byte) 1) || resultParms.Length > 2 && resultParms [2] != 0;
+				err = !m_CSBase.Can29SendRead (out resultParms, 1000, PIEZO_CAN_ADDRESS, 0x19, 0x5F, 0x61, procID, 0, (byte) 0, (byte) 1) || resultParms.Length > 2 && resultParms [2] != 0;
 			}
 
 			if (err)
@@ -1193,7 +1193,7 @@ namespace ZENLELIO.MTB.Simulation
 				// The move is the cycle's delta plus any offset change still pending. For example,
 				// a delta of 20 with a pending change of 500 moves the axis by 520. The pending
 				// change is then cleared, so it is applied only once.
-				m_CSBase.Can29Send (0x5F, 0x1B, 0x5F, 0x13, procID, 0, (byte) 0, (byte) 0, focusDelta + m_UserPositionOffsetDelta);
+				m_CSBase.Can29Send (PIEZO_CAN_ADDRESS, 0x1B, 0x5F, 0x13, procID, 0, (byte) 0, (byte) 0, focusDelta + m_UserPositionOffsetDelta);
 				}
 				else
 				{
@@ -1215,7 +1215,7 @@ namespace ZENLELIO.MTB.Simulation
 			if (m_FocusToUse == 1)
 			{
 
-			m_CSBase.Can29SendRead (out resultParms, 1000, 0x5F, 0x19, 0x5F, 0x61, procID, 0, (byte) 0, (byte) 0);
+			m_CSBase.Can29SendRead (out resultParms, 1000, PIEZO_CAN_ADDRESS, 0x19, 0x5F, 0x61, procID, 0, (byte) 0, (byte) 0);
 			}
 			// quality
 			if (!m_Stop)
