@@ -18,7 +18,6 @@ namespace ZENLELIO.MTB.Simulation
 	{
 		#region consts
 
-		// Ticket #26
 		private const short ERR_DEVICE_LOCKED					= 19476;
 		private const short ERR_DEVICE_NOT_LOCKED				= 19491;
 		private const short ERR_DEVICE_NO_STABILIZER_DATA		= 96;
@@ -70,7 +69,6 @@ namespace ZENLELIO.MTB.Simulation
 		private System.Timers.Timer		m_timer					= null;
 
 
-		// Ticket #26
 		private ManualResetEvent		m_AutofocusCycleFinished = new ManualResetEvent (true);
 
 		//
@@ -91,7 +89,6 @@ namespace ZENLELIO.MTB.Simulation
 			m_CmdNr				= 179;
 			m_LockState			= 0;
 
-			//Ticket #26 
 			m_MonitoringNodes	= new byte [256]; 
 			// Each entry counts how many times the node with that CAN id has registered, up to
 			// 254. Any nonzero count at index 16 or 17 enables the unsolicited status messages of
@@ -529,14 +526,13 @@ namespace ZENLELIO.MTB.Simulation
 						}
 						break;
 
-					// Ticket #26 begin 
 					case 5:
 						if (CmdClass == 0x1B || CmdClass == 0x19) // SC
 						{
 							byte canId = dataBytes [1];
   							// Registrations are counted rather than flagged, so a node that
   							// registers twice has to deregister twice. The count stops at 254.
-  							if (m_MonitoringNodes [canId] < 254) //Ticket #26  There is no detection if this module already has been registered. 
+  							if (m_MonitoringNodes [canId] < 254) // There is no check whether this module is already registered.
 							{
 								m_MonitoringNodes[canId]++;
 							}
@@ -614,7 +610,6 @@ namespace ZENLELIO.MTB.Simulation
 							return true;		
 						}
 						break;
-					//Ticket #26 end
 
 					case 10:
 
@@ -734,7 +729,6 @@ namespace ZENLELIO.MTB.Simulation
 						}
 						break;
 
-					// Ticket #26
 					
 					case 16:
 						if (CmdClass == 0x18)
@@ -779,7 +773,6 @@ namespace ZENLELIO.MTB.Simulation
 
 					case 22:
 
-						// Ticket #25
 						if (CmdClass == 0x1B || CmdClass == 0x19)	// SetOperationMode
 						{
 							byte operationMode = dataBytes [1];
@@ -816,7 +809,6 @@ namespace ZENLELIO.MTB.Simulation
 
 					case 32:
 
-						// Ticket #25
 						if (CmdClass == 0x1B || CmdClass== 0x19)	// SetTubeLensMode
 						{
 							byte tubelensMode = dataBytes [1];
@@ -846,7 +838,6 @@ namespace ZENLELIO.MTB.Simulation
 
 					case 33:
 
-						// Ticket #25
 						if (CmdClass == 0x1B || CmdClass== 0x19)	// SetStabilizerTubeLensSwitchOn
 						{
 							byte referenceMode = dataBytes [1];
@@ -876,7 +867,6 @@ namespace ZENLELIO.MTB.Simulation
 
 					case 34:
 
-						// Ticket #25
 						if (CmdClass == 0x1B || CmdClass == 0x19)	// SetDefaultFocus
 						{
 							byte focus = dataBytes [1];
@@ -940,7 +930,6 @@ namespace ZENLELIO.MTB.Simulation
 
 					case 48:
 
-						// Ticket #25
 						if (CmdClass == 0x1B || CmdClass == 0x19)	// SetFocusAndTubelensStabilizerEx
 						{
 							if (m_LockState > 0)
@@ -996,7 +985,6 @@ namespace ZENLELIO.MTB.Simulation
 
 					case 176:
 
-						// Ticket #25
 						if (CmdClass == 0x1B || CmdClass == 0x19)	// SetFocusAndTubelensStabilizerOnOffReason
 						{
 							if (m_LockState == 0)
@@ -1126,10 +1114,8 @@ namespace ZENLELIO.MTB.Simulation
 		private MTBSimITKStageAxis	m_PiezoFocus		= null;
 
 
-		// Ticket #26
 		private short Stabilize (int focusDelta, byte procID, bool init)
 		{
-			// Ticket #26
 			m_AutofocusCycleFinished.Reset();
 			
 			byte [] resultParms;
@@ -1232,7 +1218,7 @@ namespace ZENLELIO.MTB.Simulation
 			// stop
 			else if (m_MonitoringNodes [16] > 0 || m_MonitoringNodes [17] > 0)
 			{
-					// Ticket #33 LocateOnOff = 0
+					// LocateOnOff = 0
 
 					m_CSBase.Can29Answer (7, m_CmdNr, 3, procID, 0, (byte)0, (byte)0x04, m_SignalQuality, FocusActualPosition, PiezoFocusActualPosition);
 			}
@@ -1242,14 +1228,12 @@ namespace ZENLELIO.MTB.Simulation
 			// left as they were.
 			m_status			&= (AutoFocusStatus)((ushort)0xFFFF-(ushort)AutoFocusStatus.IsStabilizing);
 			m_status			&= (AutoFocusStatus)((ushort)0xFFFF-(ushort)AutoFocusStatus.InitPosition);
-			// Ticket #26
 		  	if (m_MonitoringNodes [16] > 0 || m_MonitoringNodes [17] > 0)
 			{
 				m_CSBase.Can29Answer (7, m_CmdNr, 16, procID, 0, (byte)0, (ushort)m_status, m_ErrorStatus);
 			}
 
 
-			// Ticket #26
 			m_AutofocusCycleFinished.Set();
 
 			return 0;
