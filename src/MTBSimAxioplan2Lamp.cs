@@ -42,7 +42,7 @@ namespace ZENLELIO.MTB.Simulation
         if (Remote && !Standby && !K3200 && !K3200Filter)
         {
           // 1,5 V und 12,1 V effektiv
-          ActVoltage = (double)1.5 + ((((double)12.1 - (double)1.5) * double.Parse(param)) / (double)256);
+          ActVoltage = 1.5 + (((12.1 - 1.5) * double.Parse(param)) / 256);
           OldVoltage = ActVoltage;
         }
         return true;

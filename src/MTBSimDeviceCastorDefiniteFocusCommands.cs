@@ -673,7 +673,7 @@ namespace ZENLELIO.MTB.Simulation
                         // -> (float) scanning threshold
                         if (CmdClass == MTBSimBaseCan29.c_base_Read)
                         {
-                            m_CSBase.Can29Answer(MTBSimBaseCan29.c_base_Return, CmdNr, cmdSubNr, procID, status, new object[] { (byte)sourceAddr, (short)200, (short)800, (ushort)600, (float)20.0 });
+                            m_CSBase.Can29Answer(MTBSimBaseCan29.c_base_Return, CmdNr, cmdSubNr, procID, status, new object[] { sourceAddr, (short)200, (short)800, (ushort)600, (float)20.0 });
                             return true;
                         }
                         break;
@@ -683,7 +683,7 @@ namespace ZENLELIO.MTB.Simulation
                         // -> (u16) scanning_shutter_time 
                         if (CmdClass == MTBSimBaseCan29.c_base_Read)
                         {
-                            m_CSBase.Can29Answer(MTBSimBaseCan29.c_base_Return, CmdNr, cmdSubNr, procID, status, new object[] { (byte)sourceAddr, (byte)11, (ushort)2222 });
+                            m_CSBase.Can29Answer(MTBSimBaseCan29.c_base_Return, CmdNr, cmdSubNr, procID, status, new object[] { sourceAddr, (byte)11, (ushort)2222 });
                             return true;
                         }
                         break;
@@ -772,7 +772,7 @@ namespace ZENLELIO.MTB.Simulation
                             // 4 and distance 5 give span = 10000, so the reply range is -5000 to
                             // 5000.
                             int span = 200000 / (avg * distance);
-                            m_CSBase.Can29Answer(MTBSimBaseCan29.c_base_Return, CmdNr, cmdSubNr, procID, status, new object[] { (byte)sourceAddr, (int)(-span / 2), (int)(span / 2) });
+                            m_CSBase.Can29Answer(MTBSimBaseCan29.c_base_Return, CmdNr, cmdSubNr, procID, status, new object[] { sourceAddr, -span / 2, span / 2 });
                             return true;
                         }
                         break;
