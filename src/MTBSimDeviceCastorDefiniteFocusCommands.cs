@@ -148,8 +148,8 @@ namespace ZENLELIO.MTB.Simulation
         public virtual bool ProcessCommand(short DestAddr, short SourceAddr, short CmdClass, short CmdNr, short cmdSubNr, short procID, byte[] dataBytes)
         {
             // The first data byte is echoed as the sender address in several answers. It falls
-            // back to 0 only when there are fewer than two data bytes.
-            byte sourceAddr = (dataBytes != null && dataBytes.Length > 1) ? dataBytes[0] : (byte)0;
+            // back to 0 when there is none.
+            byte sourceAddr = (dataBytes != null && dataBytes.Length > 0) ? dataBytes[0] : (byte)0;
             short status = 0;
 
             if (CmdNr == m_CmdNr)
@@ -673,7 +673,7 @@ namespace ZENLELIO.MTB.Simulation
                         // -> (float) scanning threshold
                         if (CmdClass == MTBSimBaseCan29.c_base_Read)
                         {
-                            m_CSBase.Can29Answer(MTBSimBaseCan29.c_base_Return, CmdNr, cmdSubNr, procID, status, new object[] { (byte)sourceAddr, (short)200, (short)800, (ushort)600, (float)20.0 });
+                            m_CSBase.Can29Answer(MTBSimBaseCan29.c_base_Return, CmdNr, cmdSubNr, procID, status, new object[] { sourceAddr, (short)200, (short)800, (ushort)600, (float)20.0 });
                             return true;
                         }
                         break;
@@ -683,7 +683,7 @@ namespace ZENLELIO.MTB.Simulation
                         // -> (u16) scanning_shutter_time 
                         if (CmdClass == MTBSimBaseCan29.c_base_Read)
                         {
-                            m_CSBase.Can29Answer(MTBSimBaseCan29.c_base_Return, CmdNr, cmdSubNr, procID, status, new object[] { (byte)sourceAddr, (byte)11, (ushort)2222 });
+                            m_CSBase.Can29Answer(MTBSimBaseCan29.c_base_Return, CmdNr, cmdSubNr, procID, status, new object[] { sourceAddr, (byte)11, (ushort)2222 });
                             return true;
                         }
                         break;
@@ -769,10 +769,10 @@ namespace ZENLELIO.MTB.Simulation
                             bool stop = (dataBytes[4] != 0);
                             int step = ZENLELIO.MTB.MicControl.MTBTool.ConvertCan29Long(dataBytes, 5);
                             // Throws DivideByZeroException when avg or distance is 0. Example: avg
-                            // 4 and distance 5 give half = 10000, so the reply range is -5000 to
+                            // 4 and distance 5 give span = 10000, so the reply range is -5000 to
                             // 5000.
-                            int half = 200000 / (avg * distance);
-                            m_CSBase.Can29Answer(MTBSimBaseCan29.c_base_Return, CmdNr, cmdSubNr, procID, status, new object[] { (byte)sourceAddr, (int)(-half / 2), (int)(half / 2) });
+                            int span = 200000 / (avg * distance);
+                            m_CSBase.Can29Answer(MTBSimBaseCan29.c_base_Return, CmdNr, cmdSubNr, procID, status, new object[] { sourceAddr, -span / 2, span / 2 });
                             return true;
                         }
                         break;

@@ -155,9 +155,9 @@ namespace ZENLELIO.MTB.Simulation
 			m_status.DoMonitoring = false;
 
 			m_MoveStart = new AutoResetEvent(false);
-			// Created signalled so that the first WaitOne in StopMove would not block; in practice
+			// Created unsignalled; the worker signals it once a move has been reported, and
 			// StopMove only waits while a move is active.
-			m_MoveStopped = new AutoResetEvent(true);
+			m_MoveStopped = new AutoResetEvent(false);
 			MoveThreadIsMoving = false;
 			MoveThreadIsActive = false;
 
@@ -1358,7 +1358,9 @@ namespace ZENLELIO.MTB.Simulation
 			// later move; it is a background thread so it does not keep the process alive.
 			if (m_MoveThread == null)
 			{
-				m_MoveThread = new Thread(MoveAxis);
+				// A stop's abort that reaches the thread in its finally block is raised after it;
+				// catching it here keeps the thread for later moves.
+				m_MoveThread = new Thread(() => { while (true) { try { MoveAxis(); } catch (ThreadAbortException) { Thread.ResetAbort(); } } });
 				m_MoveThread.IsBackground = true;
 				m_MoveThread.Name = "MTBSimITKStageAxis: DevID(" + m_CanID + ")-Move Thread";
 				m_MoveThread.Start();
@@ -1407,6 +1409,7 @@ namespace ZENLELIO.MTB.Simulation
 			while (true)
 			{
 				m_MoveStart.WaitOne();
+				m_MoveStopped.Reset();
 				MoveThreadIsMoving = true;
 				MoveThreadIsActive = true;
 				Int16 errCode = MTBConst.CAN29_SUCCESS;

@@ -352,7 +352,7 @@ namespace ZENLELIO.MTB.Simulation
 			m_TypMovementTime = 1.0;
 			m_PosMonitoring = PhxMonitoring.On;
 			m_MoveStart = new AutoResetEvent(false);
-			m_MoveStopped = new AutoResetEvent(true);
+			m_MoveStopped = new AutoResetEvent(false);
 			MoveThreadIsMoving = false;
 			MoveThreadIsActive = false;
 			m_MoveThread = null;
@@ -377,7 +377,7 @@ namespace ZENLELIO.MTB.Simulation
 		public virtual void InitFromXML(System.Xml.XmlNode node)
 		{
 			string TypMovementTime = node["TypMovementTime"].InnerXml;
-			m_TypMovementTime = double.Parse(TypMovementTime);
+			m_TypMovementTime = double.Parse(TypMovementTime, System.Globalization.CultureInfo.InvariantCulture);
 		}
 
 		public virtual void StartSimulation()
@@ -773,7 +773,9 @@ namespace ZENLELIO.MTB.Simulation
 			{
 				// The move thread is created on first use only and then loops forever, one run per
 				// m_MoveStart signal; as a background thread it does not keep the process alive.
-				m_MoveThread = new Thread(MoveChanger);
+				// A stop's abort that reaches the thread in its finally block is raised after it;
+				// catching it here keeps the thread for later moves.
+				m_MoveThread = new Thread(() => { while (true) { try { MoveChanger(); } catch (ThreadAbortException) { Thread.ResetAbort(); } } });
 				m_MoveThread.IsBackground = true;
 				m_MoveThread.Name = "MTBSimPhxChanger: DevID(" + m_CanID + ")-Move Thread";
 				m_MoveThread.Start();
@@ -782,6 +784,7 @@ namespace ZENLELIO.MTB.Simulation
 			// the old run's finally block sends its answer through the old completion and never
 			// through the new one.
 			StopMove(new CompletionAnswer());
+			m_MoveStopped.Reset();
 			// Must be assigned before m_MoveStart is set, because the thread reads this field in
 			// its finally block once the run ends.
 			m_MoveThreadCompletion = moveCompletion;
@@ -802,8 +805,8 @@ namespace ZENLELIO.MTB.Simulation
 			}
 			if (MoveThreadIsActive)
 			{
-				// m_MoveStopped starts signalled and is set again at the end of each run, so this
-				// wait only blocks while a run is still finishing its finally block.
+				// m_MoveStopped is reset when a run is started and set at the end of each run, so
+				// this wait only blocks while a run is still finishing its finally block.
 				m_MoveStopped.WaitOne(); //wait for acknowledge of Stop
 			}
 			stopCompletion.Send(CAN29Classes.CAN29_ERR_OK, m_ActPos);
@@ -821,6 +824,7 @@ namespace ZENLELIO.MTB.Simulation
 				MoveThreadIsMoving = true;
 				MoveThreadIsActive = true;
 				short errorCode = CAN29Classes.CAN29_ERR_OK;
+				short newpos = m_ActPos;
 				try
 				{
 					// The target is taken from m_NewPos only when the run starts, so a MoveAbs
@@ -840,7 +844,7 @@ namespace ZENLELIO.MTB.Simulation
 					// (three steps either way, the tie goes downward). Act 5, target 2: (5-2+6)%6
 					// = 3, also -1, giving 5,4,3,2.
 					short dir = ((m_ActPos - m_TgtPos + m_MaxPos) % m_MaxPos) > (m_MaxPos >> 1) ? (short)(+1) : (short)(-1);
-					short newpos = m_ActPos;
+					newpos = m_ActPos;
 					while (m_ActPos != m_TgtPos)
 					{
 						// While between positions the reported position is 0, so each step sends a
@@ -870,6 +874,10 @@ namespace ZENLELIO.MTB.Simulation
 				{
 					MoveThreadIsMoving = false;
 					errorCode = CAN29Classes.CAN29_ERR_CANCELLED;
+					if (m_ActPos == 0)
+					{
+						m_ActPos = newpos;
+					}
 					m_TgtPos = m_ActPos;
 					// Without ResetAbort the abort would rethrow at the end of the catch block and
 					// end the loop, so later moves would never start.

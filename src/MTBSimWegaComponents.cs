@@ -104,8 +104,8 @@ namespace ZENLELIO.MTB.Simulation
 		/// </summary>
 		public void InitFromXML(XmlNode node)
 		{
-			string luki = node["IlluminationZoom"].InnerXml;
-			m_hasLightZoom = (luki == "true") ? true : false;
+			string illuminationZoom = node["IlluminationZoom"].InnerXml;
+			m_hasLightZoom = (illuminationZoom == "true") ? true : false;
 		}
 		/// <summary>
 		/// Needs a MTBSimREOOpticModuleBase among the base components; without one the lookup
@@ -493,7 +493,9 @@ namespace ZENLELIO.MTB.Simulation
 		{
 			if (m_MoveThread == null)
 			{
-				m_MoveThread = new Thread(new ThreadStart(MoveAxis));
+				// A stop's abort that reaches the thread in its finally block is raised after it;
+				// catching it here keeps the thread for later moves.
+				m_MoveThread = new Thread(() => { while (true) { try { MoveAxis(); } catch (ThreadAbortException) { Thread.ResetAbort(); } } });
 				m_MoveThread.IsBackground = true;
 				m_MoveThread.Name = "MTBSimREOZoom: Move Thread";
 				m_MoveThread.Start();

@@ -231,9 +231,9 @@ namespace ZENLELIO.MTB.Simulation
                         {
                             // Counts how many nodes have at least one active subscription.
                             int cnt = 0;
-                            foreach (byte bytie in m_MonitoringNodes)
+                            foreach (byte subscriptionCount in m_MonitoringNodes)
                             {
-                                if (bytie > 0)
+                                if (subscriptionCount > 0)
                                 {
                                     cnt++;
                                 }
@@ -268,9 +268,8 @@ namespace ZENLELIO.MTB.Simulation
                                     }
                                 }
                             }
+                            return true;
                         }
-                        // This case always returns false, even after answers have been sent for
-                        // get-all.
                         break;
                     case MTBTool.COM_PMC_GET_SNAPINFO:
                         if (CmdClass == MTBTool.CMDCLASS_GET)

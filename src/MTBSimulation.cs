@@ -589,7 +589,9 @@ namespace ZENLELIO.MTB.Simulation
         {
             if (m_MoveThread == null)
             {
-                m_MoveThread = new Thread(new ThreadStart(MoveAxis));
+                // A stop's abort that reaches the thread in its finally block is raised after it;
+                // catching it here keeps the thread for later moves.
+                m_MoveThread = new Thread(() => { while (true) { try { MoveAxis(); } catch (ThreadAbortException) { Thread.ResetAbort(); } } });
                 m_MoveThread.IsBackground = true;
                 m_MoveThread.Name = "MTBSimREOFocus: Move Thread";
                 m_MoveThread.Start();
@@ -1180,10 +1182,10 @@ namespace ZENLELIO.MTB.Simulation
         {
             String tempStr;
             
-            // TypMovementTime is the seconds per position step. Double.Parse uses the current
-            // culture, and a missing element throws.
+            // TypMovementTime is the seconds per position step, with a decimal point on every
+            // machine; a missing element throws.
             tempStr = node["TypMovementTime"].InnerXml;
-            m_TypMovementTime = Double.Parse(tempStr);
+            m_TypMovementTime = Double.Parse(tempStr, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         public void StartSimulation()
@@ -1233,13 +1235,13 @@ namespace ZENLELIO.MTB.Simulation
                                 return true;
                             }
 
-                            byte tempShutterSet = m_ShutterPos;
+                            byte oldShutterPos = m_ShutterPos;
 
                             // Any non-zero data byte means shutter 1. Only 0 and 1 are stored.
                             m_ShutterPos = dataBytes[0] > 0 ? (byte)1 : (byte)0;
 
                             // monitor
-                            if (tempShutterSet != m_ShutterPos)
+                            if (oldShutterPos != m_ShutterPos)
                             {
                                 if ((m_MonState & 0x40) == 0x40)
                                 {
@@ -1354,6 +1356,7 @@ namespace ZENLELIO.MTB.Simulation
             while (true)
             {
                 m_MoveStart.WaitOne();
+                m_MoveStopped.Reset();
                 MoveThreadIsMoving	= true;
                 MoveThreadIsActive  = true;
                 
