@@ -996,6 +996,9 @@ namespace ZENLELIO.MTB.Simulation
             // object.
             StopMove(new CompletionAnswer());
             m_MoveStopped.Reset();
+            // Active from here on, so a stop or move that comes before the thread wakes waits for
+            // this move's completion instead of overwriting it.
+            MoveThreadIsActive = true;
             m_MoveThreadCompletion = moveCompletion;
             m_MoveThreadMode = mode;
             m_NewPos = pos;
@@ -1031,7 +1034,7 @@ namespace ZENLELIO.MTB.Simulation
             {
                 m_MoveStart.WaitOne();
                 // Both flags are set before any work, so StopMove sees the move from here on.
-                MoveThreadIsMoving = true;
+                // MoveThreadIsMoving is set first thing in the try, so a stop's abort lands in it.
                 MoveThreadIsActive = true;
                 if (MoveStarted != null)
                     MoveStarted.Invoke();
@@ -1039,6 +1042,7 @@ namespace ZENLELIO.MTB.Simulation
                 short retVal = (short)MTBSimAnswers.Ok;
                 try
                 {
+                    MoveThreadIsMoving = true;
                     // The target is taken over here, not in StartMove, so a canceled earlier move
                     // cannot reset it.
                     m_TgtPos = m_NewPos;
