@@ -83,6 +83,7 @@ namespace ZENLELIO.MTB.Simulation
       public MotorStatusBits StatusBits; // according to t
 
       public double CurrentSpeed;
+      private double RampStartSpeed; // speed at MoveStartTime, from which the ramp rises
       private int Direction;
 
       public MoveControl(int StartPosition,
@@ -133,6 +134,7 @@ namespace ZENLELIO.MTB.Simulation
         if (ContinualSpeed < StartSpeed)
           ContinualSpeed = StartSpeed;
         CurrentSpeed = StartSpeed;
+        RampStartSpeed = StartSpeed;
 
         // get the travelranges
         int TravelRange = TargetPosition - StartPosition;
@@ -224,6 +226,7 @@ namespace ZENLELIO.MTB.Simulation
           ContinualSpeed = StartSpeed;
 
         MoveStartTime = System.DateTime.UtcNow;
+        RampStartSpeed = CurrentSpeed;
 
         double timeAcc;
         if (ContinualSpeed > CurrentSpeed)
@@ -271,8 +274,8 @@ namespace ZENLELIO.MTB.Simulation
         {
           StatusBits = MotorStatusBits.Moving | MotorStatusBits.RampingOn; // we are moving
           TimeSpan ts = now.Subtract(MoveStartTime); //time since move start
-          CurrentSpeed = StartSpeed + Acceleration * ts.TotalSeconds; // elapsed speed distance  v = Astart * accMove
-          double d = CurrentSpeed * CurrentSpeed / 2 / Acceleration - StartSpeedDistance;
+          CurrentSpeed = RampStartSpeed + Acceleration * ts.TotalSeconds; // elapsed speed distance  v = Astart * accMove
+          double d = (CurrentSpeed * CurrentSpeed - RampStartSpeed * RampStartSpeed) / 2 / Acceleration;
           Position = StartPosition + Direction * (int)d; // elapsed distance since move start
          }
         else if (now.CompareTo(DecelStartTime) < 0) // we are in constant speed phase

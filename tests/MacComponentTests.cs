@@ -57,6 +57,36 @@ namespace Tests
 			}
 		}
 
+		// '/' runs an axis at a speed (code 0x800000 - 100: 55296 steps/s); a faster speed ramps up
+		// from the speed it runs at, so the axis keeps at least that speed.
+		[Fact]
+		public void MacStageAxisSpeedChangeRampsFromTheSpeedItRunsAt()
+		{
+			using (SimClient sim = new SimClient("MTBSimDeviceMac", Components))
+			{
+				Low(sim, 1, '/', 3, 0x9c, 0xff, 0x7f);
+				DateTime end = DateTime.Now.AddSeconds(10);
+				byte status;
+				do
+				{
+					Low(sim, 1, '~', 1);
+					status = sim.Next().Data[0];
+				} while ((status & 0x10) != 0 && DateTime.Now < end);
+				Assert.Equal(1, status & 0x11);
+				Func<int> position = () =>
+				{
+					Low(sim, 1, 'a', 3);
+					byte[] pos = sim.Next().Data;
+					return pos[0] | pos[1] << 8 | pos[2] << 16;
+				};
+				Low(sim, 1, '/', 3, 0xce, 0xff, 0x7f);
+				int before = position();
+				System.Threading.Thread.Sleep(200);
+				int after = position();
+				Assert.True(after - before >= 55296 / 5, "moved " + (after - before) + " in 200 ms");
+			}
+		}
+
 		// Shutters 0 and 2 open with codes 74 and 79 (status bits 2 and 4), shutter 0 closes with 75;
 		// on the MAC6000 the module also answers '?' for its second wheel at its address + 10.
 		[Fact]
