@@ -273,13 +273,13 @@ namespace ZENLELIO.MTB.Simulation
             }
             else if (para == "1GX")
             {
-                // The busy error is answered but execution goes on, so the position still shifts,
-                // and Move then answers busy a second time.
+                // A running move is answered busy once and keeps its position and limits.
                 if (m_PendingOperationReady == false)
                 {
                     CSBase.StringAnswer("[1GX?0014", procID);
                     // 020 Motor already working
                     m_errorCode1 = 20;
+                    return true;
                 }
 
                 // set only m_actPos, do _not_ move here
@@ -306,6 +306,7 @@ namespace ZENLELIO.MTB.Simulation
                     CSBase.StringAnswer("[1GY?0014", procID);
                     // 020 Motor already working
                     m_errorCode1 = 20;
+                    return true;
                 }
 
                 // set only m_actPos, do _not_ move here

@@ -143,6 +143,26 @@ namespace Tests
 			}
 		}
 
+		// An index search started while a polled move runs is answered busy once.
+		[Fact]
+		public void MiniMotAnswersAnIndexSearchDuringAMoveBusyOnce()
+		{
+			using (SimClient sim = new SimClient("MTBSimDeviceWieneckeSinskeMiniMot"))
+			{
+				sim.Send(Str, 256, "\x12" + "01[0pe]");
+				Assert.Equal("[0pe!]", sim.Next().Text);
+				// 5 steps a millisecond: the move runs for a minute
+				sim.Send(Str, 256, "[1VP0001]");
+				Assert.Equal("[1VP!]", sim.Next().Text);
+				sim.Send(Str, 256, "[1FA00050000]");
+				Assert.Equal("[1FA>]", sim.Next().Text);
+				sim.Send(Str, 256, "[1GX]");
+				Assert.Equal("[1GX?0014]", sim.Next().Text);
+				sim.Send(Str, 256, "[1BR]");
+				Assert.Equal("[1BR!]", sim.Next().Text);
+			}
+		}
+
 		[Fact]
 		public void VivaTome2AnswersItsPowerStateUntilSwitchedOn()
 		{
