@@ -152,7 +152,8 @@ namespace ZENLELIO.MTB.Simulation
                         string subcmd = param.Substring(0, 1);
                         string subparam = param.Substring(1);
 
-                        // An unknown sub-command keeps this reply without moving.
+                        // An unknown sub-command keeps this NAK reply without moving; a move
+                        // answers the ACK with its step position.
                         string response = "!0";
 
                         switch (subcmd)
@@ -167,6 +168,7 @@ namespace ZENLELIO.MTB.Simulation
                                         // Maps -4..4 degrees linearly onto -10488..10488 steps,
                                         // e.g. 2.0 gives 5244.
                                         m_actStep = (int)((((float)subparam_float) * ((float)10488)) / 4.0);
+                                        response = "!" + m_actStep;
                                     }
                                     else
                                     {
@@ -181,6 +183,7 @@ namespace ZENLELIO.MTB.Simulation
                                     if (Math.Abs(subparam_int) <= 10488)
                                     {
                                         m_actStep = subparam_int;
+                                        response = "!" + m_actStep;
                                     }
                                     else
                                     {
@@ -197,6 +200,7 @@ namespace ZENLELIO.MTB.Simulation
                                         // Maps -10..10 V onto the same step range, e.g. 5.0 gives
                                         // 5244.
                                         m_actStep = (int)((((float)subparam_float) * ((float)10488)) / 10.0);
+                                        response = "!" + m_actStep;
                                     }
                                     else
                                     {

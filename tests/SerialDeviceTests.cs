@@ -124,7 +124,7 @@ namespace Tests
 				sim.Send(Str, 256, "\x02Ga5.0\x03");
 				Assert.Equal("\x02?PAngle\x03", sim.Next().Text);
 				sim.Send(Str, 256, "\x02Ga2.0\x03");
-				Assert.Equal("\x02!0\x03", sim.Next().Text);
+				Assert.Equal("\x02!5244\x03", sim.Next().Text);
 				sim.Send(Str, 256, "\x02P\x03");
 				Assert.StartsWith("\x02!5244 5244 ", sim.Next().Text);
 			}
