@@ -169,6 +169,9 @@ namespace ZENLELIO.MTB.Simulation
 
 			// cancel running thread
 			StopMove(new CompletionAnswer());
+			// Active from here on, so a stop or move that comes before the thread wakes waits for
+			// this move's completion instead of overwriting it.
+			MoveThreadIsActive = true;
 
 			// set parameters for new move
 			m_MoveThreadCompletion = moveCompletion;
@@ -185,13 +188,14 @@ namespace ZENLELIO.MTB.Simulation
 			{
 				m_MoveStart.WaitOne();
 
-				MoveThreadIsMoving = true;
 				MoveThreadIsActive = true;
 
 				short statusRet = (short)AxioImagerD1AnswerStatusCode.AXIOIM_ERR_RET_SUCCESS;
 
 				try // while stop move is possible
 				{
+					// set first thing in the try, so a stop's abort lands in it
+					MoveThreadIsMoving = true;
 					// start move
 					m_TgtPos = m_NewPos;
 					if (m_PosMonitoring == AxioImagerD1Monitoring.On)

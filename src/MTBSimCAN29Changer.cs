@@ -340,6 +340,10 @@ namespace ZENLELIO.MTB.Simulation
             // m_MoveThreadCompletion is replaced, or the aborted move would answer on the new
             // request.
             StopMove(new CompletionAnswer());
+            // Active from here on, so a stop or move that comes before the thread wakes waits for
+            // this move's completion instead of overwriting it.
+            m_MoveStopped.Reset();
+            MoveThreadIsActive = true;
             m_MoveThreadCompletion = moveCompletion;
             m_MoveStart.Set();
         }
@@ -359,7 +363,7 @@ namespace ZENLELIO.MTB.Simulation
                 // resets it and keeps running.
                 m_MoveThread.Abort();
             }
-            if (MoveThreadIsActive)
+            while (MoveThreadIsActive)
             {
                 // The move thread clears the event when a move starts, so WaitOne waits for the
                 // end of the current move. This is an AutoResetEvent, so only one waiter is
@@ -384,13 +388,14 @@ namespace ZENLELIO.MTB.Simulation
                 {
                     m_MoveStart.WaitOne();
                     m_MoveStopped.Reset();
-                    MoveThreadIsMoving = true;
                     MoveThreadIsActive = true;
                     Int32 errCode = 0;
                     Int16 tmpActPos = m_ActPos;
 
                     try
                     {
+                        // set first thing in the try, so a stop's abort lands in it
+                        MoveThreadIsMoving = true;
                         m_TgtPos = m_NewPos;
                         FireMoveCompletedEvent(false);
 

@@ -155,6 +155,10 @@ namespace ZENLELIO.MTB.Simulation
             // Any running move is stopped before the new completion is stored, so the old move
             // reports to its own completion.
             this.StopMove(new CompletionAnswer());
+            // Active from here on, so a stop or move that comes before the thread wakes waits for
+            // this move's completion instead of overwriting it.
+            this.m_MoveStopped.Reset();
+            this.MoveThreadIsActive = true;
             this.m_MoveThreadCompletion = moveCompletion;
             this.m_MoveStart.Set();
         }
@@ -169,11 +173,12 @@ namespace ZENLELIO.MTB.Simulation
             {
                 this.m_MoveStart.WaitOne();
                 this.m_MoveStopped.Reset();
-                this.MoveThreadIsMoving = true;
                 this.MoveThreadIsActive = true;
                 short completion = 0;
                 try
                 {
+                    // set first thing in the try, so a stop's abort lands in it
+                    this.MoveThreadIsMoving = true;
                     this.m_TgtPos = this.m_NewPos;
                     this.m_status.Modify(MTBSimCAN29ComponentStatusBits.CAN29ServoChangerStatus.IsRunning, MTBSimCAN29ComponentStatusBits.CAN29ServoChangerStatus.IsInValidPosition);
                     this.FireMoveCompletedEvent(false);

@@ -1369,6 +1369,10 @@ namespace ZENLELIO.MTB.Simulation
 			// m_CurrentMoveVelocity and the completion object, and overwriting them mid-move would
 			// mix two moves.
 			StopMove(new CompletionAnswer());
+			// Active from here on, so a stop or move that comes before the thread wakes waits for
+			// this move's completion instead of overwriting it.
+			m_MoveStopped.Reset();
+			MoveThreadIsActive = true;
 			m_MoveThreadCompletion = moveCompletion;
 			m_MoveThreadMode = mode;
 			m_NewPos = pos;
@@ -1392,7 +1396,7 @@ namespace ZENLELIO.MTB.Simulation
 			// MoveThreadIsActive stays true until the finally block of the worker has sent its
 			// completion and set m_MoveStopped, so waiting here makes sure the old move has fully
 			// finished before the caller reuses the shared move fields.
-			if (MoveThreadIsActive)
+			while (MoveThreadIsActive)
 				m_MoveStopped.WaitOne();
 			// The stop answer goes out only after the old move has been reported, so a waiting
 			// requester sees the aborted move's completion before the stop completion. A default
@@ -1410,11 +1414,12 @@ namespace ZENLELIO.MTB.Simulation
 			{
 				m_MoveStart.WaitOne();
 				m_MoveStopped.Reset();
-				MoveThreadIsMoving = true;
 				MoveThreadIsActive = true;
 				Int16 errCode = MTBConst.CAN29_SUCCESS;
 				try
 				{
+					// set first thing in the try, so a stop's abort lands in it
+					MoveThreadIsMoving = true;
 					// The target is copied from m_NewPos only when the worker starts, so MoveRel,
 					// which adds to m_TgtPosition, accumulates relative moves on the last started
 					// target rather than on the current position.

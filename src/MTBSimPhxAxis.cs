@@ -1020,7 +1020,8 @@ namespace ZENLELIO.MTB.Simulation
             // block is waited for instead.
             if (MoveThreadIsMoving)
                 m_MoveThread.Abort();
-            if (MoveThreadIsActive)
+            // A signal that an earlier move set after no one waited ends only one pass.
+            while (MoveThreadIsActive)
                 m_MoveStopped.WaitOne();
             stopCompletion.Send(0, new object[] { m_ActPos });
         }

@@ -785,6 +785,9 @@ namespace ZENLELIO.MTB.Simulation
 			// through the new one.
 			StopMove(new CompletionAnswer());
 			m_MoveStopped.Reset();
+			// Active from here on, so a stop or move that comes before the thread wakes waits for
+			// this move's completion instead of overwriting it.
+			MoveThreadIsActive = true;
 			// Must be assigned before m_MoveStart is set, because the thread reads this field in
 			// its finally block once the run ends.
 			m_MoveThreadCompletion = moveCompletion;
@@ -803,10 +806,10 @@ namespace ZENLELIO.MTB.Simulation
 				// the error to cancelled and pins the target to the position reached so far.
 				m_MoveThread.Abort(); // abort aktuellen thread: abort causes ThreadAbortException
 			}
-			if (MoveThreadIsActive)
+			while (MoveThreadIsActive)
 			{
 				// m_MoveStopped is reset when a run is started and set at the end of each run, so
-				// this wait only blocks while a run is still finishing its finally block.
+				// this waits until a pending or finishing run has ended.
 				m_MoveStopped.WaitOne(); //wait for acknowledge of Stop
 			}
 			stopCompletion.Send(CAN29Classes.CAN29_ERR_OK, m_ActPos);
@@ -821,12 +824,13 @@ namespace ZENLELIO.MTB.Simulation
 			while (true)
 			{
 				m_MoveStart.WaitOne(); //Wait for signal to start
-				MoveThreadIsMoving = true;
 				MoveThreadIsActive = true;
 				short errorCode = CAN29Classes.CAN29_ERR_OK;
 				short newpos = m_ActPos;
 				try
 				{
+					// set first thing in the try, so a stop's abort lands in it
+					MoveThreadIsMoving = true;
 					// The target is taken from m_NewPos only when the run starts, so a MoveAbs
 					// that arrives in between just replaces the pending value.
 					m_TgtPos = m_NewPos;

@@ -221,6 +221,9 @@ namespace ZENLELIO.MTB.Simulation
             // move's finally block reports to the old completion.
             StopMove(new CompletionAnswer());
             m_MoveStopped.Reset();
+            // Active from here on, so a stop or move that comes before the thread wakes waits for
+            // this move's completion instead of overwriting it.
+            MoveThreadIsActive = true;
             // completion and thread loop must be active ...
             m_MoveThreadCompletion = moveCompletion;
 
@@ -233,13 +236,14 @@ namespace ZENLELIO.MTB.Simulation
             while (true)
             {
                 m_MoveStart.WaitOne();
-                // These flags are written by this thread and read by the base class to know
-                // whether a move is in progress.
-                MoveThreadIsMoving = true;
+                // These flags are written by this thread (MoveThreadIsActive by StartMove too) and
+                // read by the base class to know whether a move is in progress.
                 MoveThreadIsActive = true;
                 short res = 0;
                 try
                 {
+                    // set first thing in the try, so a stop's abort lands in it
+                    MoveThreadIsMoving = true;
                     // m_NewPos is taken as the target only once the thread wakes up. A MoveAbs
                     // issued before that replaces the pending target.
                     m_TgtPos = m_NewPos;

@@ -200,11 +200,15 @@ namespace ZENLELIO.MTB.Simulation
                 m_MoveThread.Start();
             }
             
-            if (MoveThreadIsActive)
+            while (MoveThreadIsActive)
             {
                 m_MoveStopped.WaitOne();
             }
 
+            // Active from here on, so a stop or move that comes before the thread wakes waits for
+            // this move's completion instead of overwriting it.
+            m_MoveStopped.Reset();
+            MoveThreadIsActive = true;
             m_TgtPos = destPos;
             m_MoveThreadCompletion = moveCompletion;
             m_MoveStart.Set();

@@ -503,6 +503,10 @@ namespace ZENLELIO.MTB.Simulation
 			// The stop completion is built without arguments, so interrupting the old move sends
 			// nothing for the stop itself.
 			StopMove(new CompletionAnswer());
+			// Active from here on, so a stop or move that comes before the thread wakes waits for
+			// this move's completion instead of overwriting it.
+			m_MoveStopped.Reset();
+			MoveThreadIsActive = true;
 			m_MoveThreadCompletion = moveCompletion;
 			m_MoveThreadMode = mode;
 			m_NewPos = pos;
@@ -517,7 +521,7 @@ namespace ZENLELIO.MTB.Simulation
 			if (MoveThreadIsMoving) {
 				m_MoveThread.Abort();
 			}
-			if (MoveThreadIsActive) {
+			while (MoveThreadIsActive) {
 				m_MoveStopped.WaitOne();
 			}
 			stopCompletion.SendWithoutCanId(0, (byte) 0x00);
@@ -532,10 +536,11 @@ namespace ZENLELIO.MTB.Simulation
 			while(true) {
 				m_MoveStart.WaitOne();
 				m_MoveStopped.Reset();
-				MoveThreadIsMoving = true;
 				MoveThreadIsActive = true;
 				short err = (short) 0;
 				try {
+					// set first thing in the try, so a stop's abort lands in it
+					MoveThreadIsMoving = true;
 					m_TgtPos = m_NewPos;
 					byte oldRunningState = m_MTBSimREOOpticModuleBase.m_RunningState;
 					if (m_MoveThreadMode == MoveMode.AbsMove) {

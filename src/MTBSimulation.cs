@@ -599,6 +599,10 @@ namespace ZENLELIO.MTB.Simulation
 
             // stop old move at first
             StopMove(new CompletionAnswer());
+            // Active from here on, so a stop or move that comes before the thread wakes waits for
+            // this move's completion instead of overwriting it.
+            m_MoveStopped.Reset();
+            MoveThreadIsActive = true;
                                      
             m_MoveThreadCompletion = moveCompletion;
             m_MoveThreadMode	  = mode;
@@ -620,7 +624,7 @@ namespace ZENLELIO.MTB.Simulation
             }
 
             // wait for stop
-            if (MoveThreadIsActive)
+            while (MoveThreadIsActive)
             {
                 // MoveThreadIsActive stays true until the completion has been sent. Waiting on
                 // m_MoveStopped therefore guarantees the previous completion goes out before the
@@ -648,13 +652,14 @@ namespace ZENLELIO.MTB.Simulation
                 // Set.
                 m_MoveStart.WaitOne();
                 m_MoveStopped.Reset();
-                MoveThreadIsMoving	= true;
                 MoveThreadIsActive  = true;
                 
                 const short localErrorCode = 0x00;
 
                 try
                 {
+                    // set first thing in the try, so a stop's abort lands in it
+                    MoveThreadIsMoving	= true;
                     // The target is copied once at move start. Later writes to m_NewPos do not
                     // redirect a move already running.
                     m_TgtPos = m_NewPos;
@@ -1334,11 +1339,15 @@ namespace ZENLELIO.MTB.Simulation
 
             // A new target waits for the running move to finish. The turret has no stop command,
             // and PosSet is refused while running anyway.
-            if (MoveThreadIsActive)
+            while (MoveThreadIsActive)
             {
                 m_MoveStopped.WaitOne();
             }
 
+            // Active from here on, so a stop or move that comes before the thread wakes waits for
+            // this move's completion instead of overwriting it.
+            m_MoveStopped.Reset();
+            MoveThreadIsActive  = true;
             m_TgtPos	            = destPos;
             m_MoveThreadCompletion	= moveCompletion;
 

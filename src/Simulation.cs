@@ -592,6 +592,9 @@ namespace ZENLELIO.MTB.Simulation
             // only one move runs at a time. Its stop answer is an empty CompletionAnswer, so the
             // bus only sees the completion of the new move.
             StopMove(new CompletionAnswer());
+            // Active from here on, so a stop or move that comes before the thread wakes waits for
+            // this move's completion instead of overwriting it.
+            MoveThreadIsActive = true;
             m_MoveThreadCompletion = moveCompletion;
             m_MoveStart.Set();
         }
@@ -607,7 +610,7 @@ namespace ZENLELIO.MTB.Simulation
             m_MoveStopped.Reset();
             if (MoveThreadIsMoving)
                 m_MoveThread.Abort();
-            if (MoveThreadIsActive)
+            while (MoveThreadIsActive)
                 m_MoveStopped.WaitOne();
 
             // The stop answer always carries the actual position, the last slot reached after an
@@ -624,13 +627,14 @@ namespace ZENLELIO.MTB.Simulation
             {
                 // The thread idles here between moves; m_MoveStart is set once per StartMove.
                 m_MoveStart.WaitOne();
-                MoveThreadIsMoving = true;
                 MoveThreadIsActive = true;
                 short result = 0;
                 short intermediatePos = m_ActPos;
 
                 try
                 {
+                    // set first thing in the try, so a stop's abort lands in it
+                    MoveThreadIsMoving = true;
                     //aktuelle Bewegung starten
                     m_TgtPos = m_NewPos;
 

@@ -20,6 +20,44 @@ namespace Tests
 			return new SimClient("MTBSimDeviceApoTomeCan29", focus + "<Phase/>");
 		}
 
+		private const string PhxParts = "<Component Type=\"MTBSimPhxChanger\" CanID=\"2\" Motorization=\"2\" MaxPos=\"6\"><TypMovementTime>0.01</TypMovementTime></Component>"
+			+ "<Component Type=\"MTBSimPhxAxis\" CanID=\"15\" Motorization=\"2\" MinPos=\"-40000000\" MaxPos=\"40000000\" TypicalDeviation=\"0\" MaxDeviation=\"0\"><TypMovementTime>0.01</TypMovementTime></Component>"
+			+ "<Component Type=\"MTBSimPhxContMove\" CanID=\"6\" Motorization=\"2\" MinPos=\"1\" MaxPos=\"1000\" TypicalDeviation=\"0\" MaxDeviation=\"0\"><TypMovementTime>0.001</TypMovementTime></Component>";
+		private const string CastorChanger = "<Component Type=\"MTBSimCastorObjectiveChanger\" CanID=\"1\" Motorization=\"2\" MaxPos=\"5\"><TypMovementTime>0.01</TypMovementTime></Component>";
+		private const string D1Parts = "<Component Type=\"MTBSimAxioImagerD1Changer\" CanID=\"1\" Motorization=\"2\" MaxPos=\"6\"><TypMovementTime>0.01</TypMovementTime></Component>"
+			+ "<Component Type=\"MTBSimAxioImagerD1ContMove\" CanID=\"2\" Motorization=\"2\" MinPos=\"0\" MaxPos=\"1000\" TypicalDeviation=\"1\" MaxDeviation=\"2\"><TypMovementTime>0.0005</TypMovementTime></Component>";
+		private const string Reo = "<TypMovementTime>0.05</TypMovementTime><IlluminationZoom>true</IlluminationZoom>";
+
+		// After a first move, a second move that comes before the move thread has woken for the
+		// next one waits for it, so each move is answered.
+		[Theory]
+		[InlineData("MTBSimDevicePhoenix", PhxParts, Stand, 0xA3, 1, new byte[] { 15, 1, 100, 0, 0, 0 }, new byte[] { 15, 1, 200, 0, 0, 0 })]
+		[InlineData("MTBSimDevicePhoenix", PhxParts, Stand, 0xA1, 1, new byte[] { 2, 4, 0 }, new byte[] { 2, 5, 0 })]
+		[InlineData("MTBSimDevicePhoenix", PhxParts, Stand, 0xA2, 1, new byte[] { 6, 0xF4, 1 }, new byte[] { 6, 0x58, 2 })]
+		[InlineData("MTBSimDeviceNosepieceCastor", CastorChanger, 0x02, 0x50, 2, new byte[] { 1, 4, 0 }, new byte[] { 1, 2, 0 })]
+		[InlineData("MTBSimDeviceApoTomeCan29", "<Focus/><Phase/>", ApoTome, 0x51, 2, new byte[] { 2, 0, 1 }, new byte[] { 2, 0x80, 0 })]
+		[InlineData("MTBSimDeviceITKStageXAxis", null, 38, 95, 2, new byte[] { 0, 0, 0xE8, 3, 0, 0 }, new byte[] { 0, 0, 0xD0, 7, 0, 0 })]
+		[InlineData("MTBSimDeviceREOFocus", null, 36, 0xB0, 9, new byte[] { 0x10, 0x27, 0, 0 }, new byte[] { 0x20, 0x4E, 0, 0 })]
+		[InlineData("MTBSimDeviceREOOpticsUnit", Reo, 0x20, 0xA0, 8, new byte[] { 20, 0 }, new byte[] { 40, 0 })]
+		[InlineData("MTBSimDeviceREOOpticsUnit", Reo, 0x20, 0xA1, 9, new byte[] { 3 }, new byte[] { 2 })]
+		[InlineData("MTBSimDeviceREOAnalyzerIntermediateTube", Reo, 110, 0xA1, 9, new byte[] { 2 }, new byte[] { 1 })]
+		[InlineData("MTBSimDeviceAxioImagerD1", D1Parts, 0x1B, 0xA1, 3, new byte[] { 1, 4, 0 }, new byte[] { 1, 2, 0 })]
+		[InlineData("MTBSimDeviceAxioImagerD1", D1Parts, 0x1B, 0xA2, 3, new byte[] { 2, 0xF4, 1 }, new byte[] { 2, 0x58, 2 })]
+		public void TwoMovesSentTogetherAreEachAnswered(string type, string xml, int address, int nr, int sub, byte[] first, byte[] second)
+		{
+			using (SimClient sim = new SimClient(type, xml))
+			{
+				Send(sim, address, 25, nr, sub, first);
+				sim.Expect(m => m.Src == address && m.Class == 9 && m.Nr == nr && m.Sub == sub, 10000);
+				Send(sim, address, 25, nr, sub, second);
+				Send(sim, address, 25, nr, sub, first);
+				for (int move = 0; move < 2; move++)
+				{
+					sim.Expect(m => m.Src == address && m.Class == 9 && m.Nr == nr && m.Sub == sub, 10000);
+				}
+			}
+		}
+
 		[Fact]
 		public void ChangerMovesToTargetWrapsRelativeMovesAndRefusesOutOfRange()
 		{

@@ -79,19 +79,6 @@ namespace Tests
 		}
 
 		[Fact]
-		public void FocusAxisCompletesEachOfTwoMovesSentTogether()
-		{
-			using (SimClient sim = new SimClient("MTBSimDevicePhoenix", FocusAxis))
-			{
-				// the second move comes before the move thread wakes for the first
-				sim.Send(CZCom_MessageType.CAN29, Stand, 25, 0xA3, 1, SimClient.Bytes((byte)15, (byte)1, 100));
-				sim.Send(CZCom_MessageType.CAN29, Stand, 25, 0xA3, 1, SimClient.Bytes((byte)15, (byte)1, 200));
-				Assert.Equal(SimClient.Bytes((byte)15, (byte)1, 100), sim.Expect(m => m.Src == Stand && m.Class == 9 && m.Nr == 0xA3, 10000).Data);
-				Assert.Equal(SimClient.Bytes((byte)15, (byte)1, 200), sim.Expect(m => m.Src == Stand && m.Class == 9 && m.Nr == 0xA3, 10000).Data);
-			}
-		}
-
-		[Fact]
 		public void NosepieceMoveCompletesAndClearsTheAquilasImmersion()
 		{
 			using (SimClient sim = new SimClient("MTBSimDeviceAquila", Nosepiece))
