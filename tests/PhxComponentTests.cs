@@ -78,6 +78,18 @@ namespace Tests
 			}
 		}
 
+		// A new measuring origin is announced under its own sub-number, and positions count from it.
+		[Fact]
+		public void FocusAxisMeasuresFromANewOrigin()
+		{
+			using (SimClient sim = new SimClient("MTBSimDevicePhoenix", FocusAxis))
+			{
+				sim.Send(CZCom_MessageType.CAN29, Stand, 0x1B, 0xA3, 0x0E, SimClient.Bytes((byte)15, 3000));
+				sim.Expect(m => m.Class == 7 && m.Nr == 0xA3 && m.Sub == 0x0E && m.Data.SequenceEqual(SimClient.Bytes((byte)15, 3000)));
+				Assert.Equal(SimClient.Bytes((byte)15, -3000), Ask(sim, Stand, 0x18, 0xA3, 0x0F, (byte)15));
+			}
+		}
+
 		[Fact]
 		public void NosepieceMoveCompletesAndClearsTheAquilasImmersion()
 		{
